@@ -1,0 +1,94 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+
+public partial class MainWindow : Window
+{
+    UIElement BuildQuickSchedulePage()
+    {
+        var root=new Grid(); root.RowDefinitions.Add(new RowDefinition{Height=new GridLength(1,GridUnitType.Star)}); root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+        var scroll=ControlFactory.CreateScrollViewer();
+        var p=new StackPanel{Margin=new Thickness(0,0,4,8)}; p.Children.Add(CreateHeader("빠른 예약","수행할 작업과 실행 시점을 골라 바로 예약을 시작합니다",null));
+        var actionCard=ControlFactory.CreateCard(new Thickness(20));
+        var actions=new StackPanel(); actions.Children.Add(ControlFactory.CreateHeading("수행할 작업"));
+        var grid=new Grid{Margin=new Thickness(0,0,0,12)}; grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto}); grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(8)}); grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+        for(int c=0;c<3;c++){grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)}); if(c<2)grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(8)});}
+        var labels=new[]{"시스템 종료","다시 시작","절전 모드","화면 끄기","컴퓨터 잠금","알람 메시지"};
+        for(int i=0;i<6;i++){var selector=new PresetSelector{host=this,presetIndex=i}; var b=CreateChipToggle(labels[i],i==0); b.Click+=selector.OnPresetClicked; Grid.SetRow(b,i/3*2); Grid.SetColumn(b,i%3*2); actionToggles[i]=b; grid.Children.Add(b);}
+        actions.Children.Add(grid);
+        var footer=new Grid(); footer.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto}); footer.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(240)}); footer.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
+        var count=new TextBlock{Text="전체 12종 작업",FontSize=12.5,Foreground=ControlFactory.HintTextBrush,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,12,0)}; Grid.SetColumn(count,0);
+        actionComboBox=ControlFactory.CreateComboBox(240,36); foreach(PowerAction a in Enum.GetValues(typeof(PowerAction))){var item=new ComboBoxItem{Content=ScheduleFormatter.GetTaskLabel(a),Tag=a}; actionComboBox.Items.Add(item);} actionComboBox.SelectedIndex=0; actionComboBox.SelectionChanged+=OnPresetChanged;
+        Grid.SetColumn(actionComboBox,1); footer.Children.Add(count); footer.Children.Add(actionComboBox); actions.Children.Add(footer);
+        argumentBorder=new Border{Background=ControlFactory.HoverBrush,BorderBrush=ControlFactory.DividerBrush,BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(8),Padding=new Thickness(16,12,16,12),Margin=new Thickness(0,12,0,0),Visibility=Visibility.Collapsed};
+        var typingStack=new StackPanel(); argumentLabel=new TextBlock{FontSize=12.5,Foreground=ControlFactory.SecondaryTextBrush,Margin=new Thickness(0,0,0,8)}; typingStack.Children.Add(argumentLabel);
+        processRow=new StackPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,0,0,8),Visibility=Visibility.Collapsed};
+        var processLabel=new TextBlock{Text="실행 중 프로세스",Width=104,VerticalAlignment=VerticalAlignment.Center,FontSize=12.5,Foreground=ControlFactory.SecondaryTextBrush};
+        actionComboBox2=ControlFactory.CreateComboBox(248,34); actionComboBox2.Margin=new Thickness(0,0,8,0); actionComboBox2.SelectionChanged+=CopyPresetToName;
+        var refreshProcess=ControlFactory.CreateSecondaryButton("새로고침",84,34); refreshProcess.Click+=OnSaveClicked;
+        processRow.Children.Add(processLabel); processRow.Children.Add(actionComboBox2); processRow.Children.Add(refreshProcess);
+        typingStack.Children.Add(processRow);
+        var pathRow=new Grid(); pathRow.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)}); pathRow.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        nameTextBox=ControlFactory.CreateTextBox("",34); Grid.SetColumn(nameTextBox,0); browseButton=ControlFactory.CreateSecondaryButton("찾아보기",88,34); browseButton.Margin=new Thickness(8,0,0,0); browseButton.Click+=BrowseTargetFile; Grid.SetColumn(browseButton,1);
+        pathRow.Children.Add(nameTextBox); pathRow.Children.Add(browseButton); typingStack.Children.Add(pathRow);
+        argumentsRow=new StackPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,8,0,0),Visibility=Visibility.Collapsed};
+        var argumentsLabel=new TextBlock{Text="실행 인자 (선택)",Width=104,VerticalAlignment=VerticalAlignment.Center,FontSize=12.5,Foreground=ControlFactory.SecondaryTextBrush};
+        argumentsBox=ControlFactory.CreateTextBox("",34); argumentsBox.Width=340;
+        argumentsRow.Children.Add(argumentsLabel); argumentsRow.Children.Add(argumentsBox);
+        typingStack.Children.Add(argumentsRow);
+        argumentBorder.Child=typingStack; actions.Children.Add(argumentBorder);
+        actionCard.Child=actions; p.Children.Add(actionCard);
+
+        var mode=ControlFactory.CreateCard(new Thickness(20)); mode.Margin=new Thickness(0,16,0,0);
+        var stack=new StackPanel(); stack.Children.Add(ControlFactory.CreateHeading("실행 시점 및 조건"));
+        var modeTabs=new Border{Background=ControlFactory.HoverBrush,CornerRadius=new CornerRadius(10),Padding=new Thickness(4),Margin=new Thickness(0,0,0,20)};
+        var tabs=new UniformGrid{Columns=4};
+        var modeNames=new[]{"지정 시간 후","지정 시각","유휴 상태 지속","사용 시간 한도"};
+        for(int i=0;i<4;i++){var handler=new ConditionButtonHandler{host=this,modeValue=i}; var b=CreateSegmentToggle(modeNames[i],i==0); b.Click+=handler.OnModeClicked; conditionButtons[i]=b; tabs.Children.Add(b);}
+        modeTabs.Child=tabs; stack.Children.Add(modeTabs);
+        var timerPanel=new StackPanel(); var t=new WrapPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center};
+        delayHoursBox=ControlFactory.CreateCodeTextBox("0",64,40,17); delayMinutesBox=ControlFactory.CreateCodeTextBox("30",64,40,17); delaySecondsBox=ControlFactory.CreateCodeTextBox("0",64,40,17); TextChangedEventHandler changed=OnTimeTextChanged; delayHoursBox.TextChanged+=changed; delayMinutesBox.TextChanged+=changed; delaySecondsBox.TextChanged+=changed;
+        t.Children.Add(delayHoursBox); t.Children.Add(CreateLabel("시간")); t.Children.Add(delayMinutesBox); t.Children.Add(CreateLabel("분")); t.Children.Add(delaySecondsBox); t.Children.Add(CreateLabel("초 뒤에 실행"));
+        delayPreviewText=new TextBlock{FontSize=12.5,Foreground=ControlFactory.AccentBrush,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(4,6,0,6)}; t.Children.Add(delayPreviewText); timerPanel.Children.Add(t);
+        var tPresets=new WrapPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,12,0,0)}; tPresets.Children.Add(CreateAdjustButton("10분",0,10)); tPresets.Children.Add(CreateAdjustButton("30분",0,30)); tPresets.Children.Add(CreateAdjustButton("1시간",1,0)); tPresets.Children.Add(CreateAdjustButton("2시간",2,0)); tPresets.Children.Add(CreateAdjustButton("3시간",3,0)); timerPanel.Children.Add(tPresets); conditionPanels[0]=timerPanel; stack.Children.Add(timerPanel);
+        var timePanel=new StackPanel{Visibility=Visibility.Collapsed}; var at=new WrapPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center};
+        var meridiemBox=new Border{Background=ControlFactory.HoverBrush,CornerRadius=new CornerRadius(8),Padding=new Thickness(3),Margin=new Thickness(0,0,12,0),Height=40}; var amStack=new StackPanel{Orientation=Orientation.Horizontal};
+        amButton=CreateSegmentToggle("오전",false); amButton.Width=52; pmButton=CreateSegmentToggle("오후",true); pmButton.Width=52; amButton.Click+=DisableTimeEditing; pmButton.Click+=EnableTimeEditing;
+        amStack.Children.Add(amButton); amStack.Children.Add(pmButton); meridiemBox.Child=amStack; labelTextBox=ControlFactory.CreateCodeTextBox("11",64,40,17); intervalTextBox=ControlFactory.CreateCodeTextBox("00",64,40,17); timeSecondBox=ControlFactory.CreateCodeTextBox("00",64,40,17);
+        at.Children.Add(meridiemBox); at.Children.Add(labelTextBox); at.Children.Add(CreateLabel("시")); at.Children.Add(intervalTextBox); at.Children.Add(CreateLabel("분")); at.Children.Add(timeSecondBox); at.Children.Add(CreateLabel("초에 실행")); timePanel.Children.Add(at);
+        var timePresets=new WrapPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,12,0,0)}; timePresets.Children.Add(CreateActionButton("오후 06:00",true,6,0)); timePresets.Children.Add(CreateActionButton("오후 10:00",true,10,0)); timePresets.Children.Add(CreateActionButton("오후 11:00",true,11,0)); timePresets.Children.Add(CreateActionButton("자정 12:00",false,12,0)); timePanel.Children.Add(timePresets);
+        conditionPanels[1]=timePanel; stack.Children.Add(timePanel);
+        var idlePanel=new StackPanel{Visibility=Visibility.Collapsed}; var it=new WrapPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center}; delayTextBox=ControlFactory.CreateCodeTextBox("0",64,40,17); idleMinuteBox=ControlFactory.CreateCodeTextBox("30",64,40,17); it.Children.Add(delayTextBox); it.Children.Add(CreateLabel("시간")); it.Children.Add(idleMinuteBox); it.Children.Add(CreateLabel("분 이상 마우스와 키보드 입력이 없을 때 실행"));
+        idlePanel.Children.Add(it); var iPresets=new WrapPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,12,0,0)}; iPresets.Children.Add(CreateApplyButton("15분",delayTextBox,idleMinuteBox,0,15)); iPresets.Children.Add(CreateApplyButton("30분",delayTextBox,idleMinuteBox,0,30)); iPresets.Children.Add(CreateApplyButton("1시간",delayTextBox,idleMinuteBox,1,0)); iPresets.Children.Add(CreateApplyButton("2시간",delayTextBox,idleMinuteBox,2,0)); idlePanel.Children.Add(iPresets); conditionPanels[2]=idlePanel; stack.Children.Add(idlePanel);
+        var durationPanel=new StackPanel{Visibility=Visibility.Collapsed}; var dt=new WrapPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center}; pathTextBox=ControlFactory.CreateCodeTextBox("2",64,40,17); commandTextBox=ControlFactory.CreateCodeTextBox("0",64,40,17); dt.Children.Add(pathTextBox); dt.Children.Add(CreateLabel("시간")); dt.Children.Add(commandTextBox); dt.Children.Add(CreateLabel("분 이상 오늘 컴퓨터를 사용하면 실행"));
+        durationPanel.Children.Add(dt); var dPresets=new WrapPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,12,0,0)}; dPresets.Children.Add(CreateApplyButton("1시간",pathTextBox,commandTextBox,1,0)); dPresets.Children.Add(CreateApplyButton("2시간",pathTextBox,commandTextBox,2,0)); dPresets.Children.Add(CreateApplyButton("4시간",pathTextBox,commandTextBox,4,0)); dPresets.Children.Add(CreateApplyButton("6시간",pathTextBox,commandTextBox,6,0)); durationPanel.Children.Add(dPresets); conditionPanels[3]=durationPanel; stack.Children.Add(durationPanel);
+        stack.Children.Add(ControlFactory.CreateDivider(16,12));
+        var date=new Grid(); date.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)}); date.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto}); date.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        var date1=new StackPanel{VerticalAlignment=VerticalAlignment.Center}; date1.Children.Add(new TextBlock{Text="특정 날짜에만 실행",FontSize=13,Foreground=ControlFactory.TextBrush}); date1.Children.Add(new TextBlock{Text="지정한 날짜 당일에만 예약 조건을 평가합니다",FontSize=11.5,Foreground=ControlFactory.HintTextBrush,Margin=new Thickness(0,2,0,0)});
+        Grid.SetColumn(date1,0); datePicker=ControlFactory.CreateDatePicker(148,34); datePicker.SelectedDate=DateTime.Today; datePicker.Margin=new Thickness(0,0,12,0); datePicker.Visibility=Visibility.Collapsed; Grid.SetColumn(datePicker,1); autoStartCheck=ControlFactory.CreateToggleSwitch(false); autoStartCheck.Checked+=ShowDatePicker; autoStartCheck.Unchecked+=HideDatePicker; Grid.SetColumn(autoStartCheck,2);
+        date.Children.Add(date1); date.Children.Add(datePicker); date.Children.Add(autoStartCheck); stack.Children.Add(date);
+        mode.Child=stack; p.Children.Add(mode); scroll.Content=p; Grid.SetRow(scroll,0); root.Children.Add(scroll);
+
+        var foot=new Border{Background=ControlFactory.PanelAltBrush,BorderBrush=ControlFactory.DividerBrush,BorderThickness=new Thickness(0,1,0,0),Padding=new Thickness(0,14,4,0)}; RenderOptions.SetClearTypeHint(foot,ClearTypeHint.Enabled);
+        var fs=new StackPanel();
+        listBorder=new Border{Background=ControlFactory.CardBrush,BorderBrush=ControlFactory.DividerBrush,BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(10),Padding=new Thickness(14,10,14,10),Margin=new Thickness(0,0,0,12),Visibility=Visibility.Collapsed}; RenderOptions.SetClearTypeHint(listBorder,ClearTypeHint.Enabled);
+        var sum=new StackPanel{Orientation=Orientation.Horizontal}; listDot=ControlFactory.CreateDot(ControlFactory.SuccessBrush,6); listDot.Margin=new Thickness(0,0,8,0); listTitle=new TextBlock{FontSize=12.5,Foreground=ControlFactory.TextBrush,VerticalAlignment=VerticalAlignment.Center,TextWrapping=TextWrapping.Wrap}; sum.Children.Add(listDot); sum.Children.Add(listTitle); listBorder.Child=sum; fs.Children.Add(listBorder);
+        var actionsRow=new Grid(); actionsRow.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto}); actionsRow.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)}); actionsRow.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        var schedule=new StackPanel{Orientation=Orientation.Horizontal}; var rapid=ControlFactory.CreatePrimaryButton("예약 추가하기",132,40); rapid.Margin=new Thickness(0,0,8,0); rapid.Click+=AddDailyRepeat; var builder=ControlFactory.CreateSecondaryButton("반복 예약",100,40); builder.Click+=RemoveSelectedTask; schedule.Children.Add(rapid); schedule.Children.Add(builder); Grid.SetColumn(schedule,0);
+        var tools=new StackPanel{Orientation=Orientation.Horizontal}; var runNow=ControlFactory.CreateSecondaryButton("즉시 실행",96,40); runNow.Margin=new Thickness(0,0,8,0); runNow.Click+=MoveTaskUp; var shortcut=ControlFactory.CreateSecondaryButton("바탕화면 바로가기",140,40); shortcut.Click+=MoveTaskDown; tools.Children.Add(runNow); tools.Children.Add(shortcut); Grid.SetColumn(tools,2);
+        actionsRow.Children.Add(schedule); actionsRow.Children.Add(tools); fs.Children.Add(actionsRow); foot.Child=fs; Grid.SetRow(foot,1); root.Children.Add(foot);
+        UpdateScheduleStatus(); return root;
+    }
+
+    UIElement BuildScheduleListPage()
+    {
+        var root=new Grid(); root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto}); root.RowDefinitions.Add(new RowDefinition{Height=new GridLength(1,GridUnitType.Star)});
+        var actions=new StackPanel{Orientation=Orientation.Horizontal}; var remove=ControlFactory.CreateSecondaryButton("비활성 항목 정리",120,34); remove.Margin=new Thickness(0,0,8,0); remove.Click+=OnAddTaskClick; var clear=ControlFactory.CreateDangerButton("전체 삭제",92,34); clear.Click+=OnDeleteTaskClick; actions.Children.Add(remove); actions.Children.Add(clear);
+        var top=CreateHeader("예약 목록","등록된 예약의 대기 상태와 다음 실행 시각을 관리합니다",actions); Grid.SetRow(top,0); root.Children.Add(top);
+        var listHost=new Grid(); emptyStateBox=ControlFactory.CreateCard(new Thickness(32,48,32,48)); emptyStateBox.VerticalAlignment=VerticalAlignment.Top; var empty=new StackPanel{HorizontalAlignment=HorizontalAlignment.Center};
+        var emptyTitle=new TextBlock{Text="등록된 예약 작업이 없습니다",FontSize=15.5,FontWeight=FontWeights.SemiBold,Foreground=ControlFactory.TextBrush,HorizontalAlignment=HorizontalAlignment.Center}; var emptyDesc=new TextBlock{Text="빠른 예약에서 시간이나 유휴 조건을 지정해 첫 예약을 등록해 보세요",FontSize=13,Foreground=ControlFactory.HintTextBrush,HorizontalAlignment=HorizontalAlignment.Center,Margin=new Thickness(0,8,0,20)}; var emptyButton=ControlFactory.CreatePrimaryButton("빠른 예약으로 이동",148,36); emptyButton.HorizontalAlignment=HorizontalAlignment.Center; emptyButton.Click+=ShowEmptyDetails; empty.Children.Add(emptyTitle); empty.Children.Add(emptyDesc); empty.Children.Add(emptyButton); emptyStateBox.Child=empty;
+        listScrollViewer=ControlFactory.CreateScrollViewer(); listScrollViewer.Visibility=Visibility.Collapsed; listItemsPanel=new StackPanel{Margin=new Thickness(0,0,4,0)}; listScrollViewer.Content=listItemsPanel; listHost.Children.Add(emptyStateBox); listHost.Children.Add(listScrollViewer); Grid.SetRow(listHost,1); root.Children.Add(listHost); return root;
+    }
+}

@@ -1,0 +1,137 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Shapes;
+using System.Windows.Interop;
+using System.Windows.Threading;
+using System.Windows.Automation;
+using Forms = System.Windows.Forms;
+
+public partial class MainWindow : Window {
+    // --- Core: selection ---
+    public void SelectPage(int index, bool animate) {
+        if (index < 0 || index >= pageViews.Length) {
+            index = 0;
+        }
+        currentPage = index;
+        for (int i = 0; i < navItems.Length; i++) {
+            NavItem item = navItems[i];
+            if (item != null) {
+                bool selected = i == index;
+                item.RowBorder.Background = selected ? ControlFactory.CardBrush : Brushes.Transparent;
+                item.RowBorder.BorderBrush = selected ? ControlFactory.DividerBrush : Brushes.Transparent;
+                item.IconPath.Stroke = selected ? ControlFactory.AccentBrush : ControlFactory.SecondaryTextBrush;
+                item.TitleText.Foreground = selected ? ControlFactory.TextBrush : ControlFactory.SecondaryTextBrush;
+                item.TitleText.FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal;
+                if (item.SubtitleText != null) {
+                    item.SubtitleText.Foreground = selected ? ControlFactory.AccentBrush : ControlFactory.HintTextBrush;
+                    item.SubtitleText.FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal;
+                }
+            }
+        }
+        ContentHost.Content = pageViews[index];
+        if (animate) {
+            ControlFactory.PlayFadeIn(pageViews[index]);
+        }
+    }
+
+    // --- Core: title bar ---
+    private UIElement BuildTitleBar() {
+        Grid child = new Grid{Margin = new Thickness(28.0, 8.0, 12.0, 0.0)};
+        child.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1.0, GridUnitType.Star)});
+        child.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
+        StackPanel barView = new StackPanel {
+            Orientation = Orientation.Horizontal,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        StackPanel stackPanel = (lockStatusPanel = new StackPanel {
+            Orientation = Orientation.Horizontal,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0.0, 0.0, 16.0, 0.0),
+            Visibility = Visibility.Collapsed
+        });
+        Ellipse elem = ControlFactory.CreateDot(ControlFactory.DangerBrush, 6.0);
+        elem.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+        TextBlock timelineEntry = new TextBlock {
+            Text = "비밀번호 잠금 보호 중",
+            FontSize = 12.0,
+            FontWeight = FontWeights.SemiBold,
+            Foreground = ControlFactory.DangerBrush
+        };
+        stackPanel.Children.Add(elem);
+        stackPanel.Children.Add(timelineEntry);
+        dateText = new TextBlock {
+            Text = string.Empty,
+            FontSize = 12.0,
+            Foreground = ControlFactory.HintTextBrush,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        barView.Children.Add(stackPanel);
+        barView.Children.Add(dateText);
+        Grid.SetColumn(barView, 0);
+        StackPanel buttonPanel = new StackPanel {
+            Orientation = Orientation.Horizontal,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Button button = ControlFactory.CreateGhostButton("트레이 숨기기", 84.0, 28.0);
+        button.FontSize = 12.0;
+        button.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+        System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(button, true);
+        button.Click += HideToTray;
+        Button winButton = ControlFactory.CreateChromeButton("M 3,8 L 13,8", "최소화", false);
+        winButton.Click += MinimizeWindow;
+        MaximizeButton = ControlFactory.CreateChromeButton("M 3.5,3.5 L 12.5,3.5 L 12.5,12.5 L 3.5,12.5 Z", "최대화 / 복원", false);
+        MaximizeButton.Click += ToggleMaximize;
+        Button quitButton = ControlFactory.CreateChromeButton("M 3.5,3.5 L 12.5,12.5 M 12.5,3.5 L 3.5,12.5", "트레이로 닫기", true);
+        quitButton.Click += CloseWindow;
+        buttonPanel.Children.Add(button);
+        buttonPanel.Children.Add(winButton);
+        buttonPanel.Children.Add(MaximizeButton);
+        buttonPanel.Children.Add(quitButton);
+        Grid.SetColumn(buttonPanel, 1);
+        child.Children.Add(barView);
+        child.Children.Add(buttonPanel);
+        return child;
+    }
+
+    // --- Core: view header ---
+    private static StackPanel CreateHeader(string title, string summary, UIElement trailing = null) {
+        StackPanel view = new StackPanel{Margin = new Thickness(0, 0, 0, 16)};
+        Grid parent = new Grid();
+        parent.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1, GridUnitType.Star)});
+        parent.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
+        StackPanel barView = new StackPanel();
+        var titleBlock = new TextBlock {
+            Text = title,
+            FontFamily = ControlFactory.NumericFontFamily,
+            FontSize = 22.0,
+            FontWeight = FontWeights.SemiBold,
+            Foreground = ControlFactory.TextBrush
+        };
+        // 한글 22px 제목이 기본 Subpixel으로 렌더될 때, 같은 픽셀 높이의 다른 시스템 폰트(버튼 라벨,
+        // NumericUpDown 내부 TextBox 안의 숫자 등)보다 선명도가 떨어지는 현상을 방지.
+        TextOptions.SetTextFormattingMode(titleBlock, TextFormattingMode.Ideal);
+        TextBlock summaryBlock = new TextBlock {
+            Text = summary,
+            FontSize = 13.0,
+            Foreground = ControlFactory.SecondaryTextBrush,
+            Margin = new Thickness(0, 4, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        };
+        barView.Children.Add(titleBlock);
+        barView.Children.Add(summaryBlock);
+        Grid.SetColumn(barView, 0);
+        parent.Children.Add(barView);
+        if (trailing != null) {
+            (trailing as FrameworkElement)?.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Bottom);
+            (trailing as FrameworkElement)?.SetValue(FrameworkElement.MarginProperty, new Thickness(16, 0, 0, 0));
+            Grid.SetColumn(trailing, 1);
+            parent.Children.Add(trailing);
+        }
+        view.Children.Add(parent);
+        return view;
+    }
+}
