@@ -35,7 +35,7 @@ public class SchedulerEngine
         _activityEpoch = 1;
         _idleArmed = false;
         _secondsSincePersist = 0;
-        IdleSecondsProvider = NativeMethods.GetLastUserInputTick;
+        IdleSecondsProvider = NativeMethods.GetIdleSeconds;
         SystemRequiredProvider = NativeMethods.IsSystemRequired;
     }
 

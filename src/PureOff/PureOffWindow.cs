@@ -338,7 +338,7 @@ public partial class MainWindow : Window
 
         RefreshScheduleList(candidates);
         long idleSeconds = NativeMethods.GetIdleSeconds();
-        bool mediaActive = NativeMethods.IsMediaPlaybackActive();
+        bool mediaActive = NativeMethods.IsSystemRequired();
         countdownText.Text = ScheduleFormatter.FormatClock(settings.Stats.TodayUsageSeconds, true);
         elapsedText.Text = ScheduleFormatter.FormatClock(settings.Stats.CurrentSessionSeconds, true);
         idleClock.Text = ScheduleFormatter.FormatClock(idleSeconds, true);
@@ -669,7 +669,7 @@ public partial class MainWindow : Window
             if (pendingPosition && hwndSource.Handle != IntPtr.Zero)
             {
                 pendingPosition = false;
-                NativeMethods.SetWindowPosition(hwndSource.Handle, pendingLeft, pendingTop);
+                NativeMethods.MoveWindowTo(hwndSource.Handle, pendingLeft, pendingTop);
             }
         }
 
@@ -927,7 +927,7 @@ public partial class MainWindow : Window
         int top;
         int width;
         int height;
-        if (!NativeMethods.TryGetWindowBounds(hwndSource.Handle, out left, out top, out width, out height))
+        if (!NativeMethods.TryGetPhysicalWindowRect(hwndSource.Handle, out left, out top, out width, out height))
         {
             return;
         }

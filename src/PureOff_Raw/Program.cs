@@ -616,7 +616,7 @@ public static class Launcher
                                 int actualY;
                                 int actualWidth;
                                 int actualHeight;
-                                if (!NativeMethods.TryGetWindowRect(mainHandle, out actualX, out actualY, out actualWidth, out actualHeight))
+                                if (!NativeMethods.TryGetPhysicalWindowRect(mainHandle, out actualX, out actualY, out actualWidth, out actualHeight))
                                     throw new InvalidOperationException("다중 모니터 이동 후 메인 창 물리 좌표를 조회하지 못했습니다.");
                                 if (System.Math.Abs(actualX - targetX) > 20)
                                     throw new InvalidOperationException(string.Format(
@@ -649,7 +649,7 @@ public static class Launcher
                                 int siW;
                                 int siH;
                                 // 스냅이 요청 X에서 4px 넘게 이탈했을 때만 실패로 본다.
-                                if (NativeMethods.TryGetWindowRect(panelHandle, out siX, out siY, out siW, out siH)
+                                if (NativeMethods.TryGetPhysicalWindowRect(panelHandle, out siX, out siY, out siW, out siH)
                                     && System.Math.Abs(siX - panelX) > 4)
                                 {
                                     mainWindow.QuickPanel.Hide();

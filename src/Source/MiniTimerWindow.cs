@@ -617,7 +617,7 @@ public class MiniTimerWindow : Window {
         int width;
         int height;
         if (!NativeMethods.TryGetPhysicalWindowRect(_sourceWindow.Handle, out left, out top, out width, out height)) return;
-        List<LayoutInfo> monitors = NativeMethods.GetMonitors();
+        List<LayoutInfo> monitors = NativeMethods.GetMonitorWorkAreas();
         if (monitors == null || monitors.Count == 0) return;
 
         int centerX = left + width / 2;
@@ -652,7 +652,7 @@ public class MiniTimerWindow : Window {
         if (y < samePrimary.Height) y = samePrimary.Height;
         if (x == left && y == top) return;
 
-        NativeMethods.SetPhysicalWindowPosition(_sourceWindow.Handle, x, y);
+        NativeMethods.MoveWindowTo(_sourceWindow.Handle, x, y);
         PersistCurrentPositionAsPhysical(false);
     }
 
@@ -693,7 +693,7 @@ public class MiniTimerWindow : Window {
     private void ApplyPendingWindowPosition() {
         if (_sourceWindow != null && _sourceWindow.Handle != IntPtr.Zero) {
             if (_schedulerEngine.Settings.HasSavedMiniPos && AppSettings.IsValidPosition(_schedulerEngine.Settings.MiniLeft, _schedulerEngine.Settings.MiniTop)) {
-                if (_schedulerEngine.Settings.MiniPosIsPhysical) NativeMethods.SetPhysicalWindowPosition(_sourceWindow.Handle, (int)Math.Round(_schedulerEngine.Settings.MiniLeft), (int)Math.Round(_schedulerEngine.Settings.MiniTop));
+                if (_schedulerEngine.Settings.MiniPosIsPhysical) NativeMethods.MoveWindowTo(_sourceWindow.Handle, (int)Math.Round(_schedulerEngine.Settings.MiniLeft), (int)Math.Round(_schedulerEngine.Settings.MiniTop));
                 ControlFactory.CenterWindow(this, false);
                 PersistCurrentPositionAsPhysical(false);
             } else {
@@ -705,11 +705,11 @@ public class MiniTimerWindow : Window {
                 int width;
                 int height;
                 if (NativeMethods.TryGetCachedMonitor(out preferredMonitor) && NativeMethods.TryGetPhysicalWindowRect(_sourceWindow.Handle, out miniLeft, out miniTop, out width, out height)) {
-                    uint currentDpi = NativeMethods.GetDpiForHandle(_sourceWindow.Handle);
+                    uint currentDpi = NativeMethods.GetWindowDpi(_sourceWindow.Handle);
                     int margin = Math.Max(16, (int)Math.Round(24.0 * (currentDpi / 96.0)));
                     int x = Math.Max(preferredMonitor.Width, preferredMonitor.Depth - width - margin);
                     int y = preferredMonitor.Height + margin;
-                    NativeMethods.SetPhysicalWindowPosition(_sourceWindow.Handle, x, y);
+                    NativeMethods.MoveWindowTo(_sourceWindow.Handle, x, y);
                 } else ControlFactory.CenterWindow(this, false);
             }
             return;

@@ -306,7 +306,7 @@ public class ShortcutHintWindow : Window
             {
                 bool isAbove = false;
                 int windowLeft, windowTop, windowWidth, windowHeight;
-                if (NativeMethods.TryGetWindowBounds(hwndSource.Handle, out windowLeft, out windowTop, out windowWidth, out windowHeight))
+                if (NativeMethods.TryGetPhysicalWindowRect(hwndSource.Handle, out windowLeft, out windowTop, out windowWidth, out windowHeight))
                 {
                     isAbove = windowTop + windowHeight / 2 < anchorTop + anchorHeight / 2;
                 }
@@ -495,7 +495,7 @@ public class ShortcutHintWindow : Window
         UpdateLayout();
 
         int windowLeft, windowTop, windowWidth, windowHeight;
-        if (!NativeMethods.TryGetWindowBounds(handle, out windowLeft, out windowTop, out windowWidth, out windowHeight))
+        if (!NativeMethods.TryGetPhysicalWindowRect(handle, out windowLeft, out windowTop, out windowWidth, out windowHeight))
         {
             return;
         }

@@ -325,7 +325,7 @@ public partial class MainWindow : Window
             workArea = SystemParameters.WorkArea;
             physicalLeft = (int)Math.Round(appState.Settings.MainLeft);
             physicalTop = (int)Math.Round(appState.Settings.MainTop);
-            offScreen = !appState.Settings.MainPosIsPhysical && workArea.Width > 0d && workArea.Height > 0d && (appState.Settings.MainLeft >= workArea.Right || appState.Settings.MainLeft < workArea.Left || appState.Settings.MainTop >= workArea.Bottom || appState.Settings.MainTop < workArea.Top) && NativeMethods.IsRectVisible(physicalLeft, physicalTop, 920, 724);
+            offScreen = !appState.Settings.MainPosIsPhysical && workArea.Width > 0d && workArea.Height > 0d && (appState.Settings.MainLeft >= workArea.Right || appState.Settings.MainLeft < workArea.Left || appState.Settings.MainTop >= workArea.Bottom || appState.Settings.MainTop < workArea.Top) && NativeMethods.IsOnAnyScreen(physicalLeft, physicalTop, 920, 724);
 
             if (appState.Settings.MainPosIsPhysical || offScreen)
             {

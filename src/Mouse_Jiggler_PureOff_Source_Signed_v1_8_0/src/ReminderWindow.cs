@@ -336,7 +336,7 @@ public class ReminderWindow : Window
                 UpdateLayout();
                 Int32 rectLeft, rectTop, rectWidth, rectHeight;
 
-                if (NativeMethods.TryGetWindowRect(hwndSource.Handle, out rectLeft, out rectTop, out rectWidth, out rectHeight))
+                if (NativeMethods.TryGetPhysicalWindowRect(hwndSource.Handle, out rectLeft, out rectTop, out rectWidth, out rectHeight))
                 {
                     UInt32 dpi = NativeMethods.GetWindowDpi(hwndSource.Handle);
                     Int32 offset = Math.Max(24, (Int32)Math.Round(32 * (dpi / 96.0)));

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 // 알람 알림 창.
 // 예약 알람 발동 시 모든 창 위로 표시한다 — 확인하거나 창을 닫으면 알람 소리를 끈다.
 public class AlarmWindow : Window {
-    private static readonly EventHandler SilenceWhenClosed = delegate { NativeMethods._ix(); };
+    private static readonly EventHandler SilenceWhenClosed = delegate { NativeMethods.StopNotificationSound(); };
 
     public AlarmWindow(string description) {
         Title = "알람 알림";
@@ -37,7 +37,7 @@ public class AlarmWindow : Window {
         var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         var ok = ControlFactory.CreatePrimaryButton("확인 · 소리 끄기", 132, 36);
         ok.IsDefault = true;
-        ok.Click += delegate { NativeMethods._ix(); Close(); };
+        ok.Click += delegate { NativeMethods.StopNotificationSound(); Close(); };
         bar.Children.Add(ok);
 
         // 창이 어떤 경로로 닫히든 알람 소리만 남지 않도록 창 수명에 묶는다.
@@ -45,9 +45,9 @@ public class AlarmWindow : Window {
         // SourceInitialized 시점에는 HWND가 준비됨.
         SourceInitialized += delegate {
             var src = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
-            if (src != null && src.Handle != IntPtr.Zero) NativeMethods._iT(src.Handle, true, true);
+            if (src != null && src.Handle != IntPtr.Zero) NativeMethods.BringToFront(src.Handle, true, true);
         };
 
-        Content = DialogHelper.CreateDialogFrame(this, "PureOff 알람", panel, bar, () => { NativeMethods._ix(); Close(); });
+        Content = DialogHelper.CreateDialogFrame(this, "PureOff 알람", panel, bar, () => { NativeMethods.StopNotificationSound(); Close(); });
     }
 }

@@ -239,7 +239,7 @@ public static class ControlFactory
                         Marshal.Copy(fontBytes, 0, fontPtr, fontBytes.Length);
                         // AddMemoryFont은 포인터를 컬렉션 수명 동안 유지해야 하므로 원본을 명시적으로 소유 목록에 추가한다.
                         pinnedFontMemory.Add(fontPtr);
-                        NativeMethods._iM(fontPtr, (uint)fontBytes.Length);
+                        NativeMethods.AddFontMemoryResource(fontPtr, (uint)fontBytes.Length);
                         privateFonts.AddMemoryFont(fontPtr, fontBytes.Length);
                     }
                 }
@@ -292,7 +292,7 @@ public static class ControlFactory
             ApplyTextRendering(window, grayscaleText);
 
             HwndSource source = PresentationSource.FromVisual(window) as HwndSource;
-            if (source != null && source.Handle != IntPtr.Zero) NativeMethods._iL(source.Handle, false);
+            if (source != null && source.Handle != IntPtr.Zero) NativeMethods.SetImmersiveDarkMode(source.Handle, false);
         };
 
         window.Loaded += delegate
@@ -1384,7 +1384,7 @@ public static class ControlFactory
         HwndSource hwndSource = ps as HwndSource;
         if (hwndSource != null && hwndSource.Handle != IntPtr.Zero)
         {
-            NativeMethods._iF(hwndSource.Handle, snapDistance);
+            NativeMethods.SnapWindowToWorkArea(hwndSource.Handle, snapDistance);
             return;
         }
 
@@ -1424,9 +1424,9 @@ public static class ControlFactory
         int top;
         int right;
         int bottom;
-        if (hwndSource != null && hwndSource.Handle != IntPtr.Zero && NativeMethods._iz(hwndSource.Handle, out left, out top, out right, out bottom))
+        if (hwndSource != null && hwndSource.Handle != IntPtr.Zero && NativeMethods.TryGetPhysicalWindowRect(hwndSource.Handle, out left, out top, out right, out bottom))
         {
-            return NativeMethods._iG(left, top, right, bottom);
+            return NativeMethods.IsOnAnyScreen(left, top, right, bottom);
         }
 
         if (!AppSettings.IsValidPosition(window.Left, window.Top)) return false;
@@ -1471,7 +1471,7 @@ public static class ControlFactory
         if (hwndSource != null && hwndSource.Handle != IntPtr.Zero)
         {
             LayoutInfo workCoords;
-            if (NativeMethods._iE(out workCoords))
+            if (NativeMethods.TryGetCachedMonitor(out workCoords))
             {
                 int workWidth = workCoords.Depth - workCoords.Width;
                 int workHeight = workCoords.Offset - workCoords.Height;
@@ -1496,7 +1496,7 @@ public static class ControlFactory
                     top = workCoords.Height + pixelMargin;
                 }
 
-                if (NativeMethods._iB(hwndSource.Handle, left, top))
+                if (NativeMethods.MoveWindowTo(hwndSource.Handle, left, top))
                 {
                     if (!AppSettings.IsValidPosition(window.Left, window.Top) && workArea.Width > 0 && workArea.Height > 0)
                     {

@@ -18,7 +18,7 @@ public class SystemActionExecutor
 
     public TaskRegistration Execute(PowerAction task, string paramStr, string args, AppSettings opts, bool unattended = false)
     {
-        Mode forceMode = opts?.ForceMode ?? Mode.Normal;
+        Mode forceMode = opts?.ForceMode ?? Mode.Default;
         Status soundMode = opts?.SoundMode ?? Status.Default;
         string customPath = opts != null ? opts.CustomSoundFilePath : string.Empty;
 

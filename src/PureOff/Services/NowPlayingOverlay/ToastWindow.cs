@@ -159,11 +159,11 @@ public class ToastWindow : Window
                 {
                     int initX = isWindows11 ? primaryX + 32 : secondaryX + 32;
                     int initY = isWindows11 ? primaryY + 32 : secondaryY + 32;
-                    NativeMethods.SetWindowPosition(_hwndSource.Handle, initX, initY);
+                    NativeMethods.MoveWindowTo(_hwndSource.Handle, initX, initY);
 
                     UpdateLayout();
                     int hwndX, hwndY, hwndW, hwndH;
-                    if (NativeMethods.TryGetWindowRect(_hwndSource.Handle, out hwndX, out hwndY, out hwndW, out hwndH))
+                    if (NativeMethods.TryGetPhysicalWindowRect(_hwndSource.Handle, out hwndX, out hwndY, out hwndW, out hwndH))
                     {
                         uint dpi = NativeMethods.GetWindowDpi(_hwndSource.Handle);
                         int gap = Math.Max(12, (int)Math.Round((isWindows11 ? 24 : 16) * (dpi / 96.0)));
@@ -171,7 +171,7 @@ public class ToastWindow : Window
                         int hwndTargetX = isWindows11 ? primaryX + primaryW - hwndW - gap : secondaryX + secondaryW - hwndW - gap;
                         int hwndTargetY = isWindows11 ? primaryY + gap : secondaryY + secondaryH - hwndH - gap;
 
-                        hwndOk = NativeMethods.SetWindowPosition(_hwndSource.Handle, hwndTargetX, hwndTargetY);
+                        hwndOk = NativeMethods.MoveWindowTo(_hwndSource.Handle, hwndTargetX, hwndTargetY);
                     }
                 }
 
