@@ -94,7 +94,7 @@ public partial class MainWindow
 
         private void SaveDraft(ScheduleEntry item)
         {
-            AppSettings s = appState.Current;
+            AppSettings s = appState.Settings;
             s.DraftTask = item.Task;
             s.DraftCondition = item.Condition;
             s.DraftCountdownHours = ControlFactory.ReadIntOrDefault(delayHoursBox, 0, 999, 0);
@@ -117,7 +117,7 @@ public partial class MainWindow
         {
             ScheduleEntry item; string error;
             if (!TryBuildSchedule(repeat, weeklyMask, monthlyDay, out item, out error)) { DialogHelper.ShowInputConfirm(this, error, "입력 확인"); return; }
-            DateTime now = DateTime.Now; isDirty = false; appState.AddSchedule(item, now); SaveSettings(); RefreshMainView(now); ShowStatus("예약이 추가되었습니다 · " + ScheduleFormatter.GetRepeatLabel(item) + " · " + ScheduleFormatter.GetTaskLabel(item.Task) + " (" + ScheduleFormatter.GetTriggerLabel(item) + ")", true);
+            DateTime now = DateTime.Now; isDirty = false; appState.AddOrUpdate(item, now); SaveSettings(); RefreshMainView(now); ShowStatus("예약이 추가되었습니다 · " + ScheduleFormatter.GetRepeatLabel(item) + " · " + ScheduleFormatter.GetTaskLabel(item.Task) + " (" + ScheduleFormatter.GetTriggerLabel(item) + ")", true);
         }
         private void OpenNewScheduleDialog()
         {
@@ -146,7 +146,7 @@ public partial class MainWindow
         }
         private void ToggleScheduleEnabled(string scheduleId, CheckBox checkBox)
         {
-            ScheduleEntry found = appState.FindSchedule(scheduleId); if (found == null) return;
+            ScheduleEntry found = appState.GetSchedule(scheduleId); if (found == null) return;
             bool wantEnabled = checkBox.IsChecked == true;
             if (!wantEnabled && found.Enabled)
             {
@@ -157,14 +157,14 @@ public partial class MainWindow
                     bool? restartResult = restartDays.ShowDialog();
                     if (restartResult != true) { checkBox.IsChecked = true; return; }
                     DateTime disableNow = DateTime.Now;
-                    appState.DisableScheduleUntilReenabled(found.Id, restartDays.ReenableTime, disableNow);
+                    appState.RepeatAutoEnable(found.Id, restartDays.ReenableTime, disableNow);
                     idleMonitor.Reevaluate(disableNow, true);
                     SaveSettings();
                     RefreshMainView(disableNow);
                     return;
                 }
                 DateTime now = DateTime.Now;
-                appState.DisableScheduleUntilReenabled(found.Id, null, now);
+                appState.RepeatAutoEnable(found.Id, null, now);
                 idleMonitor.Reevaluate(now, true);
                 SaveSettings();
                 RefreshMainView(now);
@@ -173,27 +173,27 @@ public partial class MainWindow
             DateTime refreshTime = DateTime.Now;
             found.Enabled = wantEnabled;
             found.AutoEnableAtUtcTicks = 0;
-            if (found.Enabled) { isDirty = false; appState.ResetFiredAtForNextOccurrence(found, refreshTime); }
+            if (found.Enabled) { isDirty = false; appState.PrepareSchedule(found, refreshTime); }
             idleMonitor.Reevaluate(refreshTime, true);
             SaveSettings();
             RefreshMainView(refreshTime);
         }
         private void EditSchedule(string scheduleId)
         {
-            ScheduleEntry found = appState.FindSchedule(scheduleId); if (found == null) return; if (found.Repeat == Phase.Initial || found.Enabled) return;
+            ScheduleEntry found = appState.GetSchedule(scheduleId); if (found == null) return; if (found.Repeat == Phase.Initial || found.Enabled) return;
             if (!EnsureUnlocked()) return;
             ScheduleReenableDialog dialog = new ScheduleReenableDialog(this, appState, found, true);
             bool? result = dialog.ShowDialog();
-            if (result == true) { DateTime now = DateTime.Now; appState.DisableScheduleUntilReenabled(found.Id, dialog.ReenableTime, now); idleMonitor.Reevaluate(now, true); SaveSettings(); RefreshMainView(now); }
+            if (result == true) { DateTime now = DateTime.Now; appState.RepeatAutoEnable(found.Id, dialog.ReenableTime, now); idleMonitor.Reevaluate(now, true); SaveSettings(); RefreshMainView(now); }
         }
 
         private void DeleteScheduleById(string scheduleId)
         {
             if (string.IsNullOrEmpty(scheduleId)) return;
             if (!EnsureUnlocked()) return;
-            for (int i = appState.Current.Schedules.Count - 1; i >= 0; i--)
+            for (int i = appState.Settings.Schedules.Count - 1; i >= 0; i--)
             {
-                if (appState.Current.Schedules[i].Id == scheduleId) { appState.Current.Schedules.RemoveAt(i); break; }
+                if (appState.Settings.Schedules[i].Id == scheduleId) { appState.Settings.Schedules.RemoveAt(i); break; }
             }
             SaveSettings();
             RefreshMainView(DateTime.Now);
@@ -202,16 +202,16 @@ public partial class MainWindow
         private void DeleteMatchingSchedules()
         {
             if (!EnsureUnlocked()) return;
-            appState.Current.Schedules.RemoveAll(IsPermanentlyDisabled);
+            appState.Settings.Schedules.RemoveAll(IsPermanentlyDisabled);
             SaveSettings();
             RefreshMainView(DateTime.Now);
         }
         private void DeleteAllSchedules()
         {
-            if (appState.Current.Schedules.Count == 0) return;
+            if (appState.Settings.Schedules.Count == 0) return;
             if (!EnsureUnlocked()) return;
             if (!DialogHelper.ShowConfirm(this, "등록된 모든 예약을 삭제할까요?", "전체 삭제 확인", "전체 삭제", true)) return;
-            appState.Current.Schedules.Clear();
+            appState.Settings.Schedules.Clear();
             SaveSettings();
             RefreshMainView(DateTime.Now);
         }
@@ -297,7 +297,7 @@ public partial class MainWindow
             isInitializing = true;
             try
             {
-                AppSettings s = appState.Current;
+                AppSettings s = appState.Settings;
                 for (int k = 0; k < actionComboBox.Items.Count; k++) { ComboBoxItem item = actionComboBox.Items[k] as ComboBoxItem; if (item != null && item.Tag is PowerAction && (PowerAction)item.Tag == s.DraftTask) { actionComboBox.SelectedIndex = k; break; } }
                 RefreshActionToggles(); nameTextBox.Text = s.DraftTaskParam ?? string.Empty; argumentsBox.Text = s.DraftTaskArgs ?? string.Empty;
                 delayHoursBox.Text = s.DraftCountdownHours.ToString(); delayMinutesBox.Text = s.DraftCountdownMinutes.ToString(); delaySecondsBox.Text = s.DraftCountdownSeconds.ToString();
@@ -347,7 +347,7 @@ public partial class MainWindow
 
         private void SaveSettingsFromUi()
         {
-            AppSettings s = appState.Current;
+            AppSettings s = appState.Settings;
             s.RunAtWindowsStartup = autoStartCheck2.IsChecked == true;
             s.ShowMainWindowAtStartup = optionNotifyCheck.IsChecked == true;
             s.ApplyDefaultSoundOnStartup = applyDefaultSoundCheck.IsChecked == true;
@@ -383,7 +383,7 @@ public partial class MainWindow
 
         private void SaveClockSettings()
         {
-            AppSettings s = appState.Current;
+            AppSettings s = appState.Settings;
             bool previousAlwaysShow = s.AlwaysShowMiniTimerWhenActive;
             s.AlwaysShowMiniTimerWhenActive = autoShowMiniTimerBox.IsChecked == true;
             s.ShowSoundPresetsOnMiniTimer = showSoundInMiniTimerBox.IsChecked == true;

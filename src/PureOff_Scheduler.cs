@@ -64,8 +64,10 @@ public class SchedulerEngine
 
     public void MarkAppLaunch(DateTime now)
     {
+        // 날짜가 바뀐 첫 실행은 EnsureToday가 이미 1회로 센다.
+        bool sameDay = _state.Stats.TodayDateIso == now.ToString("yyyy-MM-dd");
         EnsureToday(now);
-        _state.Stats.TodayRunCount += 1;
+        if (sameDay) _state.Stats.TodayRunCount += 1;
         _state.Stats.RecentRunTimeIso = now.ToString("yyyy-MM-dd HH:mm:ss");
         _state.Stats.CurrentSessionSeconds = 0;
         RefreshAutoEnableSchedules(now, true);

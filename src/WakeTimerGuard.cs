@@ -165,7 +165,7 @@ public sealed class WakeTimerGuard : IDisposable
 
         DateTime nowUtc = nowLocal.ToUniversalTime();
         var cfg = engine.Settings;
-        var items = engine.GetOrderedItems(nowLocal);
+        var items = engine.GetTimingSnapshot(nowLocal);
 
         bool hasSleepMaskRisk = false;
         int i;
@@ -199,7 +199,7 @@ public sealed class WakeTimerGuard : IDisposable
                 {
                     DateTime enableTime = new DateTime(candidate.Item.AutoEnableAtUtcTicks, DateTimeKind.Utc);
                     DateTime enableLocal = enableTime.ToLocalTime();
-                    var retryTarget = engine.CalculateForItem(candidate.Item, enableLocal);
+                    var retryTarget = engine.GetNextTriggerTime(candidate.Item, enableLocal);
                     if (retryTarget.HasValue && retryTarget.Value > nowLocal.AddSeconds(-300))
                     {
                         hasSuspendRelevantTask = true;

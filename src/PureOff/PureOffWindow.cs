@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         }
 
         AppSettings settings = appState.Settings;
-        ScheduleCandidate next = appState.GetNextCandidate(now);
+        ScheduleCandidate next = appState.GetNextSchedule(now);
         bool counting = next != null && next.IsDue;
         SolidColorBrush background;
         SolidColorBrush border;
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            ScheduleCandidate nextRepeat = appState.GetVisibleNextRepeat(now);
+            ScheduleCandidate nextRepeat = appState.GetNearestAutoEnableSchedule(now);
             if (nextRepeat != null && nextRepeat.LastRunTime.HasValue)
             {
                 DateTime reactivateAt = nextRepeat.LastRunTime.Value;
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
         lockStatusPanel.Visibility = settings.IsPasswordLocked ? Visibility.Visible : Visibility.Collapsed;
         lockButton.Content = settings.IsPasswordLocked ? "잠금 해제" : "잠금 설정";
 
-        List<ScheduleCandidate> candidates = appState.GetCandidates(now);
+        List<ScheduleCandidate> candidates = appState.GetTimingSnapshot(now);
         int enabledCount = 0;
         for (int i = 0; i < candidates.Count; i++)
         {
@@ -296,7 +296,7 @@ public partial class MainWindow : Window
             navItems[1].SubtitleText.Text = enabledCount.ToString();
         }
 
-        ScheduleCandidate next = appState.GetNextCandidate(now);
+        ScheduleCandidate next = appState.GetNextSchedule(now);
         string powerSummary = idleMonitor.GetPowerStatusSummary();
         dateText.Text = powerSummary ?? string.Empty;
         if (next != null && next.IsDue)
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            ScheduleCandidate nextRepeat = appState.GetVisibleNextRepeat(now);
+            ScheduleCandidate nextRepeat = appState.GetNearestAutoEnableSchedule(now);
             string meridiem = now.Hour < 12 ? "오전" : "오후";
             int hour12 = now.Hour % 12;
             if (hour12 == 0)
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
     private void StartQuickTimer()
     {
         DateTime now = DateTime.Now;
-        ScheduleCandidate next = appState.GetNextCandidate(now);
+        ScheduleCandidate next = appState.GetNextSchedule(now);
         ScheduleEntry entry = next != null && next.Item != null
                               ? next.Item.Clone()
                               : new ScheduleEntry { Task = PowerAction.Shutdown, Condition = Level.Medium, Repeat = Phase.Middle };
@@ -477,7 +477,7 @@ public partial class MainWindow : Window
 
                     DateTime postponedAt = DateTime.Now;
                     ScheduleEntry postponed = entry ?? new ScheduleEntry { Task = action, TaskParam = taskParam, TaskArgs = taskArgs };
-                    appState.Postpone(postponed, delaySeconds, postponedAt);
+                    appState.BeginShortSchedule(postponed, delaySeconds, postponedAt);
                     idleMonitor.Reevaluate(postponedAt, true);
                     SaveSettings();
                     RefreshMainView(postponedAt);
@@ -902,7 +902,7 @@ public partial class MainWindow : Window
         DateTime now = DateTime.Now;
         clockTimer.Stop();
         clockTimer.Start();
-        appState.ProcessTick(now, SaveSettings);
+        appState.AdvanceOneSecond(now, SaveSettings);
         RefreshMainView(now);
     }
 
@@ -972,7 +972,7 @@ public partial class MainWindow : Window
         if (e.Mode == PowerModes.Suspend)
         {
             DateTime now = DateTime.Now;
-            appState.NotifySuspend(now);
+            appState.MarkPowerResume(now);
             idleMonitor.RequestWakeAt(now);
             SaveSettings();
             return;
@@ -1138,7 +1138,7 @@ public partial class MainWindow : Window
     private void OnSessionRefresh(object sender, EventArgs e)
     {
         DateTime now = DateTime.Now;
-        appState.ProcessTick(now, SaveSettings);
+        appState.AdvanceOneSecond(now, SaveSettings);
         RefreshMainView(now);
         QueueAudioRouteRefresh();
     }

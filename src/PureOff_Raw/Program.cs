@@ -93,11 +93,11 @@ public static class Launcher
                 SchedulerEngine scheduler = new SchedulerEngine(settings);
                 SystemActionExecutor actionRunner = new SystemActionExecutor(false);
                 DateTime now = DateTime.Now;
-                scheduler.RefreshSchedules(now);
+                scheduler.MarkAppLaunch(now);
                 bool runImmediately = false;
                 if (pendingQuickTask != null)
                     if (pendingQuickTask.Condition == default(Level) && pendingQuickTask.GetTotalSeconds() <= 0) runImmediately = true;
-                    else scheduler.AddSchedule(pendingQuickTask, now);
+                    else scheduler.AddOrUpdate(pendingQuickTask, now);
 
                 SettingsStore.Save(settings, null);
 
@@ -140,7 +140,7 @@ public static class Launcher
                             return;
                         }
 
-                        scheduler.AddSchedule(queuedTask, DateTime.Now);
+                        scheduler.AddOrUpdate(queuedTask, DateTime.Now);
                         SettingsStore.Save(scheduler.Settings, null);
                         mainWindow.OnMidnightTick();
 
@@ -513,10 +513,10 @@ public static class Launcher
                     ScheduleEntry firstEntry = new ScheduleEntry { Task = PowerAction.Shutdown, Condition = Level.Medium, Repeat = Phase.Middle, Hours = 2, Minutes = 0, Seconds = 0 };
                     ScheduleEntry secondEntry = new ScheduleEntry { Task = PowerAction.Shutdown, Condition = Level.Medium, Repeat = Phase.Middle, Hours = 2, Minutes = 0, Seconds = 0 };
                     ScheduleEntry weeklyEntry = new ScheduleEntry { Task = PowerAction.Sleep, Condition = Level.Medium, Repeat = Phase.Final, WeeklyDaysMask = 62, Hours = 23, Minutes = 30, Seconds = 0 };
-                    scheduler.AddSchedule(firstEntry, now); scheduler.AddSchedule(secondEntry, now); scheduler.AddSchedule(weeklyEntry, now);
+                    scheduler.AddOrUpdate(firstEntry, now); scheduler.AddOrUpdate(secondEntry, now); scheduler.AddOrUpdate(weeklyEntry, now);
                     // 두 번째 예약은 다음 실행 시각까지, 세 번째 예약은 무기한 비활성화한다.
-                    scheduler.DisableSchedule(secondEntry.Id, scheduler.GetNextRunTime(secondEntry, now), now);
-                    scheduler.DisableSchedule(weeklyEntry.Id, null, now);
+                    scheduler.RepeatAutoEnable(secondEntry.Id, scheduler.GetNextTriggerTime(secondEntry, now), now);
+                    scheduler.RepeatAutoEnable(weeklyEntry.Id, null, now);
                     mainWindow.OnMidnightTick();
                     if (!mainWindow.QuickPanel.IsVisible)
                         throw new InvalidOperationException(
@@ -543,7 +543,7 @@ public static class Launcher
                     }
                     mainWindow.SelectPage(0, false);
                     mainWindow.UpdateLayout();
-                    scheduler.DisableSchedule(firstEntry.Id, null, now);
+                    scheduler.RepeatAutoEnable(firstEntry.Id, null, now);
                     mainWindow.OnMidnightTick();
                     if (mainWindow.QuickPanel.IsVisible)
                         throw new InvalidOperationException(

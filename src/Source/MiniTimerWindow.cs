@@ -530,7 +530,7 @@ public class MiniTimerWindow : Window {
     // Mini timer panel content refresh.
     public void UpdateDisplay(DateTime now) {
         AppSettings settings = _schedulerEngine.Settings;
-        ScheduleCandidate currentEvent = _schedulerEngine.FindCurrentEvent(now);
+        ScheduleCandidate currentEvent = _schedulerEngine.GetNextSchedule(now);
         SolidColorBrush windowBg;
         SolidColorBrush border;
         SolidColorBrush primaryText;
@@ -555,7 +555,7 @@ public class MiniTimerWindow : Window {
             _metaText.Text = string.Format("{0} 남은 시간", ScheduleFormatter.GetTaskLabel(currentEvent.Item.Task));
             _mainText.Text = ScheduleFormatter.FormatClock(currentEvent.SecondsSinceActivity, settings.ShowSeconds);
         } else {
-            ScheduleCandidate nextEvent = _schedulerEngine.FindNextEvent(now);
+            ScheduleCandidate nextEvent = _schedulerEngine.GetNearestAutoEnableSchedule(now);
             if (nextEvent != null && nextEvent.LastRunTime != null) {
                 DateTime activation;
                 activation = nextEvent.LastRunTime.Value;

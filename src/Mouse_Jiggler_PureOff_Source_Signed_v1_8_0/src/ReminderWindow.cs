@@ -291,7 +291,7 @@ public class ReminderWindow : Window
             NativeMethods.BringToFront(hwndSource.Handle, activate, true);
         }
 
-        if (engine.Settings.SoundMode != SoundMode.Off)
+        if (engine.Settings.SoundMode != Status.Default)
         {
             try { System.Media.SystemSounds.Asterisk.Play(); } catch { }
         }
@@ -371,13 +371,13 @@ public class ReminderWindow : Window
 
     private void RefreshFromSchedule()
     {
-        ScheduleEntry current = engine.FindEntry(TaskId);
+        ScheduleEntry current = engine.GetSchedule(TaskId);
         if (current == null || !current.Enabled) { Dismiss(); return; }
 
         Int64 idleSeconds = engine.IdleSecondsProvider != null ? engine.IdleSecondsProvider() : 0;
         Boolean systemRequired = engine.SystemRequiredProvider != null && engine.SystemRequiredProvider();
         Int64 effectiveIdle = engine.Settings.NotIdleDuringSystemRequired && systemRequired ? 0 : idleSeconds;
-        ScheduleCandidate candidate = engine.EvaluateCandidate(current, DateTime.Now, effectiveIdle);
+        ScheduleCandidate candidate = engine.ComputeTiming(current, DateTime.Now, effectiveIdle);
 
         if (!candidate.IsDue || candidate.SecondsSinceActivity <= 0 || candidate.SecondsSinceActivity > 65)
         {

@@ -56,7 +56,7 @@ public class RepeatScheduleWindow : Window {
         Background = ControlFactory.CardBrush;
         Icon = ControlFactory.CreateAppIconSource();
         ControlFactory.ConfigureWindow(this, true, 48, false);
-        RepeatMode = Phase.Daily;
+        RepeatMode = Phase.Middle;
         WeekdayMask = 0x3E;                       // 월~금 기본
         MonthDay = DateTime.Now.Day;
 
@@ -111,12 +111,12 @@ public class RepeatScheduleWindow : Window {
         ok.IsDefault = true;
         ok.Click += delegate {
             if (rbDaily.IsChecked == true) {
-                RepeatMode = Phase.Daily;
+                RepeatMode = Phase.Middle;
             } else if (rbWeekly.IsChecked == true) {
                 int mask = 0;
                 for (int i = 0; i < 7; i++) if (dayBoxes[i].IsChecked == true) mask |= 1 << i;
                 if (mask == 0) { status.Text = "반복할 요일을 하나 이상 선택해 주세요"; return; }
-                RepeatMode = Phase.Weekly; WeekdayMask = mask;
+                RepeatMode = Phase.Final; WeekdayMask = mask;
             } else {
                 RepeatMode = Phase.Complete;
                 MonthDay = cbDay.SelectedItem is int md ? md : 1;
