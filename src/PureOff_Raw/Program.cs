@@ -88,7 +88,7 @@ public static class Launcher
             {
                 AppSettings settings = SettingsStore.Load(null); bool needsRebind = EqualizerApoSetup.NeedsDeviceRebind(settings), showDeviceSetup = setupDevices ? true : needsRebind;
                 if (audioModeOverride.HasValue) settings.DesiredAudioRouteMode = audioModeOverride.Value;
-                AutoStartManager.EnableStartup(settings.RunAtWindowsStartup);
+                AutoStartManager.SetStartupEnabled(settings.RunAtWindowsStartup);
 
                 SchedulerEngine scheduler = new SchedulerEngine(settings);
                 SystemActionExecutor actionRunner = new SystemActionExecutor(false);

@@ -246,7 +246,7 @@ public class MiniTimerWindow : Window {
         };
         contextMenuLocal.Items.Add(showSoundPresetsItem2);
 
-        CacheKey headset = AudioRouteResolver.GetActiveHeadset(_schedulerEngine.Settings, true);
+        CacheKey headset = AudioRouteResolver.Resolve(_schedulerEngine.Settings, true);
         if (headset != null && headset.IsEnabled) {
             contextMenuLocal.Items.Add(ControlFactory.CreateSeparator());
             bool splitToMr4 = _schedulerEngine.Settings.SpeakerDeviceKeyword != null && _schedulerEngine.Settings.SpeakerDeviceKeyword.IndexOf("MR4", System.StringComparison.OrdinalIgnoreCase) >= 0;
@@ -581,7 +581,7 @@ public class MiniTimerWindow : Window {
             return;
         }
         HotkeySettings dispatchSettings = ConfigStore.LoadConfiguration();
-        CacheKey headset = AudioRouteResolver.GetActiveHeadset(settings, true);
+        CacheKey headset = AudioRouteResolver.Resolve(settings, true);
         string signature = settings.TimerThemeIndex.ToString() + "|" + headset.ToKey() + "|" + dispatchSettings.Serialize();
         if (string.Equals(_renderedSoundKey, signature, StringComparison.Ordinal)) return;
         _renderedSoundKey = signature;
