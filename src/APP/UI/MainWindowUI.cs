@@ -365,7 +365,7 @@ public partial class MainWindow : Window
         powerService = new TrayMenu(appState);
         shellNotifier = new TrayIconManager(appState);
         BindControllerEvents();
-        shellNotifier.SetEnabled(appState.Settings.ShowSystemTrayOnAllTaskbars);
+        shellNotifier.SetVisibilityMode(appState.Settings.ShowSystemTrayOnAllTaskbars);
         BuildLayout();
         LoadSettingsToUi();
         SelectPage(0, false);
