@@ -399,7 +399,7 @@ public partial class MainWindow
             if (filterComboBox.SelectedItem is int) s.ClockFontSize = (int)filterComboBox.SelectedItem;
             s.WindowOpacityPercent = (int)Math.Round(volumeSlider.Value);
             RegisterHotKeys();
-            miniTimer.ApplyConfigurationFromSettings();
+            miniTimer.ApplyAppearance();
             DateTime now = DateTime.Now;
             if (!previousAlwaysShow && s.AlwaysShowMiniTimerWhenActive) { isDirty = false; UpdateMiniTimerVisibility(CountEnabledSchedules()); }
             else if (previousAlwaysShow && !s.AlwaysShowMiniTimerWhenActive && isClosing && !isHovering && !s.UseTimerWindowAsDefault)
@@ -407,7 +407,7 @@ public partial class MainWindow
                 isClosing = false;
                 if (miniTimer.IsVisible) miniTimer.Hide();
             }
-            miniTimer.ForceVisibilityReevaluation(now);
+            miniTimer.UpdateDisplay(now);
             RefreshClockDisplay(now);
             SaveSettings();
         }}

@@ -191,9 +191,9 @@ public static class Launcher
                             // 메인 창은 숨긴 채 핸들만 만들고 미니 타이머만 표시한다.
                             WindowInteropHelper timerHelper = new WindowInteropHelper(mainWindow);
                             timerHelper.EnsureHandle();
-                            mainWindow.QuickPanel.EnableManualDisplay();
-                            mainWindow.QuickPanel.UpdateCountdown(DateTime.Now);
-                            mainWindow.QuickPanel.ShowPanel(true);
+                            mainWindow.QuickPanel.ApplyAppearance();
+                            mainWindow.QuickPanel.UpdateDisplay(DateTime.Now);
+                            mainWindow.QuickPanel.ShowMiniTimer(true);
                         }
                         else
                         {
@@ -439,7 +439,7 @@ public static class Launcher
             ControlFactory.ApplyGlobalStyles(app);
             MainWindow mainWindow = new MainWindow(scheduler, actionRunner);
             mainWindow.ShowActivated = false; mainWindow.Opacity = 0;
-            mainWindow.QuickPanel.IsSmokeTest = true; mainWindow.QuickPanel.ShowActivated = false; mainWindow.QuickPanel.Opacity = 0;
+            mainWindow.QuickPanel.IsSuppressed = true; mainWindow.QuickPanel.ShowActivated = false; mainWindow.QuickPanel.Opacity = 0;
             mainWindow.WindowStartupLocation = WindowStartupLocation.Manual; mainWindow.Left = -25600; mainWindow.Top = -25600;
             Exception failure = null;
             int tickCount = 0;
@@ -568,28 +568,28 @@ public static class Launcher
                         Launcher.SaveSnapshot(speakerDialog.Content as FrameworkElement, Path.Combine(screenshotDir, "audio_device_setup_smoke.png"));
                     speakerDialog.Close();
 
-                    mainWindow.QuickPanel.EnableManualDisplay();
-                    mainWindow.QuickPanel.UpdateCountdown(DateTime.Now);
+                    mainWindow.QuickPanel.ApplyAppearance();
+                    mainWindow.QuickPanel.UpdateDisplay(DateTime.Now);
                     mainWindow.QuickPanel.UpdateLayout();
-                    mainWindow.QuickPanel.BuildContextMenu();
-                    System.Windows.Controls.ContextMenu contextMenu = mainWindow.QuickPanel.PanelContextMenu;
+                    mainWindow.QuickPanel.RefreshContextMenu();
+                    System.Windows.Controls.ContextMenu contextMenu = mainWindow.QuickPanel.BodyMenu;
                     if (contextMenu == null || contextMenu.Items.Count < 4)
                         throw new InvalidOperationException("미니 타이머 컨텍스트 메뉴 항목이 정상 구성되지 않았습니다.");
                     contextMenu.Opacity = 0; contextMenu.PlacementTarget = mainWindow.QuickPanel.Content as System.Windows.UIElement;
                     contextMenu.IsOpen = true; contextMenu.UpdateLayout(); contextMenu.IsOpen = false; contextMenu.Opacity = 1;
                     bool previousHotKeys = settings.UseAudioRouteHotKeys;
                     settings.UseAudioRouteHotKeys = true;
-                    mainWindow.QuickPanel.HoverPopup.PrepareContent();
-                    mainWindow.QuickPanel.HoverPopup.IsSmokeTest = true;
-                    mainWindow.QuickPanel.ShowHoverPopup(true);
-                    mainWindow.QuickPanel.HoverPopup.UpdateLayout();
-                    if (!mainWindow.QuickPanel.HoverPopup.IsVisible)
+                    mainWindow.QuickPanel.Popup.TryRenderHints();
+                    mainWindow.QuickPanel.Popup.SuppressFadeIn = true;
+                    mainWindow.QuickPanel.ShowPopup(true);
+                    mainWindow.QuickPanel.Popup.UpdateLayout();
+                    if (!mainWindow.QuickPanel.Popup.IsVisible)
                         throw new InvalidOperationException("미니 타이머 마우스 오버 단축키 목록 팝업이 표시되지 않았습니다.");
                     if (!string.IsNullOrWhiteSpace(screenshotDir) && Directory.Exists(screenshotDir))
-                        Launcher.SaveSnapshot(mainWindow.QuickPanel.HoverPopup.Content as FrameworkElement, Path.Combine(screenshotDir, "mini_hover_shortcuts_smoke.png"));
-                    mainWindow.QuickPanel.HideHoverPopup();
+                        Launcher.SaveSnapshot(mainWindow.QuickPanel.Popup.Content as FrameworkElement, Path.Combine(screenshotDir, "mini_hover_shortcuts_smoke.png"));
+                    mainWindow.QuickPanel.StopWatching();
                     settings.UseAudioRouteHotKeys = previousHotKeys;
-                    if (mainWindow.QuickPanel.HoverPopup.IsVisible)
+                    if (mainWindow.QuickPanel.Popup.IsVisible)
                         throw new InvalidOperationException(
                             "미니 타이머 마우스 오버 팝업 닫기 후에도 창이 남아 있습니다.");
                     if (!string.IsNullOrWhiteSpace(screenshotDir) && Directory.Exists(screenshotDir))
@@ -632,7 +632,7 @@ public static class Launcher
                         }
                         mainWindow.QuickPanel.ShowActivated = false;
                         mainWindow.QuickPanel.Opacity = 0;
-                        mainWindow.QuickPanel.ShowPanel(true);
+                        mainWindow.QuickPanel.ShowMiniTimer(true);
                         IntPtr panelHandle = new WindowInteropHelper(mainWindow.QuickPanel).Handle;
                         if (panelHandle != System.IntPtr.Zero)
                         {

@@ -41,6 +41,11 @@ public class ReminderWindow : Window
     private static readonly SolidColorBrush CancelBorderBrush = ControlFactory.CreateBrush(96, 44, 56);
     private static readonly SolidColorBrush CancelTextBrush = ControlFactory.CreateBrush(252, 165, 165);
 
+    public Boolean IsClosed
+    {
+        get { return closing; }
+    }
+
     public String TaskId
     {
         get { return entry != null ? entry.Id : String.Empty; }
