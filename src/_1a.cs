@@ -80,13 +80,13 @@ public partial class MainWindow : Window {
         button.FontSize = 12.0;
         button.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
         System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(button, true);
-        button.Click += HideToTray;
+        button.Click += delegate { Close(); };
         Button winButton = ControlFactory.CreateChromeButton("M 3,8 L 13,8", "최소화", false);
-        winButton.Click += MinimizeWindow;
+        winButton.Click += delegate { WindowState = WindowState.Minimized; };
         MaximizeButton = ControlFactory.CreateChromeButton("M 3.5,3.5 L 12.5,3.5 L 12.5,12.5 L 3.5,12.5 Z", "최대화 / 복원", false);
-        MaximizeButton.Click += ToggleMaximize;
+        MaximizeButton.Click += delegate { WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized; };
         Button quitButton = ControlFactory.CreateChromeButton("M 3.5,3.5 L 12.5,12.5 M 12.5,3.5 L 3.5,12.5", "트레이로 닫기", true);
-        quitButton.Click += CloseWindow;
+        quitButton.Click += delegate { Close(); };
         buttonPanel.Children.Add(button);
         buttonPanel.Children.Add(winButton);
         buttonPanel.Children.Add(MaximizeButton);

@@ -980,7 +980,7 @@ public partial class MainWindow : Window
 
         if (e.Mode == PowerModes.Resume)
         {
-            Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(SyncReservations));
+            Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(RefreshOnTick));
         }
     }
 
@@ -1196,7 +1196,7 @@ public partial class MainWindow : Window
 
     private void PostStatusRefresh()
     {
-        Dispatcher.BeginInvoke(new Action(ReloadScheduleState), new object[0]);
+        Dispatcher.BeginInvoke(new Action(RunSettingsDialog), new object[0]);
     }
 
     private void PostOpenHelpDialog()

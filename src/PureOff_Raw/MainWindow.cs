@@ -163,7 +163,7 @@ public partial class MainWindow : Window
 
         Button previewButton = ControlFactory.CreateSecondaryButton("미리보기", 76, 32);
         previewButton.Margin = new Thickness(0, 0, 12, 0);
-        previewButton.Click += ExportLog;
+        previewButton.Click += delegate { StartQuickTimer(); };
 
         previewCheck = ControlFactory.CreateToggleSwitch(false);
         previewPanel.Children.Add(previewButton);
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         Button deviceButton = ControlFactory.CreateSecondaryButton("스피커 · 헤드셋 선택", 136, 32);
         deviceButton.FontSize = 12;
         deviceButton.VerticalAlignment = VerticalAlignment.Center;
-        deviceButton.Click += ResetView;
+        deviceButton.Click += delegate { RunSettingsDialog(); };
 
         Grid.SetColumn(deviceButton, 1);
         deviceGrid.Children.Add(deviceButton);
@@ -369,13 +369,13 @@ public partial class MainWindow : Window
 
         Button restoreListButton = ControlFactory.CreateSecondaryButton("기본 목록 복원", 104, 30);
         restoreListButton.FontSize = 12;
-        restoreListButton.Click += FillDefaultProcessList;
+        restoreListButton.Click += delegate { gameListTextBox.Text = AppSettings.SplitProcessNamesDefault; RefreshSettings(); };
 
         Grid.SetColumn(restoreListButton, 1);
         gameListHeader.Children.Add(restoreListButton);
 
         gameListTextBox = ControlFactory.CreateTextBox("", 34);
-        gameListTextBox.LostFocus += ApplyAudioRouteChange;
+        gameListTextBox.LostFocus += delegate { RefreshSettings(); };
 
         gameListContent.Children.Add(gameListHeader);
         gameListContent.Children.Add(gameListTextBox);
@@ -429,10 +429,10 @@ public partial class MainWindow : Window
 
         Button listenButton = ControlFactory.CreateSecondaryButton("미리듣기", 76, 34);
         listenButton.Margin = new Thickness(0, 0, 6, 0);
-        listenButton.Click += PlaySelectedSound;
+        listenButton.Click += delegate { NativeMethods.PlayNotificationSound((Status)alarmSoundCombo.SelectedIndex, customSoundPathBox.Text); };
 
         Button stopButton = ControlFactory.CreateSecondaryButton("정지", 56, 34);
-        stopButton.Click += StopSound;
+        stopButton.Click += delegate { NativeMethods.StopNotificationSound(); };
 
         soundPanel.Children.Add(alarmSoundCombo);
         soundPanel.Children.Add(listenButton);
@@ -444,7 +444,7 @@ public partial class MainWindow : Window
         customSoundGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         customSoundPathBox = ControlFactory.CreateTextBox("", 34);
-        customSoundPathBox.LostFocus += RefreshScheduleView;
+        customSoundPathBox.LostFocus += delegate { RefreshSettings(); };
 
         Grid.SetColumn(customSoundPathBox, 0);
         customSoundGrid.Children.Add(customSoundPathBox);
@@ -495,7 +495,7 @@ public partial class MainWindow : Window
         cleanTracesButton.Click += RemoveStartupAndShortcuts;
 
         Button exitButton = ControlFactory.CreateDangerButton("프로그램 끝내기", 116, 34);
-        exitButton.Click += RefreshStatus;
+        exitButton.Click += delegate { ExitApplication(); };
 
         dataButtons.Children.Add(openFolderButton);
         dataButtons.Children.Add(cleanTracesButton);
@@ -510,14 +510,14 @@ public partial class MainWindow : Window
 
         Button siteButton = ControlFactory.CreateSecondaryButton("공식 사이트", 96, 34);
         siteButton.Margin = new Thickness(0, 0, 8, 0);
-        siteButton.Click += ApplyFirstPreset;
+        siteButton.Click += delegate { OpenBrowser(SiteLinks.GetOfficialSiteBase(appState.Settings)); };
 
         Button guideButton = ControlFactory.CreateSecondaryButton("활용 가이드", 96, 34);
         guideButton.Margin = new Thickness(0, 0, 8, 0);
-        guideButton.Click += ApplySecondPreset;
+        guideButton.Click += delegate { OpenBrowser(SiteLinks.GetGuidesUrl(appState.Settings)); };
 
         Button supportButton = ControlFactory.CreatePrimaryButton("후원 · 정보", 104, 34);
-        supportButton.Click += ExecuteQueuedTasks;
+        supportButton.Click += delegate { ShowSoundPresetsDialog(); };
 
         infoButtons.Children.Add(siteButton);
         infoButtons.Children.Add(guideButton);
@@ -527,7 +527,7 @@ public partial class MainWindow : Window
         dataCard.Child = dataRows;
         root.Children.Add(dataCard);
 
-        RoutedEventHandler settingChanged = OnScheduleEdited;
+        RoutedEventHandler settingChanged = delegate { RefreshSettings(); };
 
         autoStartCheck2.Click += settingChanged;
         optionNotifyCheck.Click += settingChanged;
@@ -543,11 +543,11 @@ public partial class MainWindow : Window
         toastCheck.Click += settingChanged;
         toastTransparentCheck.Click += settingChanged;
 
-        screenTimeoutTextBox.LostFocus += OnTargetEdited;
+        screenTimeoutTextBox.LostFocus += delegate { RefreshSettings(); };
 
-        hotkeyCombo.SelectionChanged += OnModeSelected;
-        forceKillModeCombo.SelectionChanged += OnRepeatSelected;
-        alarmSoundCombo.SelectionChanged += OnSoundModeChanged;
+        hotkeyCombo.SelectionChanged += delegate { RefreshSettings(); };
+        forceKillModeCombo.SelectionChanged += delegate { RefreshSettings(); };
+        alarmSoundCombo.SelectionChanged += delegate { customSoundBorder.Visibility = alarmSoundCombo.SelectedIndex == (int)Status.Inactive ? Visibility.Visible : Visibility.Collapsed; RefreshSettings(); };
 
         scroll.Content = root;
         return scroll;

@@ -631,7 +631,7 @@ public partial class MainWindow : Window
         statusContent.Children.Add(clockText);
         statusContent.Children.Add(hintText);
         statusCard.Child = statusContent;
-        statusCard.MouseLeftButtonUp += new MouseButtonEventHandler(OnDayClicked);
+        statusCard.MouseLeftButtonUp += delegate { SelectPage(1, true); };
         Grid.SetRow(statusCard, 3);
         layout.Children.Add(statusCard);
 
@@ -657,7 +657,7 @@ public partial class MainWindow : Window
 
         miniButton.Padding = new Thickness(8d, 0d, 8d, 0d);
         WindowChrome.SetIsHitTestVisibleInChrome(miniButton, true);
-        miniButton.Click += new RoutedEventHandler(ApplyPanelChanges);
+        miniButton.Click += delegate { ToggleMiniTimerWindow(); };
         Grid.SetColumn(miniButton, 0);
         lockButton = ControlFactory.CreateSecondaryButton("잠금 설정", 0.0, 32.0);
 
@@ -665,7 +665,7 @@ public partial class MainWindow : Window
 
         lockButton.Padding = new Thickness(8d, 0d, 8d, 0d);
         WindowChrome.SetIsHitTestVisibleInChrome(lockButton, true);
-        lockButton.Click += new RoutedEventHandler(ShowCurrentState);
+        lockButton.Click += delegate { ToggleLock(); };
         Grid.SetColumn(lockButton, 2);
         actionRow.Children.Add(miniButton);
         actionRow.Children.Add(lockButton);
@@ -696,7 +696,7 @@ public partial class MainWindow : Window
 
         guideButton.ToolTip = "공식 배포 사이트의 활용 가이드 문서를 기본 브라우저에서 엽니다";
         WindowChrome.SetIsHitTestVisibleInChrome(guideButton, true);
-        guideButton.Click += new RoutedEventHandler(RunSelectedCommand);
+        guideButton.Click += delegate { OpenBrowser(SiteLinks.GetGuidesUrl(appState.Settings)); };
         Grid.SetColumn(guideButton, 0);
         Button aboutButton = ControlFactory.CreateGhostButton("후원 · 정보", 0.0, 28.0);
 
@@ -706,7 +706,7 @@ public partial class MainWindow : Window
 
         aboutButton.ToolTip = "최신 버전 다운로드 안내 및 개발 후원 창을 엽니다";
         WindowChrome.SetIsHitTestVisibleInChrome(aboutButton, true);
-        aboutButton.Click += new RoutedEventHandler(RunSchedule);
+        aboutButton.Click += delegate { ShowSoundPresetsDialog(); };
         Grid.SetColumn(aboutButton, 2);
         linkRow.Children.Add(guideButton);
         linkRow.Children.Add(aboutButton);
