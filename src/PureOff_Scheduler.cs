@@ -127,7 +127,15 @@ public class SchedulerEngine
         }
 
         PrepareSchedule(item, now);
-        _state.Schedules.Add(item);
+        int index = _state.Schedules.IndexOf(GetSchedule(item.Id));
+        if (index >= 0)
+        {
+            _state.Schedules[index] = item;
+        }
+        else
+        {
+            _state.Schedules.Add(item);
+        }
         return item;
     }
 

@@ -37,7 +37,9 @@ public static class SettingsStore
             if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF) { var trimmed = new byte[data.Length - 3]; Buffer.BlockCopy(data, 3, trimmed, 0, trimmed.Length); data = trimmed; }
             var serializer = new DataContractJsonSerializer(typeof(AppSettings)); using (var stream = new MemoryStream(data))
             { var settings = serializer.ReadObject(stream) as AppSettings; if (settings == null) { settings = new AppSettings(); } settings.NormalizeSettings(); return settings; } }
-      catch { var fallback = new AppSettings(); fallback.NormalizeSettings(); return fallback; } }
+      catch { // 읽을 수 없는 설정 파일은 다음 저장에 덮이지 않도록 .bak으로 남겨 둔다.
+            try { if (File.Exists(settingsPath)) File.Copy(settingsPath, settingsPath + ".bak", true); } catch { }
+            var fallback = new AppSettings(); fallback.NormalizeSettings(); return fallback; } }
     public static void Save(AppSettings settings, string path = null) {
         if (settings == null) return;
         settings.NormalizeSettings();
@@ -47,8 +49,8 @@ public static class SettingsStore
         var tempPath = settingsPath + ".tmp";
         var serializer = new DataContractJsonSerializer(typeof(AppSettings));
         using (var stream = new MemoryStream()) { serializer.WriteObject(stream, settings); var data = stream.ToArray(); File.WriteAllBytes(tempPath, data); }
-        if (File.Exists(settingsPath)) File.Delete(settingsPath);
-        File.Move(tempPath, settingsPath); }
+        if (File.Exists(settingsPath)) File.Replace(tempPath, settingsPath, null);
+        else File.Move(tempPath, settingsPath); }
     public static void SetPassword(AppSettings settings, string password) { if (settings == null) throw new ArgumentNullException("settings"); if (string.IsNullOrEmpty(password)) throw new ArgumentException("비밀번호가 비어 있습니다."); var salt = new byte[16]; using (var rng = new RNGCryptoServiceProvider()) { rng.GetBytes(salt); } var hash = DeriveHash(password, salt); settings.PasswordSaltBase64 = Convert.ToBase64String(salt); settings.PasswordHashBase64 = Convert.ToBase64String(hash); settings.IsPasswordLocked = true; }
     public static bool VerifyPassword(AppSettings settings, string password) { if (settings == null || !settings.IsPasswordLocked) return true; if (string.IsNullOrEmpty(password) || string.IsNullOrEmpty(settings.PasswordSaltBase64) || string.IsNullOrEmpty(settings.PasswordHashBase64)) return false; try { var salt = Convert.FromBase64String(settings.PasswordSaltBase64); var expected = Convert.FromBase64String(settings.PasswordHashBase64); var actual = DeriveHash(password, salt); if (expected.Length != actual.Length) return false; int diff = 0; for (int i = 0; i < expected.Length; i++) { diff |= expected[i] ^ actual[i]; } return diff == 0; } catch { return false; } }
     public static void RemovePassword(AppSettings settings) { if (settings == null) return; settings.IsPasswordLocked = false; settings.PasswordSaltBase64 = string.Empty; settings.PasswordHashBase64 = string.Empty; }

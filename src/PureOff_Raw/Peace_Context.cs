@@ -819,7 +819,7 @@ public static class ConfigStore
                     startInfo.Arguments = startArguments;
                     startInfo.WorkingDirectory = configDir;
                     startInfo.UseShellExecute = false;
-                    Process.Start(startInfo);
+                    using (Process.Start(startInfo)) { }
                 }
                 catch { }
 
@@ -931,7 +931,7 @@ public static class ConfigStore
             if (content.IndexOf("Show Program Mode=1", StringComparison.OrdinalIgnoreCase) < 0)
                 return;
 
-            string updated = content.Replace("Show Program Mode=1", "Show Program Mode=0").Replace("Program Mode=0", "Program Mode=2");
+            string updated = content.Replace("Show Program Mode=1", "Show Program Mode=0").Replace("\nProgram Mode=0", "\nProgram Mode=2");
             if (!string.Equals(updated, content, StringComparison.Ordinal))
                 File.WriteAllBytes(path, encoding.GetBytes(updated));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -57,6 +58,15 @@ public class PeaceTests : IDisposable
         Assert.True(config.Entries[0].IsMinimized);
         Assert.Equal("발소리", config.Entries[1].Label);
         Assert.True(config.Entries[1].IsActive);
+    }
+
+    [Fact]
+    public void AutoStartTurnsTheProgramWindowOff()
+    {
+        string ini = Path.Combine(folder, "peace.ini");
+        Write("peace.ini", "[General]\r\nShow Program Mode=1\r\n", Encoding.UTF8);
+        typeof(ConfigStore).GetMethod("EnsureTrayIconStartupFlag", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { ini });
+        Assert.Equal("[General]\r\nShow Program Mode=0\r\n", File.ReadAllText(ini));
     }
 
     [Fact]

@@ -77,6 +77,20 @@ public class SchedulerTests
     }
 
     [Fact]
+    public void EditedEntryReplacesItsOldCopy()
+    {
+        DateTime start = Monday.AddHours(9);
+        ScheduleEntry entry = Add(Level.Low, Phase.Initial, 0, 0, 5, start);
+        ScheduleEntry edited = entry.Clone();
+        edited.Seconds = 20;
+        engine.AddOrUpdate(edited, start);
+        Assert.Same(edited, Assert.Single(settings.Schedules));
+        Assert.Same(edited, engine.GetSchedule(entry.Id));
+        Run(start.AddSeconds(1), 10);
+        Assert.Empty(fired);
+    }
+
+    [Fact]
     public void IdleEntryFiresAfterIdleTimeAndWaitsForInputBeforeFiringAgain()
     {
         DateTime start = Monday.AddHours(10);

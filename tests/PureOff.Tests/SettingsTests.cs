@@ -38,6 +38,8 @@ public class SettingsTests : IDisposable
         AppSettings loaded = SettingsStore.Load(path);
         Assert.Equal(new AppSettings().ConfirmTimeoutSeconds, loaded.ConfirmTimeoutSeconds);
         Assert.Empty(loaded.Schedules);
+        SettingsStore.Save(loaded, path);
+        Assert.Equal("{ not json", File.ReadAllText(path + ".bak"));
     }
 
     [Fact]
