@@ -441,6 +441,12 @@ public partial class MainWindow : Window
             confirm = appState.Settings.ConfirmBeforeShutdownOrRestart && powerAction;
         }
 
+        if (confirm && confirmOpen)
+        {
+            // 이미 떠 있는 확인 창이 전원 작업을 결정한다: 확인 없이 실행하지 않는다.
+            return;
+        }
+
         if (confirm && !confirmOpen)
         {
             confirmOpen = true;

@@ -118,7 +118,7 @@ public static class Launcher
                     if (pendingSetup)
                     {
                         mainWindow.ShowSettingsDialog(true);
-                        return;
+                        if (!pendingAudioMode.HasValue && queuedTask == null) return;
                     }
 
                     if (pendingAudioMode.HasValue && queuedTask == null)

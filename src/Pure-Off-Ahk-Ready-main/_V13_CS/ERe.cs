@@ -28,7 +28,9 @@ public class RepeatScheduleWindow : Window {
         cp.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
         bd.AppendChild(cp);
         tpl.VisualTree = bd;
-        box.Foreground = ControlFactory.SecondaryTextBrush;
+        // 로컬 값은 템플릿 트리거보다 우선하므로 기본 글자색은 스타일로 준다.
+        box.Style = new Style(typeof(ToggleButton));
+        box.Style.Setters.Add(new Setter(Control.ForegroundProperty, ControlFactory.SecondaryTextBrush));
         var tg = new Trigger { Property = ToggleButton.IsCheckedProperty, Value = true };
         tg.Setters.Add(new Setter(Border.BackgroundProperty, ControlFactory.AccentBrush, "ChipBd"));
         // 직사각 면에 그레이스케일 AA — 클리어타입의 자색 프린지 방지

@@ -167,7 +167,7 @@ public static class ControlFactory
             try
             {
                 DrawingFont candidate = new DrawingFont(candidates[i], size, style);
-                if (!string.IsNullOrEmpty(candidate.Name)) return candidate;
+                if (string.Equals(candidate.Name, candidates[i], StringComparison.OrdinalIgnoreCase)) return candidate;
                 candidate.Dispose();
             }
             catch { }
@@ -197,7 +197,7 @@ public static class ControlFactory
             try
             {
                 DrawingFont candidate = new DrawingFont(candidates[i], pixelSize, style, System.Drawing.GraphicsUnit.Pixel);
-                if (!string.IsNullOrEmpty(candidate.Name)) return candidate;
+                if (string.Equals(candidate.Name, candidates[i], StringComparison.OrdinalIgnoreCase)) return candidate;
                 candidate.Dispose();
             }
             catch { }
@@ -1177,16 +1177,8 @@ public static class ControlFactory
         miBdFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
         miBdFactory.SetValue(Border.PaddingProperty, new Thickness(10, 6, 12, 6));
 
+        // 템플릿의 Grid에는 ColumnDefinition을 자식으로 붙일 수 없으므로 20px 체크 열은 머리글의 왼쪽 여백으로 둔다.
         FrameworkElementFactory gridFactory = new FrameworkElementFactory(typeof(Grid));
-
-        FrameworkElementFactory col0Factory = new FrameworkElementFactory(typeof(ColumnDefinition));
-        col0Factory.SetValue(ColumnDefinition.WidthProperty, new GridLength(20));
-
-        FrameworkElementFactory col1Factory = new FrameworkElementFactory(typeof(ColumnDefinition));
-        col1Factory.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-
-        gridFactory.AppendChild(col0Factory);
-        gridFactory.AppendChild(col1Factory);
 
         // 체크 마크
         FrameworkElementFactory chkFactory = new FrameworkElementFactory(typeof(Path));
@@ -1207,7 +1199,7 @@ public static class ControlFactory
         headerFactory.SetValue(ContentPresenter.ContentSourceProperty, "Header");
         headerFactory.SetValue(ContentPresenter.RecognizesAccessKeyProperty, false);
         headerFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        headerFactory.SetValue(Grid.ColumnProperty, 1);
+        headerFactory.SetValue(FrameworkElement.MarginProperty, new Thickness(20, 0, 0, 0));
 
         gridFactory.AppendChild(chkFactory);
         gridFactory.AppendChild(headerFactory);
