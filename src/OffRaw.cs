@@ -39,6 +39,7 @@ internal sealed class CaptureFrame
         copy.Source = this.Source;
         copy.Key = this.Key;
         copy.Title = this.Title;
+        copy.Bounds = this.Bounds;
 
         if (this.Thumbnail != null)
         {

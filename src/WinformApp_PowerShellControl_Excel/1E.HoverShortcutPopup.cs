@@ -220,13 +220,16 @@ public class ShortcutHintWindow : Window
         }
 
         string signature = string.Format(
-            "{0}|{1}|{2}|{3}|{4}|{5}",
+            "{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}",
             settings.TimerThemeIndex,
             settings.WindowOpacityPercent,
             settings.UseAudioRouteHotKeys ? "1" : "0",
             settings.UseGlobalHotKey ? "1" : "0",
             routeKey.ToKey(),
-            hotkeys.Serialize());
+            hotkeys.Serialize(),
+            settings.UseTimerWindowAsDefault ? "1" : "0",
+            settings.UsePreExecutionAlert ? "1" : "0",
+            settings.SpeakerDeviceKeyword);
 
         if (string.Equals(lastSignature, signature, StringComparison.Ordinal) && rowsPanel.Children.Count > 0)
         {

@@ -138,7 +138,7 @@ public class SystemActionExecutor
             }
         }
 
-        Process.Start(psi);
+        using (Process.Start(psi)) { }
         resultMessage = string.Format("실행 완료: {0}", psi.FileName);
         return true;
     }
