@@ -3,27 +3,27 @@
 /// </summary>
 public class CacheKey
 {
-    public bool IsEnabled { get; set; }     // 스피커나 헤드셋을 찾음
-    public bool Compressed { get; set; }    // 기본 출력이 두 장치 어느 쪽도 아님: 모드 미확인
-    public SplitMode Kind { get; set; }     // 실제 출력 모드
-    public string Region { get; set; }      // 스피커 표시 이름
-    public string Locale { get; set; }      // 헤드셋 표시 이름
-    public string Scope { get; set; }       // 미니 타이머 사운드 패널의 모드 제목
-    public string Owner { get; set; }       // 그 행의 단축키 칩 ("분리 · 6" 등)
-    public string Tag { get; set; }         // 도구 설명
+    public bool DevicesFound { get; set; }    // 스피커나 헤드셋을 찾음
+    public bool ModeUnconfirmed { get; set; } // 기본 출력이 두 장치 어느 쪽도 아님: 모드 미확인
+    public SplitMode Mode { get; set; }       // 실제 출력 모드
+    public string SpeakerName { get; set; }   // 스피커 표시 이름
+    public string HeadsetName { get; set; }   // 헤드셋 표시 이름
+    public string ModeTitle { get; set; }     // 미니 타이머 사운드 패널의 모드 제목
+    public string HotkeyChip { get; set; }    // 그 행의 단축키 칩 ("분리 · 6" 등)
+    public string ToolTip { get; set; }       // 도구 설명
 
     public CacheKey()
     {
-        Region = string.Empty;
-        Locale = string.Empty;
-        Scope = string.Empty;
-        Owner = string.Empty;
-        Tag = string.Empty;
+        SpeakerName = string.Empty;
+        HeadsetName = string.Empty;
+        ModeTitle = string.Empty;
+        HotkeyChip = string.Empty;
+        ToolTip = string.Empty;
     }
 
     public string ToKey()
     {
-        return string.Join("|", new string[] { IsEnabled.ToString(), Compressed.ToString(), Kind.ToString(), Region, Locale, Scope, Owner, Tag });
+        return string.Join("|", new string[] { DevicesFound.ToString(), ModeUnconfirmed.ToString(), Mode.ToString(), SpeakerName, HeadsetName, ModeTitle, HotkeyChip, ToolTip });
     }
 }
 
@@ -32,8 +32,8 @@ public class CacheKey
 /// </summary>
 public class ReportEntry
 {
-    public bool IsReady { get; set; }       // 기본 출력 장치를 바꿈
-    public string Message { get; set; }     // 실패 이유
+    public bool Switched { get; set; }  // 기본 출력 장치를 바꿈
+    public string Message { get; set; } // 실패 이유
 
     public ReportEntry()
     {
@@ -47,7 +47,7 @@ public class ReportEntry
 public class CacheItem
 {
     public string Id { get; set; }
-    public string Category { get; set; }    // 표시 이름, 예: "스피커(Realtek(R) Audio)"
+    public string Name { get; set; }    // 표시 이름, 예: "스피커(Realtek(R) Audio)"
 }
 
 /// <summary>
@@ -55,13 +55,13 @@ public class CacheItem
 /// </summary>
 public class OptionsHolder
 {
-    public bool IsEnabled { get; set; }
-    public string Notes { get; set; }           // 실패 내용
-    public string RestartNotice { get; set; }   // APO를 새로 등록함: 오디오 서비스 재시작 뒤 적용
+    public bool Succeeded { get; set; }
+    public string Failures { get; set; }      // 실패 내용
+    public string RestartNotice { get; set; } // APO를 새로 등록함: 오디오 서비스 재시작 뒤 적용
 
     public OptionsHolder()
     {
-        Notes = string.Empty;
+        Failures = string.Empty;
         RestartNotice = string.Empty;
     }
 }
@@ -71,14 +71,14 @@ public class OptionsHolder
 /// </summary>
 public class ScheduleSettings
 {
-    public string TaskName { get; set; }        // 묶음 제목
-    public string Title { get; set; }           // 행 이름
-    public string Command { get; set; }         // 단축키 칩
-    public bool Enabled { get; set; }           // 점 표시
-    public bool Repeating { get; set; }         // 현재 상태 강조
-    public bool ShowNotification { get; set; }  // 상시 활성 보조 강조
-    public bool RunOnce { get; set; }           // 클릭 가능
-    public SplitMode? AudioRoute { get; set; }  // 클릭 시 출력 모드 전환
-    public string Arguments { get; set; }       // 클릭 시 사운드 프리셋 단축키
-    public bool Elevated { get; set; }          // 클릭 시 창을 닫고 주 창 열기
+    public string Group { get; set; }          // 묶음 제목
+    public string Title { get; set; }          // 행 이름
+    public string HotkeyChip { get; set; }     // 단축키 칩
+    public bool ShowDot { get; set; }          // 점 표시
+    public bool IsCurrent { get; set; }        // 현재 상태 강조
+    public bool IsAlwaysActive { get; set; }   // 상시 활성 보조 강조
+    public bool Clickable { get; set; }        // 클릭 가능
+    public SplitMode? AudioRoute { get; set; } // 클릭 시 출력 모드 전환
+    public string PresetHotkey { get; set; }   // 클릭 시 사운드 프리셋 단축키
+    public bool OpensMainWindow { get; set; }  // 클릭 시 창을 닫고 주 창 열기
 }

@@ -144,17 +144,17 @@ public static class ConfigStore
             return result;
 
         result.Enabled = true;
-        result.Key = baseDir;
+        result.ConfigDirectory = baseDir;
 
         lock (_cacheLock)
         {
             ConfigState ini_info = ReadConfigCache(ini, writeCache);
             Dictionary<string, PresetFile> config_info = ReadConfigFileInfo(baseDir, writeCache);
 
-            result.ShowPopup = ini_info.isOn;
-            result.ManualMode = ini_info.isMuted;
-            result.ModifierPrefix = ini_info.HotkeyPrefix;
-            result.IntervalSeconds = ini_info.HotkeyModifiers;
+            result.EqualizerOn = ini_info.isOn;
+            result.Muted = ini_info.isMuted;
+            result.HotkeyPrefix = ini_info.HotkeyPrefix;
+            result.HotkeyModifiers = ini_info.HotkeyModifiers;
 
             List<HotkeyEntry> entries = new List<HotkeyEntry>();
             foreach (KeyValuePair<string, PresetFile> kv in config_info)
@@ -166,28 +166,28 @@ public static class ConfigStore
                 bool activeAlways = ListContains(ini_info.AlwaysActiveNames, info.PresetName);
                 entries.Add(new HotkeyEntry
                 {
-                    Label = info.PresetName,
-                    Target = StripIndexSuffix(info.PresetName),
-                    Argument = info.HotKey,
-                    Key = ini_info.HotkeyPrefix + info.HotKey.ToUpperInvariant(),
-                    Modifier = info.Device,
-                    IsActive = activeAlways
+                    PresetName = info.PresetName,
+                    DisplayName = StripIndexSuffix(info.PresetName),
+                    HotKey = info.HotKey,
+                    HotkeyText = ini_info.HotkeyPrefix + info.HotKey.ToUpperInvariant(),
+                    Device = info.Device,
+                    AlwaysActive = activeAlways
                 });
             }
 
             entries.Sort(delegate (HotkeyEntry a, HotkeyEntry b)
             {
-                int ga = GetCompactSortGroup(a != null ? a.Argument : null);
-                int gb = GetCompactSortGroup(b != null ? b.Argument : null);
+                int ga = GetCompactSortGroup(a != null ? a.HotKey : null);
+                int gb = GetCompactSortGroup(b != null ? b.HotKey : null);
                 if (ga != gb)
                     return ga.CompareTo(gb);
                 return string.Compare(
-                    a != null ? a.Label : string.Empty,
-                    b != null ? b.Label : string.Empty,
+                    a != null ? a.PresetName : string.Empty,
+                    b != null ? b.PresetName : string.Empty,
                     StringComparison.OrdinalIgnoreCase);
             });
 
-            result.Exclusions = entries;
+            result.HotkeyPresets = entries;
 
             string desiredPath = ini_info.SelectedConfiguration;
             if (!string.IsNullOrWhiteSpace(preferredConfigurationPath))
@@ -197,13 +197,13 @@ public static class ConfigStore
                     desiredPath = visible_name;
             }
 
-            for (int i = 0; i < result.Exclusions.Count; i++)
+            for (int i = 0; i < result.HotkeyPresets.Count; i++)
             {
-                if (string.Equals(result.Exclusions[i].Label, desiredPath, StringComparison.OrdinalIgnoreCase))
-                    result.Exclusions[i].IsMinimized = true;
+                if (string.Equals(result.HotkeyPresets[i].PresetName, desiredPath, StringComparison.OrdinalIgnoreCase))
+                    result.HotkeyPresets[i].IsSelected = true;
             }
 
-            if (!result.ShowPopup)
+            if (!result.EqualizerOn)
                 return result;
 
             HashSet<string> added = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -211,7 +211,7 @@ public static class ConfigStore
             if (!string.IsNullOrWhiteSpace(desiredPath) && !string.Equals(desiredPath, PeaceConfigLastConfigurationPath, StringComparison.OrdinalIgnoreCase))
             {
                 bool default_active = ListContains(ini_info.AlwaysActiveNames, desiredPath);
-                result.Entries.Add(MakeConfigurationEntry(desiredPath, config_info, ini_info.HotkeyPrefix, true, default_active));
+                result.ActiveConfigurations.Add(MakeConfigurationEntry(desiredPath, config_info, ini_info.HotkeyPrefix, true, default_active));
                 added.Add(desiredPath);
             }
 
@@ -221,7 +221,7 @@ public static class ConfigStore
                 if (string.IsNullOrWhiteSpace(path) || string.Equals(path, PeaceConfigLastConfigurationPath, StringComparison.OrdinalIgnoreCase) || added.Contains(path))
                     continue;
 
-                result.Entries.Add(MakeConfigurationEntry(path, config_info, ini_info.HotkeyPrefix, false, true));
+                result.ActiveConfigurations.Add(MakeConfigurationEntry(path, config_info, ini_info.HotkeyPrefix, false, true));
                 added.Add(path);
             }
 
@@ -231,7 +231,7 @@ public static class ConfigStore
                 if (string.IsNullOrWhiteSpace(path) || string.Equals(path, PeaceConfigLastConfigurationPath, StringComparison.OrdinalIgnoreCase) || added.Contains(path))
                     continue;
 
-                result.Entries.Add(MakeConfigurationEntry(path, config_info, ini_info.HotkeyPrefix, false, false));
+                result.ActiveConfigurations.Add(MakeConfigurationEntry(path, config_info, ini_info.HotkeyPrefix, false, false));
                 added.Add(path);
             }
 
@@ -247,25 +247,25 @@ public static class ConfigStore
             string hotkey = string.IsNullOrEmpty(info.HotKey) ? string.Empty : prefix + info.HotKey.ToUpperInvariant();
             return new HotkeyEntry
             {
-                Label = info.PresetName,
-                Target = StripIndexSuffix(info.PresetName),
-                Argument = info.HotKey,
-                Key = hotkey,
-                Modifier = info.Device,
-                IsMinimized = isLastWritten,
-                IsActive = isActiveAlways
+                PresetName = info.PresetName,
+                DisplayName = StripIndexSuffix(info.PresetName),
+                HotKey = info.HotKey,
+                HotkeyText = hotkey,
+                Device = info.Device,
+                IsSelected = isLastWritten,
+                AlwaysActive = isActiveAlways
             };
         }
 
         return new HotkeyEntry
         {
-            Label = path,
-            Target = StripIndexSuffix(path),
-            Argument = string.Empty,
-            Key = string.Empty,
-            Modifier = string.Empty,
-            IsMinimized = isLastWritten,
-            IsActive = isActiveAlways
+            PresetName = path,
+            DisplayName = StripIndexSuffix(path),
+            HotKey = string.Empty,
+            HotkeyText = string.Empty,
+            Device = string.Empty,
+            IsSelected = isLastWritten,
+            AlwaysActive = isActiveAlways
         };
     }
 
@@ -794,12 +794,12 @@ public static class ConfigStore
         if (!string.IsNullOrEmpty(configDir))
         {
             HotkeySettings context = ReadConfiguration(configDir, null, false);
-            modifiers = context.IntervalSeconds;
-            for (int i = 0; i < context.Exclusions.Count; i++)
+            modifiers = context.HotkeyModifiers;
+            for (int i = 0; i < context.HotkeyPresets.Count; i++)
             {
-                if (string.Equals(context.Exclusions[i].Argument, normalizedKey, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(context.HotkeyPresets[i].HotKey, normalizedKey, StringComparison.OrdinalIgnoreCase))
                 {
-                    configurationName = context.Exclusions[i].Label;
+                    configurationName = context.HotkeyPresets[i].PresetName;
                     break;
                 }
             }
@@ -869,13 +869,13 @@ public static class ConfigStore
             return false;
 
         HotkeySettings ctx = ReadConfiguration(configDir, null, false);
-        if (!ctx.ShowPopup)
+        if (!ctx.EqualizerOn)
             return false;
 
-        for (int i = 0; i < ctx.Entries.Count; i++)
+        for (int i = 0; i < ctx.ActiveConfigurations.Count; i++)
         {
-            if (ctx.Entries[i].IsMinimized &&
-                string.Equals(ctx.Entries[i].Label, configurationName, StringComparison.OrdinalIgnoreCase))
+            if (ctx.ActiveConfigurations[i].IsSelected &&
+                string.Equals(ctx.ActiveConfigurations[i].PresetName, configurationName, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

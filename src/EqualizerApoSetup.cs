@@ -169,7 +169,7 @@ public static class EqualizerApoSetup
         OptionsHolder result = new OptionsHolder();
         if (s == null)
         {
-            result.Notes = "설정을 읽지 못했습니다.";
+            result.Failures = "설정을 읽지 못했습니다.";
             return result;
         }
 
@@ -197,7 +197,7 @@ public static class EqualizerApoSetup
                     string error;
                     if (!RegisterApo(unbound, out error))
                     {
-                        result.Notes = error;
+                        result.Failures = error;
                         return result;
                     }
                     result.RestartNotice = "Equalizer APO를 선택한 장치에 연결했습니다. 오디오 서비스를 다시 시작하거나 PC를 재시작하면 사운드 프리셋이 적용됩니다.";
@@ -209,7 +209,7 @@ public static class EqualizerApoSetup
         }
 
         if (saveSettings) SettingsStore.Save(s, settingsPath);
-        result.IsEnabled = true;
+        result.Succeeded = true;
         return result;
     }
 
@@ -261,10 +261,10 @@ public static class EqualizerApoSetup
                 string text = ConfigStore.DecodeText(data);
                 string hotkey = ReadIniValue(text, "Configuration", "HotKey").ToUpperInvariant();
                 CacheItem device = Array.IndexOf(SpeakerPresetKeys, hotkey) >= 0 ? speaker : Array.IndexOf(HeadsetPresetKeys, hotkey) >= 0 ? headset : null;
-                if (device == null || string.IsNullOrEmpty(device.Category)) continue;
+                if (device == null || string.IsNullOrEmpty(device.Name)) continue;
                 Encoding encoding = data.Length >= 2 && data[0] == 0xFF && data[1] == 0xFE ? Encoding.Unicode
                     : new UTF8Encoding(data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF);
-                File.WriteAllText(files[i], SetGeneralDevice(text, device.Category), encoding);
+                File.WriteAllText(files[i], SetGeneralDevice(text, device.Name), encoding);
             }
             catch (Exception) { }
         }

@@ -157,11 +157,11 @@ public partial class MainWindow : Window
         try
         {
             CacheKey diagnostics = AudioRouteResolver.Resolve(appState.Settings, false);
-            if (diagnostics != null && diagnostics.IsEnabled)
+            if (diagnostics != null && diagnostics.DevicesFound)
             {
                 audioRouteText.Text = string.Format("스피커: {0}  ·  헤드셋: {1}",
-                                                    diagnostics.Region,
-                                                    diagnostics.Locale);
+                                                    diagnostics.SpeakerName,
+                                                    diagnostics.HeadsetName);
             }
             else
             {
@@ -755,7 +755,7 @@ public partial class MainWindow : Window
         if (isRepeatClick && appState.Settings.ToggleSplitOnRepeatRouteHotKey && mode != SplitMode.Split)
         {
             CacheKey diag = AudioRouteResolver.Resolve(appState.Settings, false);
-            if (!diag.Compressed && diag.Kind == mode)
+            if (!diag.ModeUnconfirmed && diag.Mode == mode)
             {
                 handler.route = SplitMode.Split;
             }

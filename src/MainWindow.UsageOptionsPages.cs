@@ -579,32 +579,32 @@ public partial class MainWindow : Window
         hotkeyCombo.Items.Clear();
         HotkeySettings settings = ConfigStore.LoadConfiguration();
         HashSet<string> addedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (settings.Enabled && settings.Exclusions.Count > 0)
+        if (settings.Enabled && settings.HotkeyPresets.Count > 0)
         {
-            for (int index = 0; index < settings.Exclusions.Count; index++)
+            for (int index = 0; index < settings.HotkeyPresets.Count; index++)
             {
-                HotkeyEntry entry = settings.Exclusions[index];
-                if (string.IsNullOrEmpty(entry.Argument))
+                HotkeyEntry entry = settings.HotkeyPresets[index];
+                if (string.IsNullOrEmpty(entry.HotKey))
                 {
                     continue;
                 }
 
-                if (entry.IsActive && !string.Equals(entry.Argument, "1", StringComparison.OrdinalIgnoreCase))
+                if (entry.AlwaysActive && !string.Equals(entry.HotKey, "1", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
 
-                string key = entry.Argument.ToUpperInvariant();
+                string key = entry.HotKey.ToUpperInvariant();
                 if (addedKeys.Contains(key))
                 {
                     continue;
                 }
 
                 addedKeys.Add(key);
-                string name = !string.IsNullOrEmpty(entry.Target) ? entry.Target : entry.Label;
+                string name = !string.IsNullOrEmpty(entry.DisplayName) ? entry.DisplayName : entry.PresetName;
                 ComboBoxItem item = new ComboBoxItem
                 {
-                    Content = string.Format("{0} · {1}", entry.Key, name),
+                    Content = string.Format("{0} · {1}", entry.HotkeyText, name),
                     Tag = key
                 };
 
@@ -613,7 +613,7 @@ public partial class MainWindow : Window
         }
 
         string[] defaultKeys = new string[] { "1", "9", "0" };
-        string prefix = settings.Enabled ? settings.ModifierPrefix : "Ctrl+Alt+";
+        string prefix = settings.Enabled ? settings.HotkeyPrefix : "Ctrl+Alt+";
         foreach (string defaultKey in defaultKeys)
         {
             if (addedKeys.Contains(defaultKey))

@@ -247,16 +247,16 @@ public class MiniTimerWindow : Window {
         contextMenuLocal.Items.Add(showSoundPresetsItem2);
 
         CacheKey headset = AudioRouteResolver.Resolve(_schedulerEngine.Settings, true);
-        if (headset != null && headset.IsEnabled) {
+        if (headset != null && headset.DevicesFound) {
             contextMenuLocal.Items.Add(ControlFactory.CreateSeparator());
             bool splitToMr4 = _schedulerEngine.Settings.SpeakerDeviceKeyword != null && _schedulerEngine.Settings.SpeakerDeviceKeyword.IndexOf("MR4", System.StringComparison.OrdinalIgnoreCase) >= 0;
-            MenuItem routingSplitItem = new MenuItem { Header = splitToMr4 ? "출력 분리 · MR4 + 게임 헤드셋  (Ctrl+Alt+6)" : "출력 분리 · 스피커 + 게임 헤드셋  (Ctrl+Alt+6)", IsChecked = !headset.Compressed && headset.Kind == SplitMode.Split };
+            MenuItem routingSplitItem = new MenuItem { Header = splitToMr4 ? "출력 분리 · MR4 + 게임 헤드셋  (Ctrl+Alt+6)" : "출력 분리 · 스피커 + 게임 헤드셋  (Ctrl+Alt+6)", IsChecked = !headset.ModeUnconfirmed && headset.Mode == SplitMode.Split };
             routingSplitItem.Click += delegate { if (OutputModeChanged != null) OutputModeChanged(SplitMode.Split); };
             contextMenuLocal.Items.Add(routingSplitItem);
-            MenuItem routingBroadcastItem = new MenuItem { Header = "출력 통합 · 전체 헤드셋  (Ctrl+Alt+7)", IsChecked = !headset.Compressed && headset.Kind == SplitMode.Join };
+            MenuItem routingBroadcastItem = new MenuItem { Header = "출력 통합 · 전체 헤드셋  (Ctrl+Alt+7)", IsChecked = !headset.ModeUnconfirmed && headset.Mode == SplitMode.Join };
             routingBroadcastItem.Click += delegate { if (OutputModeChanged != null) OutputModeChanged(SplitMode.Join); };
             contextMenuLocal.Items.Add(routingBroadcastItem);
-            MenuItem routingBroadcastAllItem = new MenuItem { Header = "출력 통합 · 전체 스피커·게임 포함  (Ctrl+Alt+8)", IsChecked = !headset.Compressed && headset.Kind == SplitMode.Merge };
+            MenuItem routingBroadcastAllItem = new MenuItem { Header = "출력 통합 · 전체 스피커·게임 포함  (Ctrl+Alt+8)", IsChecked = !headset.ModeUnconfirmed && headset.Mode == SplitMode.Merge };
             routingBroadcastAllItem.Click += delegate { if (OutputModeChanged != null) OutputModeChanged(SplitMode.Merge); };
             contextMenuLocal.Items.Add(routingBroadcastAllItem);
             MenuItem routingPickerItem = new MenuItem { Header = "스피커 · 헤드셋 장치 선택" };
@@ -265,18 +265,18 @@ public class MiniTimerWindow : Window {
         }
 
         HotkeySettings hotkeySettings = ConfigStore.LoadConfiguration();
-        if (hotkeySettings.Enabled && hotkeySettings.Exclusions.Count > 0) {
+        if (hotkeySettings.Enabled && hotkeySettings.HotkeyPresets.Count > 0) {
             contextMenuLocal.Items.Add(ControlFactory.CreateSeparator());
-            for (int si = 0; si < hotkeySettings.Exclusions.Count; si++) {
-                HotkeyEntry preset = hotkeySettings.Exclusions[si];
-                string presetKeyCaptured = preset.Argument;
-                string presetLabel = !string.IsNullOrEmpty(preset.Target) ? preset.Target : preset.Label;
-                if (preset.IsActive && !preset.IsMinimized) {
-                    MenuItem alwaysItem = new MenuItem { Header = string.Format("{0}  ({1} · 항상 활성)", presetLabel, preset.Key), IsChecked = true, IsEnabled = false };
+            for (int si = 0; si < hotkeySettings.HotkeyPresets.Count; si++) {
+                HotkeyEntry preset = hotkeySettings.HotkeyPresets[si];
+                string presetKeyCaptured = preset.HotKey;
+                string presetLabel = !string.IsNullOrEmpty(preset.DisplayName) ? preset.DisplayName : preset.PresetName;
+                if (preset.AlwaysActive && !preset.IsSelected) {
+                    MenuItem alwaysItem = new MenuItem { Header = string.Format("{0}  ({1} · 항상 활성)", presetLabel, preset.HotkeyText), IsChecked = true, IsEnabled = false };
                     contextMenuLocal.Items.Add(alwaysItem);
                     continue;
                 }
-                MenuItem presetItem = new MenuItem { Header = string.Format("{0}  ({1})", presetLabel, preset.Key), IsChecked = preset.IsMinimized && hotkeySettings.ShowPopup };
+                MenuItem presetItem = new MenuItem { Header = string.Format("{0}  ({1})", presetLabel, preset.HotkeyText), IsChecked = preset.IsSelected && hotkeySettings.EqualizerOn };
                 presetItem.Click += delegate { PlayName(presetKeyCaptured); };
                 contextMenuLocal.Items.Add(presetItem);
             }
@@ -377,7 +377,7 @@ public class MiniTimerWindow : Window {
         targetGrid.RowDefinitions.Clear();
         targetGrid.ColumnDefinitions.Clear();
 
-        bool hasHeadset = headset != null && headset.IsEnabled && !string.IsNullOrEmpty(headset.Scope);
+        bool hasHeadset = headset != null && headset.DevicesFound && !string.IsNullOrEmpty(headset.ModeTitle);
         bool hasSounds = dispatchSettings != null && dispatchSettings.Enabled;
         if (!hasHeadset && !hasSounds) return false;
 
@@ -403,22 +403,22 @@ public class MiniTimerWindow : Window {
         if (hasHeadset) {
             targetGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Ellipse dot = ControlFactory.CreateDot(accent, 6);
-            dot.Opacity = headset.Compressed ? 0.72 : 1.0;
+            dot.Opacity = headset.ModeUnconfirmed ? 0.72 : 1.0;
             dot.Margin = new Thickness(0, 0, 8, 0);
             Grid.SetRow(dot, currentRow);
             Grid.SetColumn(dot, 0);
 
-            TextBlock nameText = new TextBlock { Text = headset.Scope, FontFamily = ControlFactory.BodyFontFamily, FontSize = nameFontSize, FontWeight = FontWeights.SemiBold, Foreground = namePrimary, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
-            if (!previewMode && !string.IsNullOrEmpty(headset.Tag)) nameText.ToolTip = headset.Tag;
+            TextBlock nameText = new TextBlock { Text = headset.ModeTitle, FontFamily = ControlFactory.BodyFontFamily, FontSize = nameFontSize, FontWeight = FontWeights.SemiBold, Foreground = namePrimary, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+            if (!previewMode && !string.IsNullOrEmpty(headset.ToolTip)) nameText.ToolTip = headset.ToolTip;
             Grid.SetRow(nameText, currentRow);
             Grid.SetColumn(nameText, 1);
 
             targetGrid.Children.Add(dot);
             targetGrid.Children.Add(nameText);
 
-            if (!string.IsNullOrEmpty(headset.Owner)) {
+            if (!string.IsNullOrEmpty(headset.HotkeyChip)) {
                 Border keyChip = new Border { Background = (Brush)itemBg, BorderBrush = (Brush)itemBorder, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4), Padding = previewMode ? new Thickness(5, 1, 5, 1) : new Thickness(6, 2, 6, 2), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center, SnapsToDevicePixels = true };
-                TextBlock keyText = new TextBlock { Text = headset.Owner, FontFamily = ControlFactory.BodyFontFamily, FontSize = keyFontSize, FontWeight = FontWeights.Normal, Foreground = (Brush)nameMuted, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+                TextBlock keyText = new TextBlock { Text = headset.HotkeyChip, FontFamily = ControlFactory.BodyFontFamily, FontSize = keyFontSize, FontWeight = FontWeights.Normal, Foreground = (Brush)nameMuted, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 keyChip.Child = keyText;
                 Grid.SetRow(keyChip, currentRow);
                 Grid.SetColumn(keyChip, 2);
@@ -430,7 +430,7 @@ public class MiniTimerWindow : Window {
         if (!hasSounds) return true;
 
         // Sound preset rows.
-        if (!dispatchSettings.ShowPopup || dispatchSettings.Entries.Count == 0) {
+        if (!dispatchSettings.EqualizerOn || dispatchSettings.ActiveConfigurations.Count == 0) {
             targetGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             double topMargin = (currentRow == 0) ? 0 : 4;
             Ellipse dotEmpty = ControlFactory.CreateDot(nameMuted, 6);
@@ -438,7 +438,7 @@ public class MiniTimerWindow : Window {
             dotEmpty.Margin = new Thickness(0, topMargin, 8, 0);
             Grid.SetRow(dotEmpty, currentRow);
             Grid.SetColumn(dotEmpty, 0);
-            TextBlock nameEmpty = new TextBlock { Text = !dispatchSettings.ShowPopup ? "사운드 설정 꺼짐" : "활성 사운드 없음", FontFamily = ControlFactory.BodyFontFamily, FontSize = nameFontSize, Foreground = (Brush)nameMuted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, topMargin, 0, 0) };
+            TextBlock nameEmpty = new TextBlock { Text = !dispatchSettings.EqualizerOn ? "사운드 설정 꺼짐" : "활성 사운드 없음", FontFamily = ControlFactory.BodyFontFamily, FontSize = nameFontSize, Foreground = (Brush)nameMuted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, topMargin, 0, 0) };
             Grid.SetRow(nameEmpty, currentRow);
             Grid.SetColumn(nameEmpty, 1);
             targetGrid.Children.Add(dotEmpty);
@@ -446,23 +446,23 @@ public class MiniTimerWindow : Window {
             return true;
         }
 
-        for (int i = 0; i < dispatchSettings.Entries.Count; i++) {
-            HotkeyEntry preset = dispatchSettings.Entries[i];
+        for (int i = 0; i < dispatchSettings.ActiveConfigurations.Count; i++) {
+            HotkeyEntry preset = dispatchSettings.ActiveConfigurations[i];
             targetGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             double topMargin = (currentRow == 0) ? 0 : 4;
 
-            Ellipse dot = ControlFactory.CreateDot(dispatchSettings.ManualMode ? (Brush)nameMuted : (Brush)accent, 6);
-            dot.Opacity = dispatchSettings.ManualMode ? 0.45 : (preset.IsMinimized ? 1.0 : 0.82);
+            Ellipse dot = ControlFactory.CreateDot(dispatchSettings.Muted ? (Brush)nameMuted : (Brush)accent, 6);
+            dot.Opacity = dispatchSettings.Muted ? 0.45 : (preset.IsSelected ? 1.0 : 0.82);
             dot.Margin = new Thickness(0, topMargin, 8, 0);
             Grid.SetRow(dot, currentRow);
             Grid.SetColumn(dot, 0);
 
-            string nameText = !string.IsNullOrEmpty(preset.Target) ? preset.Target : preset.Label;
-            string displayName = dispatchSettings.ManualMode ? nameText + " (음소거)" : nameText;
-            TextBlock nameBlock = new TextBlock { Text = displayName, FontFamily = ControlFactory.BodyFontFamily, FontSize = nameFontSize, FontWeight = preset.IsMinimized ? FontWeights.SemiBold : FontWeights.Normal, Foreground = (Brush)namePrimary, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, topMargin, 8, 0) };
+            string nameText = !string.IsNullOrEmpty(preset.DisplayName) ? preset.DisplayName : preset.PresetName;
+            string displayName = dispatchSettings.Muted ? nameText + " (음소거)" : nameText;
+            TextBlock nameBlock = new TextBlock { Text = displayName, FontFamily = ControlFactory.BodyFontFamily, FontSize = nameFontSize, FontWeight = preset.IsSelected ? FontWeights.SemiBold : FontWeights.Normal, Foreground = (Brush)namePrimary, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, topMargin, 8, 0) };
             if (!previewMode) {
-                string tipState = preset.IsMinimized ? (preset.IsActive ? "기본 및 항상 활성" : "현재 선택 활성") : (preset.IsActive ? "항상 활성 유지" : "추가 활성");
-                nameBlock.ToolTip = !string.IsNullOrEmpty(preset.Modifier) ? string.Format("{0} · {1}", tipState, preset.Modifier) : tipState;
+                string tipState = preset.IsSelected ? (preset.AlwaysActive ? "기본 및 항상 활성" : "현재 선택 활성") : (preset.AlwaysActive ? "항상 활성 유지" : "추가 활성");
+                nameBlock.ToolTip = !string.IsNullOrEmpty(preset.Device) ? string.Format("{0} · {1}", tipState, preset.Device) : tipState;
             }
             Grid.SetRow(nameBlock, currentRow);
             Grid.SetColumn(nameBlock, 1);
@@ -470,7 +470,7 @@ public class MiniTimerWindow : Window {
             targetGrid.Children.Add(dot);
             targetGrid.Children.Add(nameBlock);
 
-            string keyCaps = !string.IsNullOrEmpty(preset.Key) ? preset.Key : (preset.IsActive ? "상시" : string.Empty);
+            string keyCaps = !string.IsNullOrEmpty(preset.HotkeyText) ? preset.HotkeyText : (preset.AlwaysActive ? "상시" : string.Empty);
             if (!string.IsNullOrEmpty(keyCaps)) {
                 Border keyChip = new Border { Background = (Brush)itemBg, BorderBrush = (Brush)itemBorder, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4), Padding = previewMode ? new Thickness(5, 1, 5, 1) : new Thickness(6, 2, 6, 2), Margin = new Thickness(0, topMargin, 0, 0), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center, SnapsToDevicePixels = true };
                 TextBlock keyText = new TextBlock { Text = keyCaps, FontFamily = ControlFactory.BodyFontFamily, FontSize = keyFontSize, FontWeight = FontWeights.Normal, Foreground = (Brush)nameMuted, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };

@@ -66,7 +66,7 @@ public static class Launcher
         if (audioOnce && audioModeOverride.HasValue)
         {
             AppSettings onceSettings = SettingsStore.Load(null); ReportEntry report = AudioRouteResolver.ApplyRoute(audioModeOverride.Value, onceSettings); SettingsStore.Save(onceSettings, null);
-            return report.IsReady ? 0 : 1;
+            return report.Switched ? 0 : 1;
         }
 
         string mutexName = ScopeToProfile(MutexName), eventName = ScopeToProfile(ActivateEventName);

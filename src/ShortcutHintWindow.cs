@@ -108,69 +108,69 @@ public class ShortcutHintWindow : Window
             return rows;
         }
 
-        if (routeKey != null && routeKey.IsEnabled)
+        if (routeKey != null && routeKey.DevicesFound)
         {
             bool useHotKeys = settings.UseAudioRouteHotKeys;
-            bool showActive = !routeKey.Compressed;
+            bool showActive = !routeKey.ModeUnconfirmed;
             bool hasMr4 = settings.SpeakerDeviceKeyword != null &&
                 settings.SpeakerDeviceKeyword.IndexOf("MR4", StringComparison.OrdinalIgnoreCase) >= 0;
 
             rows.Add(new ScheduleSettings
             {
-                TaskName = "사운드 출력 전환",
+                Group = "사운드 출력 전환",
                 Title = hasMr4 ? "분리 · MR4 + 게임 헤드셋" : "분리 · 스피커 + 게임 헤드셋",
-                Command = useHotKeys ? "Ctrl+Alt+6" : "클릭 전환",
-                Enabled = true,
-                Repeating = showActive && routeKey.Kind == SplitMode.Split,
-                RunOnce = true,
+                HotkeyChip = useHotKeys ? "Ctrl+Alt+6" : "클릭 전환",
+                ShowDot = true,
+                IsCurrent = showActive && routeKey.Mode == SplitMode.Split,
+                Clickable = true,
                 AudioRoute = SplitMode.Split
             });
             rows.Add(new ScheduleSettings
             {
-                TaskName = "사운드 출력 전환",
+                Group = "사운드 출력 전환",
                 Title = "전체 헤드셋 · 모든 소리",
-                Command = useHotKeys ? "Ctrl+Alt+7" : "클릭 전환",
-                Enabled = true,
-                Repeating = showActive && routeKey.Kind == SplitMode.Join,
-                RunOnce = true,
+                HotkeyChip = useHotKeys ? "Ctrl+Alt+7" : "클릭 전환",
+                ShowDot = true,
+                IsCurrent = showActive && routeKey.Mode == SplitMode.Join,
+                Clickable = true,
                 AudioRoute = SplitMode.Join
             });
             rows.Add(new ScheduleSettings
             {
-                TaskName = "사운드 출력 전환",
+                Group = "사운드 출력 전환",
                 Title = "전체 스피커 · 게임 포함",
-                Command = useHotKeys ? "Ctrl+Alt+8" : "클릭 전환",
-                Enabled = true,
-                Repeating = showActive && routeKey.Kind == SplitMode.Merge,
-                RunOnce = true,
+                HotkeyChip = useHotKeys ? "Ctrl+Alt+8" : "클릭 전환",
+                ShowDot = true,
+                IsCurrent = showActive && routeKey.Mode == SplitMode.Merge,
+                Clickable = true,
                 AudioRoute = SplitMode.Merge
             });
         }
 
-        if (hotkeys != null && hotkeys.Enabled && hotkeys.Exclusions != null && hotkeys.Exclusions.Count > 0)
+        if (hotkeys != null && hotkeys.Enabled && hotkeys.HotkeyPresets != null && hotkeys.HotkeyPresets.Count > 0)
         {
-            for (int index = 0; index < hotkeys.Exclusions.Count; index++)
+            for (int index = 0; index < hotkeys.HotkeyPresets.Count; index++)
             {
-                HotkeyEntry entry = hotkeys.Exclusions[index];
-                if (entry == null || string.IsNullOrEmpty(entry.Key))
+                HotkeyEntry entry = hotkeys.HotkeyPresets[index];
+                if (entry == null || string.IsNullOrEmpty(entry.HotkeyText))
                 {
                     continue;
                 }
 
-                string name = !string.IsNullOrEmpty(entry.Target) ? entry.Target : entry.Label;
-                bool isCurrent = entry.IsMinimized && hotkeys.ShowPopup && !hotkeys.ManualMode;
-                bool isPeak = !entry.IsMinimized && entry.IsActive && hotkeys.ShowPopup && !hotkeys.ManualMode;
-                string display = entry.IsActive && !entry.IsMinimized ? name + " · 상시" : name;
+                string name = !string.IsNullOrEmpty(entry.DisplayName) ? entry.DisplayName : entry.PresetName;
+                bool isCurrent = entry.IsSelected && hotkeys.EqualizerOn && !hotkeys.Muted;
+                bool isPeak = !entry.IsSelected && entry.AlwaysActive && hotkeys.EqualizerOn && !hotkeys.Muted;
+                string display = entry.AlwaysActive && !entry.IsSelected ? name + " · 상시" : name;
                 rows.Add(new ScheduleSettings
                 {
-                    TaskName = "사운드 프리셋 전환",
+                    Group = "사운드 프리셋 전환",
                     Title = display,
-                    Command = entry.Key,
-                    Enabled = true,
-                    Repeating = isCurrent,
-                    ShowNotification = isPeak,
-                    RunOnce = !entry.IsActive || entry.IsMinimized,
-                    Arguments = entry.Argument
+                    HotkeyChip = entry.HotkeyText,
+                    ShowDot = true,
+                    IsCurrent = isCurrent,
+                    IsAlwaysActive = isPeak,
+                    Clickable = !entry.AlwaysActive || entry.IsSelected,
+                    PresetHotkey = entry.HotKey
                 });
             }
         }
@@ -179,12 +179,12 @@ public class ShortcutHintWindow : Window
         {
             rows.Add(new ScheduleSettings
             {
-                TaskName = "창 · 알림 단축키",
+                Group = "창 · 알림 단축키",
                 Title = settings.UseTimerWindowAsDefault ? "미니 타이머 열기" : "메인 창 열기",
-                Command = "Ctrl+Alt+End",
-                Enabled = false,
-                RunOnce = true,
-                Elevated = true
+                HotkeyChip = "Ctrl+Alt+End",
+                ShowDot = false,
+                Clickable = true,
+                OpensMainWindow = true
             });
         }
 
@@ -192,11 +192,11 @@ public class ShortcutHintWindow : Window
         {
             rows.Add(new ScheduleSettings
             {
-                TaskName = "창 · 알림 단축키",
+                Group = "창 · 알림 단축키",
                 Title = "종료 1분 전 연장 · 취소",
-                Command = "Ctrl+Alt+1·2·3",
-                Enabled = false,
-                RunOnce = false
+                HotkeyChip = "Ctrl+Alt+1·2·3",
+                ShowDot = false,
+                Clickable = false
             });
         }
 
@@ -250,7 +250,7 @@ public class ShortcutHintWindow : Window
         for (int index = 0; index < rows.Count; index++)
         {
             ScheduleSettings row = rows[index];
-            if (!string.Equals(currentGroup, row.TaskName, StringComparison.Ordinal))
+            if (!string.Equals(currentGroup, row.Group, StringComparison.Ordinal))
             {
                 if (currentGroup != null)
                 {
@@ -265,7 +265,7 @@ public class ShortcutHintWindow : Window
                     rowsPanel.Children.Add(separator);
                 }
 
-                currentGroup = row.TaskName;
+                currentGroup = row.Group;
                 TextBlock header = new TextBlock
                 {
                     Text = currentGroup,
@@ -370,7 +370,7 @@ public class ShortcutHintWindow : Window
             Background = Brushes.Transparent,
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(8, 4, 8, 4),
-            Cursor = row.RunOnce ? Cursors.Hand : Cursors.Arrow,
+            Cursor = row.Clickable ? Cursors.Hand : Cursors.Arrow,
             SnapsToDevicePixels = true
         };
 
@@ -379,11 +379,11 @@ public class ShortcutHintWindow : Window
         rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, SharedSizeGroup = "HoverShortcutKeyCol" });
 
-        if (row.Enabled)
+        if (row.ShowDot)
         {
-            bool emphasized = row.Repeating || row.ShowNotification;
+            bool emphasized = row.IsCurrent || row.IsAlwaysActive;
             Ellipse dot = ControlFactory.CreateDot(emphasized ? accentBrush : mutedBrush, 6);
-            dot.Opacity = row.Repeating ? 1 : row.ShowNotification ? 0.82 : 0.32;
+            dot.Opacity = row.IsCurrent ? 1 : row.IsAlwaysActive ? 0.82 : 0.32;
             dot.HorizontalAlignment = HorizontalAlignment.Left;
             dot.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(dot, 0);
@@ -395,8 +395,8 @@ public class ShortcutHintWindow : Window
             Text = row.Title,
             FontFamily = ControlFactory.BodyFontFamily,
             FontSize = 12,
-            FontWeight = row.Repeating ? FontWeights.SemiBold : FontWeights.Normal,
-            Foreground = row.Repeating || row.ShowNotification || row.RunOnce ? textBrush : mutedBrush,
+            FontWeight = row.IsCurrent ? FontWeights.SemiBold : FontWeights.Normal,
+            Foreground = row.IsCurrent || row.IsAlwaysActive || row.Clickable ? textBrush : mutedBrush,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 12, 0)
         };
@@ -406,7 +406,7 @@ public class ShortcutHintWindow : Window
         Border key = new Border
         {
             Background = keyBackgroundBrush,
-            BorderBrush = row.Repeating ? accentBrush : lineBrush,
+            BorderBrush = row.IsCurrent ? accentBrush : lineBrush,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(4),
             Padding = new Thickness(6, 2, 6, 2),
@@ -417,11 +417,11 @@ public class ShortcutHintWindow : Window
 
         TextBlock keyText = new TextBlock
         {
-            Text = row.Command,
+            Text = row.HotkeyChip,
             FontFamily = ControlFactory.BodyFontFamily,
             FontSize = 11,
-            FontWeight = row.Repeating ? FontWeights.SemiBold : FontWeights.Normal,
-            Foreground = row.Repeating ? textBrush : mutedBrush,
+            FontWeight = row.IsCurrent ? FontWeights.SemiBold : FontWeights.Normal,
+            Foreground = row.IsCurrent ? textBrush : mutedBrush,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
@@ -431,7 +431,7 @@ public class ShortcutHintWindow : Window
 
         rowBorder.Child = rowGrid;
 
-        if (row.RunOnce)
+        if (row.Clickable)
         {
             rowBorder.MouseEnter += (sender, e2) => rowBorder.Background = hoverBrush;
             rowBorder.MouseLeave += (sender, e2) => rowBorder.Background = Brushes.Transparent;
@@ -448,17 +448,17 @@ public class ShortcutHintWindow : Window
                     return;
                 }
 
-                if (!string.IsNullOrEmpty(row.Arguments))
+                if (!string.IsNullOrEmpty(row.PresetHotkey))
                 {
                     if (PresetChosen != null)
                     {
-                        PresetChosen.Invoke(row.Arguments);
+                        PresetChosen.Invoke(row.PresetHotkey);
                     }
 
                     return;
                 }
 
-                if (row.Elevated)
+                if (row.OpensMainWindow)
                 {
                     HideSafely();
                     if (Dismissed != null)

@@ -209,13 +209,13 @@ public class SpeakerSelectionDialog : Window {
             System.Collections.Generic.List<CacheItem> ordered = new System.Collections.Generic.List<CacheItem>();
             int i;
             for (i = 0; i < outputs.Count; i++) {
-                if (!AudioRouteResolver.IsMonitorAudio(outputs[i].Category)) {
+                if (!AudioRouteResolver.IsMonitorAudio(outputs[i].Name)) {
                     ordered.Add(outputs[i]);
                 }
             }
             int j;
             for (j = 0; j < outputs.Count; j++) {
-                if (AudioRouteResolver.IsMonitorAudio(outputs[j].Category)) {
+                if (AudioRouteResolver.IsMonitorAudio(outputs[j].Name)) {
                     ordered.Add(outputs[j]);
                 }
             }
@@ -225,8 +225,8 @@ public class SpeakerSelectionDialog : Window {
             int headsetIndex = -1;
             for (int k = 0; k < ordered.Count; k++) {
                 CacheItem device = ordered[k];
-                bool isMonitor = AudioRouteResolver.IsMonitorAudio(device.Category);
-                string label = string.IsNullOrWhiteSpace(device.Category) ? "오디오 출력 장치" : device.Category.Trim();
+                bool isMonitor = AudioRouteResolver.IsMonitorAudio(device.Name);
+                string label = string.IsNullOrWhiteSpace(device.Name) ? "오디오 출력 장치" : device.Name.Trim();
                 if (isMonitor) {
                     label += " · 모니터 오디오";
                 }
@@ -287,8 +287,8 @@ public class SpeakerSelectionDialog : Window {
             HeadsetDeviceKeyword = ((headset != null) ? AudioRouteResolver.GetDeviceKeyword(headset) : _settings.HeadsetDeviceKeyword)
         };
         CacheItem microphone = AudioRouteResolver.ResolveMicrophone(headset, _inputDevices, probe);
-        if (microphone != null && !string.IsNullOrWhiteSpace(microphone.Category)) {
-            _headsetHintText.Text = "FPS·보이스 분리 · 마이크 자동 연결: " + AudioRouteResolver.FormatDeviceName(microphone.Category, _settings);
+        if (microphone != null && !string.IsNullOrWhiteSpace(microphone.Name)) {
+            _headsetHintText.Text = "FPS·보이스 분리 · 마이크 자동 연결: " + AudioRouteResolver.FormatDeviceName(microphone.Name, _settings);
         } else {
             _headsetHintText.Text = "FPS 게임·디스코드 분리 · 발소리 프리셋 상시 활성";
         }
@@ -334,12 +334,12 @@ public class SpeakerSelectionDialog : Window {
         } finally {
             Cursor = previousCursor;
         }
-        if (LastResult != null && LastResult.IsEnabled) {
+        if (LastResult != null && LastResult.Succeeded) {
             DialogResult = true;
             Close();
             return;
         }
-        DialogHelper.ShowInputConfirm(this, (LastResult != null && !string.IsNullOrEmpty(LastResult.Notes)) ? LastResult.Notes : "오디오 장치 설정 적용 중 문제가 발생했습니다.", "설정 적용 확인");
+        DialogHelper.ShowInputConfirm(this, (LastResult != null && !string.IsNullOrEmpty(LastResult.Failures)) ? LastResult.Failures : "오디오 장치 설정 적용 중 문제가 발생했습니다.", "설정 적용 확인");
     }
 
     private void RefreshButton_Click(object sender, RoutedEventArgs e) {

@@ -100,11 +100,11 @@ public class TrayMenu : ContextMenuStrip
         bool hasMr4 = settings.SpeakerDeviceKeyword != null && settings.SpeakerDeviceKeyword.IndexOf("MR4", StringComparison.OrdinalIgnoreCase) >= 0;
         splitItem.Text = hasMr4 ? "출력 분리 · MR4 + 게임 헤드셋  (Ctrl+Alt+6)" : "출력 분리 · 스피커 + 게임 헤드셋  (Ctrl+Alt+6)";
         CacheKey route = AudioRouteResolver.Resolve(settings, true);
-        bool known = route.IsEnabled && !route.Compressed;
-        splitItem.Visible = joinItem.Visible = mergeItem.Visible = route.IsEnabled;
-        splitItem.Checked = known && route.Kind == SplitMode.Split;
-        joinItem.Checked = known && route.Kind == SplitMode.Join;
-        mergeItem.Checked = known && route.Kind == SplitMode.Merge;
+        bool known = route.DevicesFound && !route.ModeUnconfirmed;
+        splitItem.Visible = joinItem.Visible = mergeItem.Visible = route.DevicesFound;
+        splitItem.Checked = known && route.Mode == SplitMode.Split;
+        joinItem.Checked = known && route.Mode == SplitMode.Join;
+        mergeItem.Checked = known && route.Mode == SplitMode.Merge;
         UpdateTrayText(DateTime.Now);
     }
 

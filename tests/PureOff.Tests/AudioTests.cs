@@ -13,9 +13,9 @@ public class AudioTests
     private static List<CacheItem> Outputs()
     {
         return new List<CacheItem> {
-            new CacheItem { Id = MonitorId, Category = "LG ULTRAGEAR(NVIDIA High Definition Audio)" },
-            new CacheItem { Id = SpeakerId, Category = "스피커(Realtek(R) Audio)" },
-            new CacheItem { Id = HeadsetId, Category = "헤드폰(MCHOSE Headset)" }
+            new CacheItem { Id = MonitorId, Name = "LG ULTRAGEAR(NVIDIA High Definition Audio)" },
+            new CacheItem { Id = SpeakerId, Name = "스피커(Realtek(R) Audio)" },
+            new CacheItem { Id = HeadsetId, Name = "헤드폰(MCHOSE Headset)" }
         };
     }
 
@@ -34,7 +34,7 @@ public class AudioTests
     public void DevicesResolveBySavedIdThenKeywordAndHeadsetIsNeverTheSpeaker()
     {
         var settings = new AppSettings();
-        var inputs = new List<CacheItem> { new CacheItem { Id = "{0.0.1.00000000}.{44444444-4444-4444-4444-444444444444}", Category = "마이크(MCHOSE Headset)" } };
+        var inputs = new List<CacheItem> { new CacheItem { Id = "{0.0.1.00000000}.{44444444-4444-4444-4444-444444444444}", Name = "마이크(MCHOSE Headset)" } };
         CacheItem speaker, headset, microphone;
         AudioRouteResolver.ResolveDevices(settings, Outputs(), inputs, out speaker, out headset, out microphone);
         Assert.Equal(SpeakerId, speaker.Id);
@@ -51,7 +51,7 @@ public class AudioTests
 
         Assert.Null(AudioRouteResolver.ResolveMicrophone(null, inputs, settings));
         settings.HeadsetMicDeviceId = "{0.0.1.00000000}.{55555555-5555-5555-5555-555555555555}";
-        var savedMic = new CacheItem { Id = settings.HeadsetMicDeviceId, Category = "USB Mic" };
+        var savedMic = new CacheItem { Id = settings.HeadsetMicDeviceId, Name = "USB Mic" };
         inputs.Add(savedMic);
         Assert.Same(savedMic, AudioRouteResolver.ResolveMicrophone(headset, inputs, settings));
     }
@@ -59,12 +59,12 @@ public class AudioTests
     [Fact]
     public void KeywordsAndMonitorAudioAreReadFromTheName()
     {
-        Assert.Equal("Realtek(R) Audio", AudioRouteResolver.GetDeviceKeyword(new CacheItem { Category = " 스피커(Realtek(R) Audio) " }));
-        Assert.Equal("USB Speaker", AudioRouteResolver.GetDeviceKeyword(new CacheItem { Category = "USB Speaker" }));
+        Assert.Equal("Realtek(R) Audio", AudioRouteResolver.GetDeviceKeyword(new CacheItem { Name = " 스피커(Realtek(R) Audio) " }));
+        Assert.Equal("USB Speaker", AudioRouteResolver.GetDeviceKeyword(new CacheItem { Name = "USB Speaker" }));
         Assert.Equal(string.Empty, AudioRouteResolver.GetDeviceKeyword(null));
-        Assert.True(AudioRouteResolver.IsMonitorAudio(Outputs()[0].Category));
+        Assert.True(AudioRouteResolver.IsMonitorAudio(Outputs()[0].Name));
         Assert.True(AudioRouteResolver.IsMonitorAudio("DELL U2720Q(디스플레이 오디오)"));
-        Assert.False(AudioRouteResolver.IsMonitorAudio(Outputs()[1].Category));
+        Assert.False(AudioRouteResolver.IsMonitorAudio(Outputs()[1].Name));
     }
 
     [Fact]
@@ -83,8 +83,8 @@ public class AudioTests
         Assert.Equal(SplitMode.Join, AudioRouteResolver.ResolveRouteKind(MonitorId, speaker, speaker, SplitMode.Join, out unconfirmed));
         Assert.False(unconfirmed);
 
-        var split = new CacheKey { IsEnabled = true, Kind = SplitMode.Split };
-        var join = new CacheKey { IsEnabled = true, Kind = SplitMode.Join };
+        var split = new CacheKey { DevicesFound = true, Mode = SplitMode.Split };
+        var join = new CacheKey { DevicesFound = true, Mode = SplitMode.Join };
         Assert.NotEqual(split.ToKey(), join.ToKey());
     }
 
@@ -108,7 +108,7 @@ public class AudioTests
             var settings = new AppSettings { BoundMachineName = "OTHER-PC" };
             List<CacheItem> outputs = Outputs();
             OptionsHolder result = EqualizerApoSetup.ApplyDeviceSelection(settings, outputs[1], outputs[2], true, true, path, true);
-            Assert.True(result.IsEnabled);
+            Assert.True(result.Succeeded);
             AppSettings saved = SettingsStore.Load(path);
             Assert.Equal(SpeakerId, saved.SpeakerDeviceId);
             Assert.Equal(HeadsetId, saved.HeadsetDeviceId);

@@ -44,20 +44,20 @@ public class PeaceTests : IDisposable
 
         HotkeySettings config = ConfigStore.LoadConfiguration();
         Assert.True(config.Enabled);
-        Assert.Equal(6u, config.IntervalSeconds);
-        Assert.Equal(new[] { "일반", "발소리", "시네마_3" }, config.Exclusions.ConvertAll(e => e.Label).ToArray());
-        HotkeyEntry cinema = config.Exclusions[2];
-        Assert.Equal("시네마", cinema.Target);
-        Assert.Equal("Ctrl+Shift+0", cinema.Key);
-        Assert.Equal("스피커", cinema.Modifier);
-        Assert.Equal("헤드셋", config.Exclusions[1].Modifier);
-        Assert.True(config.Exclusions[0].IsMinimized);
-        Assert.True(config.Exclusions[1].IsActive);
+        Assert.Equal(6u, config.HotkeyModifiers);
+        Assert.Equal(new[] { "일반", "발소리", "시네마_3" }, config.HotkeyPresets.ConvertAll(e => e.PresetName).ToArray());
+        HotkeyEntry cinema = config.HotkeyPresets[2];
+        Assert.Equal("시네마", cinema.DisplayName);
+        Assert.Equal("Ctrl+Shift+0", cinema.HotkeyText);
+        Assert.Equal("스피커", cinema.Device);
+        Assert.Equal("헤드셋", config.HotkeyPresets[1].Device);
+        Assert.True(config.HotkeyPresets[0].IsSelected);
+        Assert.True(config.HotkeyPresets[1].AlwaysActive);
 
-        Assert.Equal(2, config.Entries.Count);
-        Assert.True(config.Entries[0].IsMinimized);
-        Assert.Equal("발소리", config.Entries[1].Label);
-        Assert.True(config.Entries[1].IsActive);
+        Assert.Equal(2, config.ActiveConfigurations.Count);
+        Assert.True(config.ActiveConfigurations[0].IsSelected);
+        Assert.Equal("발소리", config.ActiveConfigurations[1].PresetName);
+        Assert.True(config.ActiveConfigurations[1].AlwaysActive);
     }
 
     [Fact]
@@ -75,9 +75,9 @@ public class PeaceTests : IDisposable
         WritePresets();
         Write("peace.ini", "[General]\r\nOnOff=0\r\nSelected Configuration=일반\r\n", Encoding.UTF8);
         HotkeySettings config = ConfigStore.LoadConfiguration();
-        Assert.False(config.ShowPopup);
-        Assert.Empty(config.Entries);
-        Assert.Equal(3, config.Exclusions.Count);
+        Assert.False(config.EqualizerOn);
+        Assert.Empty(config.ActiveConfigurations);
+        Assert.Equal(3, config.HotkeyPresets.Count);
     }
 
     [Fact]
