@@ -16,21 +16,21 @@ using Microsoft.Win32;
 
 public partial class MainWindow : Window
 {
-    readonly SchedulerEngine appState;
+    readonly SchedulerEngine scheduler;
 
-    readonly SystemActionExecutor shellContext;
+    readonly SystemActionExecutor actionExecutor;
 
-    readonly WakeTimerGuard idleMonitor;
+    readonly WakeTimerGuard wakeGuard;
 
     readonly DispatcherTimer clockTimer;
 
-    readonly DispatcherTimer animationTimer;
+    readonly DispatcherTimer audioPresetTimer;
 
     readonly MiniTimerWindow miniTimer;
 
-    readonly TrayMenu powerService;
+    readonly TrayMenu trayMenu;
 
-    readonly TrayIconManager shellNotifier;
+    readonly TrayIconManager trayIcon;
 
     readonly NavItem[] navItems = new NavItem[5];
 
@@ -52,11 +52,11 @@ public partial class MainWindow : Window
 
     bool globalHotKeyRegistered;
 
-    bool isMinimizedToTray;
+    bool audioRouteHotKeysRegistered;
 
-    int activeTabIndex;
+    int splitPinQueued;
 
-    ToastWindow reservationState;
+    ToastWindow currentToast;
 
     bool exiting;
 
@@ -106,19 +106,19 @@ public partial class MainWindow : Window
 
     TextBlock argumentLabel;
 
-    TextBox nameTextBox;
+    TextBox targetTextBox;
 
     Button browseButton;
 
     StackPanel processRow;
 
-    ComboBox actionComboBox2;
+    ComboBox processComboBox;
 
     StackPanel argumentsRow;
 
     TextBox argumentsBox;
 
-    Level optionsHost;
+    Level selectedCondition;
 
     TextBox delayHoursBox;
 
@@ -132,29 +132,29 @@ public partial class MainWindow : Window
 
     ToggleButton pmButton;
 
-    TextBox labelTextBox;
+    TextBox clockHourBox;
 
-    TextBox intervalTextBox;
+    TextBox clockMinuteBox;
 
     TextBox timeSecondBox;
 
-    TextBox delayTextBox;
+    TextBox idleHourBox;
 
     TextBox idleMinuteBox;
 
-    TextBox pathTextBox;
+    TextBox usageHourBox;
 
-    TextBox commandTextBox;
+    TextBox usageMinuteBox;
 
-    CheckBox autoStartCheck;
+    CheckBox specificDateCheck;
 
     DatePicker datePicker;
 
-    Border listBorder;
+    Border messageBorder;
 
-    Ellipse listDot;
+    Ellipse messageDot;
 
-    TextBlock listTitle;
+    TextBlock messageText;
 
     Border emptyStateBox;
 
@@ -162,13 +162,13 @@ public partial class MainWindow : Window
 
     StackPanel listItemsPanel;
 
-    FixedDigitTextBlock countdownText;
+    FixedDigitTextBlock todayUsageText;
 
-    FixedDigitTextBlock elapsedText;
+    FixedDigitTextBlock sessionText;
 
-    FixedDigitTextBlock idleClock;
+    FixedDigitTextBlock idleText;
 
-    TextBlock audioText;
+    TextBlock wakeStatusText;
 
     TextBlock mediaGuardStatus;
 
@@ -178,33 +178,33 @@ public partial class MainWindow : Window
 
     FixedDigitTextBlock lastLaunchValue;
 
-    CheckBox autoStartCheck2;
+    CheckBox runAtStartupCheck;
 
-    CheckBox optionNotifyCheck;
+    CheckBox showMainAtStartupCheck;
 
     CheckBox applyDefaultSoundCheck;
 
     ComboBox hotkeyCombo;
 
-    CheckBox optionTopmostCheck;
+    CheckBox audioRouteHotKeysCheck;
 
     CheckBox autoApplyOutputCheck;
 
-    CheckBox optionMinimizeCheck;
+    CheckBox toggleSplitOnRepeatCheck;
 
     TextBlock audioRouteText;
 
     TextBox gameListTextBox;
 
-    CheckBox previewCheck;
+    CheckBox preExecutionAlertCheck;
 
     CheckBox confirmDialogCheck;
 
-    TextBox screenTimeoutTextBox;
+    TextBox confirmTimeoutBox;
 
     CheckBox preventIdleSleepCheck;
 
-    CheckBox screenSaverCheck;
+    CheckBox wakeFromSleepCheck;
 
     CheckBox mediaExcludeCheck;
 
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
 
     CheckBox allTaskbarsCheck;
 
-    CheckBox trayClosingCheck;
+    CheckBox timerWindowDefaultCheck;
 
     CheckBox globalHotkeyBox;
 
@@ -234,17 +234,17 @@ public partial class MainWindow : Window
 
     ToggleButton alwaysOnTopChip;
 
-    ToggleButton tabUsageToggle;
+    ToggleButton dayOfWeekChip;
 
     ToggleButton secondsChip;
 
     ComboBox fontComboBox;
 
-    ComboBox filterComboBox;
+    ComboBox fontSizeComboBox;
 
-    TextBlock sliderLabel;
+    TextBlock opacityLabel;
 
-    Slider volumeSlider;
+    Slider opacitySlider;
 
     FixedDigitTextBlock opacityValueText;
 
@@ -256,23 +256,23 @@ public partial class MainWindow : Window
 
     FixedDigitTextBlock clockDisplay;
 
-    Border bottomBorder;
+    Border previewSeparator;
 
     Grid contentGrid;
 
     string lastMiniKey = string.Empty;
 
-    bool isNavCollapsed;
+    bool sourceInitialized;
 
-    bool isHovering;
+    bool miniTimerOpenedWithoutSchedules;
 
-    bool isDirty;
+    bool miniTimerDismissed;
 
-    bool isClosing;
+    bool miniTimerAutoShown;
 
     int lastScheduleCount = -1;
 
-    Action onCompleted;
+    Action showRequested;
 
     static RoutedEventHandler cachedClickHandler;
 
@@ -280,19 +280,19 @@ public partial class MainWindow : Window
 
     static Predicate<ScheduleEntry> filterPredicate;
 
-    public Action OnCompleted
+    public Action ShowRequested
     {
         get
         {
-            return onCompleted;
+            return showRequested;
         }
         set
         {
-            onCompleted = value;
+            showRequested = value;
         }
     }
 
-    public MiniTimerWindow QuickPanel
+    public MiniTimerWindow MiniTimer
     {
         get
         {
@@ -306,9 +306,9 @@ public partial class MainWindow : Window
         int physicalLeft;
         int physicalTop;
         bool offScreen;
-        appState = engine;
-        shellContext = executor;
-        shellContext.Notifier = PostStatusMessage;
+        scheduler = engine;
+        actionExecutor = executor;
+        actionExecutor.Notifier = PostStatusMessage;
         Title = "PureOff Portable";
         Width = 920d;
         Height = 724d;
@@ -319,15 +319,15 @@ public partial class MainWindow : Window
         Icon = ControlFactory.CreateAppIconSource();
         ControlFactory.ConfigureWindow(this, true, 48d, false);
 
-        if (appState.Settings.HasSavedMainPos && AppSettings.IsValidPosition(appState.Settings.MainLeft, appState.Settings.MainTop))
+        if (scheduler.Settings.HasSavedMainPos && AppSettings.IsValidPosition(scheduler.Settings.MainLeft, scheduler.Settings.MainTop))
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
             workArea = SystemParameters.WorkArea;
-            physicalLeft = (int)Math.Round(appState.Settings.MainLeft);
-            physicalTop = (int)Math.Round(appState.Settings.MainTop);
-            offScreen = !appState.Settings.MainPosIsPhysical && workArea.Width > 0d && workArea.Height > 0d && (appState.Settings.MainLeft >= workArea.Right || appState.Settings.MainLeft < workArea.Left || appState.Settings.MainTop >= workArea.Bottom || appState.Settings.MainTop < workArea.Top) && NativeMethods.IsOnAnyScreen(physicalLeft, physicalTop, 920, 724);
+            physicalLeft = (int)Math.Round(scheduler.Settings.MainLeft);
+            physicalTop = (int)Math.Round(scheduler.Settings.MainTop);
+            offScreen = !scheduler.Settings.MainPosIsPhysical && workArea.Width > 0d && workArea.Height > 0d && (scheduler.Settings.MainLeft >= workArea.Right || scheduler.Settings.MainLeft < workArea.Left || scheduler.Settings.MainTop >= workArea.Bottom || scheduler.Settings.MainTop < workArea.Top) && NativeMethods.IsOnAnyScreen(physicalLeft, physicalTop, 920, 724);
 
-            if (appState.Settings.MainPosIsPhysical || offScreen)
+            if (scheduler.Settings.MainPosIsPhysical || offScreen)
             {
                 pendingPosition = true;
                 pendingLeft = physicalLeft;
@@ -337,51 +337,51 @@ public partial class MainWindow : Window
             }
             else
             {
-                Left = appState.Settings.MainLeft;
-                Top = appState.Settings.MainTop;
+                Left = scheduler.Settings.MainLeft;
+                Top = scheduler.Settings.MainTop;
 
                 if (ControlFactory.CenterWindow(this, true))
                 {
-                    appState.Settings.MainLeft = Left;
-                    appState.Settings.MainTop = Top;
+                    scheduler.Settings.MainLeft = Left;
+                    scheduler.Settings.MainTop = Top;
                 }
             }
         }
         else
         {
-            appState.Settings.HasSavedMainPos = false;
-            appState.Settings.MainPosIsPhysical = false;
+            scheduler.Settings.HasSavedMainPos = false;
+            scheduler.Settings.MainPosIsPhysical = false;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
         }
 
-        idleMonitor = new WakeTimerGuard(appState, !shellContext.DryRun);
-        idleMonitor.TimerFired += new EventHandler(OnRefreshRequested);
-        miniTimer = new MiniTimerWindow(appState, ActivateMainWindow, SaveSettings);
+        wakeGuard = new WakeTimerGuard(scheduler, !actionExecutor.DryRun);
+        wakeGuard.TimerFired += new EventHandler(OnRefreshRequested);
+        miniTimer = new MiniTimerWindow(scheduler, ActivateMainWindow, SaveSettings);
         miniTimer.HideRequested = HideMiniTimerOnActivity;
         miniTimer.SettingsApplied = OnSettingsReloaded;
         miniTimer.OutputModeChanged = RequestRouteSwitch;
         miniTimer.DeviceSelectRequested = PostRunSettingsDialog;
         miniTimer.SiteRequested = PostOpenSoundPresetsDialog;
-        powerService = new TrayMenu(appState);
-        shellNotifier = new TrayIconManager(appState);
+        trayMenu = new TrayMenu(scheduler);
+        trayIcon = new TrayIconManager(scheduler);
         BindControllerEvents();
-        shellNotifier.SetVisibilityMode(appState.Settings.ShowSystemTrayOnAllTaskbars);
+        trayIcon.SetVisibilityMode(scheduler.Settings.ShowSystemTrayOnAllTaskbars);
         BuildLayout();
         LoadSettingsToUi();
         SelectPage(0, false);
         RefreshMainView(DateTime.Now);
-        appState.ScheduleTriggered += new EventHandler<TaskExecutionEventArgs>(OnTaskStateChanged);
-        appState.PreAlertRaised += new EventHandler<TaskDueEventArgs>(OnDeviceChanged);
-        appState.ToastRequested += new EventHandler<TaskErrorEventArgs>(OnRouteChanged);
+        scheduler.ScheduleTriggered += new EventHandler<TaskExecutionEventArgs>(OnTaskStateChanged);
+        scheduler.PreAlertRaised += new EventHandler<TaskDueEventArgs>(OnDeviceChanged);
+        scheduler.ToastRequested += new EventHandler<TaskErrorEventArgs>(OnRouteChanged);
         SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(OnPowerModeChanged);
         clockTimer = new DispatcherTimer();
         clockTimer.Interval = TimeSpan.FromSeconds(1d);
         clockTimer.Tick += OnSessionRefresh;
         clockTimer.Start();
-        animationTimer = new DispatcherTimer();
-        animationTimer.Interval = TimeSpan.FromMilliseconds(220d);
-        animationTimer.Tick += OnAudioPresetTimer;
-        animationTimer.Start();
+        audioPresetTimer = new DispatcherTimer();
+        audioPresetTimer.Interval = TimeSpan.FromMilliseconds(220d);
+        audioPresetTimer.Tick += OnAudioPresetTimer;
+        audioPresetTimer.Start();
         SourceInitialized += new EventHandler(OnSourceInitialized);
         Loaded += new RoutedEventHandler(OnLocationChanged);
         StateChanged += new EventHandler(UpdateWindowChrome);
@@ -391,19 +391,19 @@ public partial class MainWindow : Window
 
     void BindControllerEvents()
     {
-        powerService.OpenRequested = PostActivateTimerView;
-        powerService.ViewRequested = PostRouteIndex;
-        powerService.MiniTimerRequested = PostToggleMiniWindow;
-        powerService.AudioModeRequested = PostSwitchRoute;
-        powerService.DevicePickRequested = PostStatusRefresh;
-        powerService.WebsiteRequested = PostOpenHelpDialog;
-        powerService.TrayOnAllToggled = PostRefreshWidget;
-        shellNotifier.LeftClickAction = PostToggleTimerView;
-        shellNotifier.DoubleClickAction = PostActivateWindow;
-        shellNotifier.RightClickAction = ReleasePowerRequest;
-        powerService.PasswordToggled = QueueRefresh;
-        powerService.PowerActionRequested = QueueShutdownAction;
-        powerService.ExitRequested = QueueStatusRefresh;
+        trayMenu.OpenRequested = PostActivateTimerView;
+        trayMenu.ViewRequested = PostRouteIndex;
+        trayMenu.MiniTimerRequested = PostToggleMiniWindow;
+        trayMenu.AudioModeRequested = PostSwitchRoute;
+        trayMenu.DevicePickRequested = PostStatusRefresh;
+        trayMenu.WebsiteRequested = PostOpenHelpDialog;
+        trayMenu.TrayOnAllToggled = PostRefreshWidget;
+        trayIcon.LeftClickAction = PostToggleTimerView;
+        trayIcon.DoubleClickAction = PostActivateWindow;
+        trayIcon.RightClickAction = ReleasePowerRequest;
+        trayMenu.PasswordToggled = QueueRefresh;
+        trayMenu.PowerActionRequested = QueueShutdownAction;
+        trayMenu.ExitRequested = QueueStatusRefresh;
     }
 
     void BuildLayout()
@@ -696,7 +696,7 @@ public partial class MainWindow : Window
 
         guideButton.ToolTip = "공식 배포 사이트의 활용 가이드 문서를 기본 브라우저에서 엽니다";
         WindowChrome.SetIsHitTestVisibleInChrome(guideButton, true);
-        guideButton.Click += delegate { OpenBrowser(SiteLinks.GetGuidesUrl(appState.Settings)); };
+        guideButton.Click += delegate { OpenBrowser(SiteLinks.GetGuidesUrl(scheduler.Settings)); };
         Grid.SetColumn(guideButton, 0);
         Button aboutButton = ControlFactory.CreateGhostButton("후원 · 정보", 0.0, 28.0);
 

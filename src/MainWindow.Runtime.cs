@@ -17,8 +17,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        AppSettings settings = appState.Settings;
-        ScheduleCandidate next = appState.GetNextSchedule(now);
+        AppSettings settings = scheduler.Settings;
+        ScheduleCandidate next = scheduler.GetNextSchedule(now);
         bool counting = next != null && next.IsDue;
         SolidColorBrush background;
         SolidColorBrush border;
@@ -35,9 +35,9 @@ public partial class MainWindow : Window
         bool clarity = settings.TimerThemeIndex == 1;
         clockBorder.Background = background;
         clockBorder.BorderBrush = border;
-        if (bottomBorder != null)
+        if (previewSeparator != null)
         {
-            bottomBorder.Background = border;
+            previewSeparator.Background = border;
         }
         clockBorder.Opacity = Opacity < 0.01 ? 1.0 : Math.Max(0.35, Math.Min(1.0, settings.WindowOpacityPercent / 100.0));
         TextOptions.SetTextRenderingMode(clockBorder, clarity ? TextRenderingMode.ClearType : TextRenderingMode.Grayscale);
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            ScheduleCandidate nextRepeat = appState.GetNearestAutoEnableSchedule(now);
+            ScheduleCandidate nextRepeat = scheduler.GetNearestAutoEnableSchedule(now);
             if (nextRepeat != null && nextRepeat.LastRunTime.HasValue)
             {
                 DateTime reactivateAt = nextRepeat.LastRunTime.Value;
@@ -98,13 +98,13 @@ public partial class MainWindow : Window
             clockDisplay.Text = settings.ShowSeconds ? "00:00:00" : "00:00";
         }
 
-        if (contentGrid != null && bottomBorder != null)
+        if (contentGrid != null && previewSeparator != null)
         {
             if (!settings.ShowSoundPresetsOnMiniTimer)
             {
                 if (contentGrid.Visibility != Visibility.Collapsed)
                 {
-                    bottomBorder.Visibility = Visibility.Collapsed;
+                    previewSeparator.Visibility = Visibility.Collapsed;
                     contentGrid.Visibility = Visibility.Collapsed;
                     contentGrid.Children.Clear();
                 }
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
             {
                 lastMiniKey = signature;
                 bool panelShown = MiniTimerWindow.BuildSoundPanel(contentGrid, hotkeys, routeKey, settings.TimerThemeIndex, true);
-                bottomBorder.Visibility = panelShown ? Visibility.Visible : Visibility.Collapsed;
+                previewSeparator.Visibility = panelShown ? Visibility.Visible : Visibility.Collapsed;
                 contentGrid.Visibility = panelShown ? Visibility.Visible : Visibility.Collapsed;
             }
         }
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
 
     public void OnMidnightTick()
     {
-        isDirty = false;
+        miniTimerDismissed = false;
         RefreshMainView(DateTime.Now);
     }
 
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
 
         try
         {
-            CacheKey diagnostics = AudioRouteResolver.Resolve(appState.Settings, false);
+            CacheKey diagnostics = AudioRouteResolver.Resolve(scheduler.Settings, false);
             if (diagnostics != null && diagnostics.DevicesFound)
             {
                 audioRouteText.Text = string.Format("스피커: {0}  ·  헤드셋: {1}",
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
             return false;
         }
 
-        var wizard = new SpeakerSelectionDialog(IsVisible ? this : null, appState.Settings, later);
+        var wizard = new SpeakerSelectionDialog(IsVisible ? this : null, scheduler.Settings, later);
         bool? dialogResult = wizard.ShowDialog();
         bool result = dialogResult == true;
         if (result)
@@ -199,26 +199,26 @@ public partial class MainWindow : Window
             {
                 var closedHandler = new ToastClosedHandler();
                 closedHandler.host = this;
-                if (reservationState != null)
+                if (currentToast != null)
                 {
                     try
                     {
-                        reservationState.Dismiss();
+                        currentToast.Dismiss();
                     }
                     catch
                     {
                     }
 
-                    reservationState = null;
+                    currentToast = null;
                 }
 
                 closedHandler.toast = new ToastWindow("스피커 · 헤드셋 환경 설정 완료",
                                                       wizard.LastResult.RestartNotice,
-                                                      appState.Settings.TranslucentToast,
+                                                      scheduler.Settings.TranslucentToast,
                                                       new Action(ActivateMainWindow),
                                                       4);
                 closedHandler.toast.Closed += closedHandler.OnToastClosed;
-                reservationState = closedHandler.toast;
+                currentToast = closedHandler.toast;
                 closedHandler.toast.Show();
             }
         }
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
     private int CountEnabledSchedules()
     {
         int count = 0;
-        List<ScheduleEntry> schedules = appState.Settings.Schedules;
+        List<ScheduleEntry> schedules = scheduler.Settings.Schedules;
         for (int i = 0; i < schedules.Count; i++)
         {
             if (schedules[i] != null && schedules[i].Enabled)
@@ -242,23 +242,23 @@ public partial class MainWindow : Window
 
     private void UpdateMiniTimerVisibility(int activeSchedules)
     {
-        if (exiting || !isNavCollapsed)
+        if (exiting || !sourceInitialized)
         {
             return;
         }
 
         if (lastScheduleCount >= 0 && activeSchedules > lastScheduleCount)
         {
-            isDirty = false;
+            miniTimerDismissed = false;
         }
 
         lastScheduleCount = activeSchedules;
         if (activeSchedules <= 0)
         {
-            isDirty = false;
-            if (isClosing && !isHovering && !appState.Settings.UseTimerWindowAsDefault)
+            miniTimerDismissed = false;
+            if (miniTimerAutoShown && !miniTimerOpenedWithoutSchedules && !scheduler.Settings.UseTimerWindowAsDefault)
             {
-                isClosing = false;
+                miniTimerAutoShown = false;
                 if (miniTimer.IsVisible)
                 {
                     miniTimer.Hide();
@@ -267,21 +267,21 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (appState.Settings.AlwaysShowMiniTimerWhenActive && !isDirty && !miniTimer.IsVisible)
+        if (scheduler.Settings.AlwaysShowMiniTimerWhenActive && !miniTimerDismissed && !miniTimer.IsVisible)
         {
-            isClosing = true;
+            miniTimerAutoShown = true;
             miniTimer.ShowMiniTimer(false);
         }
     }
 
     private void RefreshMainView(DateTime now)
     {
-        idleMonitor.Reevaluate(now, false);
-        AppSettings settings = appState.Settings;
+        wakeGuard.Reevaluate(now, false);
+        AppSettings settings = scheduler.Settings;
         lockStatusPanel.Visibility = settings.IsPasswordLocked ? Visibility.Visible : Visibility.Collapsed;
         lockButton.Content = settings.IsPasswordLocked ? "잠금 해제" : "잠금 설정";
 
-        List<ScheduleCandidate> candidates = appState.GetTimingSnapshot(now);
+        List<ScheduleCandidate> candidates = scheduler.GetTimingSnapshot(now);
         int enabledCount = 0;
         for (int i = 0; i < candidates.Count; i++)
         {
@@ -296,8 +296,8 @@ public partial class MainWindow : Window
             navItems[1].SubtitleText.Text = enabledCount.ToString();
         }
 
-        ScheduleCandidate next = appState.GetNextSchedule(now);
-        string powerSummary = idleMonitor.GetPowerStatusSummary();
+        ScheduleCandidate next = scheduler.GetNextSchedule(now);
+        string powerSummary = wakeGuard.GetPowerStatusSummary();
         dateText.Text = powerSummary ?? string.Empty;
         if (next != null && next.IsDue)
         {
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            ScheduleCandidate nextRepeat = appState.GetNearestAutoEnableSchedule(now);
+            ScheduleCandidate nextRepeat = scheduler.GetNearestAutoEnableSchedule(now);
             string meridiem = now.Hour < 12 ? "오전" : "오후";
             int hour12 = now.Hour % 12;
             if (hour12 == 0)
@@ -331,7 +331,7 @@ public partial class MainWindow : Window
             }
         }
 
-        if (optionsHost == Level.Low)
+        if (selectedCondition == Level.Low)
         {
             UpdateScheduleStatus();
         }
@@ -339,10 +339,10 @@ public partial class MainWindow : Window
         RefreshScheduleList(candidates);
         long idleSeconds = NativeMethods.GetIdleSeconds();
         bool mediaActive = NativeMethods.IsSystemRequired();
-        countdownText.Text = ScheduleFormatter.FormatClock(settings.Stats.TodayUsageSeconds, true);
-        elapsedText.Text = ScheduleFormatter.FormatClock(settings.Stats.CurrentSessionSeconds, true);
-        idleClock.Text = ScheduleFormatter.FormatClock(idleSeconds, true);
-        audioText.Text = idleMonitor.GetWakeStatusText();
+        todayUsageText.Text = ScheduleFormatter.FormatClock(settings.Stats.TodayUsageSeconds, true);
+        sessionText.Text = ScheduleFormatter.FormatClock(settings.Stats.CurrentSessionSeconds, true);
+        idleText.Text = ScheduleFormatter.FormatClock(idleSeconds, true);
+        wakeStatusText.Text = wakeGuard.GetWakeStatusText();
         mediaGuardStatus.Text = mediaActive ? "활성 · 미디어 재생 또는 화면 유지 중" : "없음 · 일반 대기 상태";
         launchCountValue.Text = string.Format("{0}회", settings.Stats.TodayRunCount);
         sleepCountDisplay.Text = string.Format("{0}회", settings.Stats.TodaySleepCount);
@@ -353,7 +353,7 @@ public partial class MainWindow : Window
         RefreshClockDisplay(now);
         UpdateMiniTimerVisibility(enabledCount);
         miniTimer.UpdateDisplay(now);
-        powerService.UpdateTrayText(now);
+        trayMenu.UpdateTrayText(now);
     }
 
     private void OnRouteChanged(object sender, TaskErrorEventArgs e)
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
     private void StartQuickTimer()
     {
         DateTime now = DateTime.Now;
-        ScheduleCandidate next = appState.GetNextSchedule(now);
+        ScheduleCandidate next = scheduler.GetNextSchedule(now);
         ScheduleEntry entry = next != null && next.Item != null
                               ? next.Item.Clone()
                               : new ScheduleEntry { Task = PowerAction.Shutdown, Condition = Level.Medium, Repeat = Phase.Middle };
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
         opener.isPreview = isPreview;
         opener.host = this;
         CloseQuickTask();
-        opener.handle = new ReminderWindow(appState, opener.schedule, seconds, dueAt, opener.isPreview, opener.HandlePreviewAction);
+        opener.handle = new ReminderWindow(scheduler, opener.schedule, seconds, dueAt, opener.isPreview, opener.HandlePreviewAction);
         opener.handle.Closed += opener.OnPreviewClosed;
         quickTaskWindow = opener.handle;
         opener.handle.Show();
@@ -420,8 +420,8 @@ public partial class MainWindow : Window
         long idleSeconds = NativeMethods.GetIdleSeconds();
         bool powerAction = action == PowerAction.Shutdown || action == PowerAction.Restart || action == PowerAction.Hibernate;
         bool missedWhileOff = !manual && overdueSeconds > 300L;
-        bool unattended = !manual && !missedWhileOff && idleMonitor.IsWithinScheduleWindow(now, 120) &&
-                          (idleSeconds >= 15L || idleMonitor.IsWithinActivityWindow(now, 120));
+        bool unattended = !manual && !missedWhileOff && wakeGuard.IsWithinScheduleWindow(now, 120) &&
+                          (idleSeconds >= 15L || wakeGuard.IsWithinActivityWindow(now, 120));
         bool longIdle = !manual && !missedWhileOff && idleSeconds >= 120L;
         bool confirm;
         if (unattended)
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            confirm = appState.Settings.ConfirmBeforeShutdownOrRestart && powerAction;
+            confirm = scheduler.Settings.ConfirmBeforeShutdownOrRestart && powerAction;
         }
 
         if (confirm && confirmOpen)
@@ -453,10 +453,10 @@ public partial class MainWindow : Window
             try
             {
                 int timeoutSeconds = missedWhileOff
-                                     ? Math.Max(30, appState.Settings.ConfirmTimeoutSeconds)
-                                     : (manual ? Math.Min(15, appState.Settings.ConfirmTimeoutSeconds) : appState.Settings.ConfirmTimeoutSeconds);
+                                     ? Math.Max(30, scheduler.Settings.ConfirmTimeoutSeconds)
+                                     : (manual ? Math.Min(15, scheduler.Settings.ConfirmTimeoutSeconds) : scheduler.Settings.ConfirmTimeoutSeconds);
                 string reason = missedWhileOff ? "절전 또는 전원 차단 중에 예정 시각이 경과한 예약 작업입니다." : null;
-                var confirmWindow = new TaskRunConfirmWindow(action, timeoutSeconds, appState.Settings, reason, !manual);
+                var confirmWindow = new TaskRunConfirmWindow(action, timeoutSeconds, scheduler.Settings, reason, !manual);
                 if (IsVisible && WindowState != WindowState.Minimized && NativeMethods.GetForegroundBlockState() == 0)
                 {
                     confirmWindow.Owner = this;
@@ -483,8 +483,8 @@ public partial class MainWindow : Window
 
                     DateTime postponedAt = DateTime.Now;
                     ScheduleEntry postponed = entry ?? new ScheduleEntry { Task = action, TaskParam = taskParam, TaskArgs = taskArgs };
-                    appState.BeginShortSchedule(postponed, delaySeconds, postponedAt);
-                    idleMonitor.Reevaluate(postponedAt, true);
+                    scheduler.BeginShortSchedule(postponed, delaySeconds, postponedAt);
+                    wakeGuard.Reevaluate(postponedAt, true);
                     SaveSettings();
                     RefreshMainView(postponedAt);
                     return;
@@ -498,7 +498,7 @@ public partial class MainWindow : Window
 
         bool silent = !manual && (unattended || longIdle);
         SaveSettings();
-        TaskRegistration outcome = shellContext.Execute(action, taskParam, taskArgs, appState.Settings, silent);
+        TaskRegistration outcome = actionExecutor.Execute(action, taskParam, taskArgs, scheduler.Settings, silent);
         RefreshMainView(DateTime.Now);
         if (!outcome.Enabled && manual)
         {
@@ -508,15 +508,15 @@ public partial class MainWindow : Window
 
     private void ToggleLock()
     {
-        if (appState.Settings.IsPasswordLocked)
+        if (scheduler.Settings.IsPasswordLocked)
         {
-            var dialog = new PasswordPromptWindow(appState.Settings,
+            var dialog = new PasswordPromptWindow(scheduler.Settings,
                                                   "잠금 보호를 해제하려면 비밀번호를 입력하세요");
             if (IsVisible) dialog.Owner = this;
             bool? result = dialog.ShowDialog();
             if (result == true)
             {
-                SettingsStore.RemovePassword(appState.Settings);
+                SettingsStore.RemovePassword(scheduler.Settings);
                 SaveSettings();
                 RefreshMainView(DateTime.Now);
                 DialogHelper.ShowNotice(this, "비밀번호 잠금 보호가 해제되었습니다", "잠금 해제");
@@ -529,7 +529,7 @@ public partial class MainWindow : Window
         bool? setupResult = setup.ShowDialog();
         if (setupResult == true)
         {
-            SettingsStore.SetPassword(appState.Settings, setup.NewPassword);
+            SettingsStore.SetPassword(scheduler.Settings, setup.NewPassword);
             SaveSettings();
             RefreshMainView(DateTime.Now);
         }
@@ -539,12 +539,12 @@ public partial class MainWindow : Window
 
     private bool EnsureUnlocked()
     {
-        if (!appState.Settings.IsPasswordLocked)
+        if (!scheduler.Settings.IsPasswordLocked)
         {
             return true;
         }
 
-        var dialog = new PasswordPromptWindow(appState.Settings,
+        var dialog = new PasswordPromptWindow(scheduler.Settings,
                                               "잠금 보호 중입니다. 설정을 변경하려면 비밀번호를 입력하세요");
         if (IsVisible) dialog.Owner = this;
         bool? dialogResult = dialog.ShowDialog();
@@ -555,9 +555,9 @@ public partial class MainWindow : Window
 
     public void ActivateTimerView()
     {
-        if (appState.Settings.UseTimerWindowAsDefault)
+        if (scheduler.Settings.UseTimerWindowAsDefault)
         {
-            isDirty = false;
+            miniTimerDismissed = false;
             miniTimer.ApplyAppearance();
             miniTimer.UpdateDisplay(DateTime.Now);
             miniTimer.ShowMiniTimer(true);
@@ -588,10 +588,10 @@ public partial class MainWindow : Window
                 return;
             }
 
-            appState.Settings.HasSavedMainPos = true;
-            appState.Settings.MainPosIsPhysical = false;
-            appState.Settings.MainLeft = Left;
-            appState.Settings.MainTop = Top;
+            scheduler.Settings.HasSavedMainPos = true;
+            scheduler.Settings.MainPosIsPhysical = false;
+            scheduler.Settings.MainLeft = Left;
+            scheduler.Settings.MainTop = Top;
         }
     }
 
@@ -634,11 +634,11 @@ public partial class MainWindow : Window
         int activeSchedules = CountEnabledSchedules();
         if (activeSchedules > 0)
         {
-            isDirty = true;
+            miniTimerDismissed = true;
         }
 
-        isHovering = false;
-        isClosing = false;
+        miniTimerOpenedWithoutSchedules = false;
+        miniTimerAutoShown = false;
         if (miniTimer.IsVisible)
         {
             miniTimer.Hide();
@@ -654,10 +654,10 @@ public partial class MainWindow : Window
         }
 
         int activeSchedules = CountEnabledSchedules();
-        isDirty = false;
+        miniTimerDismissed = false;
         if (activeSchedules <= 0)
         {
-            isHovering = true;
+            miniTimerOpenedWithoutSchedules = true;
         }
 
         miniTimer.ApplyAppearance();
@@ -685,7 +685,7 @@ public partial class MainWindow : Window
             SaveMainPosition(false);
         }
 
-        isNavCollapsed = true;
+        sourceInitialized = true;
         UpdateMiniTimerVisibility(CountEnabledSchedules());
     }
 
@@ -727,12 +727,12 @@ public partial class MainWindow : Window
 
     private void QueueAudioRouteRefresh()
     {
-        if (exiting || appState.Settings.DesiredAudioRouteMode != SplitMode.Split)
+        if (exiting || scheduler.Settings.DesiredAudioRouteMode != SplitMode.Split)
         {
             return;
         }
 
-        if (Interlocked.CompareExchange(ref activeTabIndex, 1, 0) != 0)
+        if (Interlocked.CompareExchange(ref splitPinQueued, 1, 0) != 0)
         {
             return;
         }
@@ -752,9 +752,9 @@ public partial class MainWindow : Window
 
         handler.route = mode;
 
-        if (isRepeatClick && appState.Settings.ToggleSplitOnRepeatRouteHotKey && mode != SplitMode.Split)
+        if (isRepeatClick && scheduler.Settings.ToggleSplitOnRepeatRouteHotKey && mode != SplitMode.Split)
         {
-            CacheKey diag = AudioRouteResolver.Resolve(appState.Settings, false);
+            CacheKey diag = AudioRouteResolver.Resolve(scheduler.Settings, false);
             if (!diag.ModeUnconfirmed && diag.Mode == mode)
             {
                 handler.route = SplitMode.Split;
@@ -779,7 +779,7 @@ public partial class MainWindow : Window
             globalHotKeyRegistered = false;
         }
 
-        if (isMinimizedToTray)
+        if (audioRouteHotKeysRegistered)
         {
             NativeMethods.UnregisterHotKey(hwnd, 20576);
             NativeMethods.UnregisterHotKey(hwnd, 20577);
@@ -787,27 +787,27 @@ public partial class MainWindow : Window
             NativeMethods.UnregisterHotKey(hwnd, 20579);
             NativeMethods.UnregisterHotKey(hwnd, 20580);
             NativeMethods.UnregisterHotKey(hwnd, 20581);
-            isMinimizedToTray = false;
+            audioRouteHotKeysRegistered = false;
         }
 
-        if (appState.Settings.UseGlobalHotKey)
+        if (scheduler.Settings.UseGlobalHotKey)
         {
             globalHotKeyRegistered = NativeMethods.RegisterHotKey(hwnd, 20559, 3u, 0x23u);
         }
 
-        if (appState.Settings.UseAudioRouteHotKeys)
+        if (scheduler.Settings.UseAudioRouteHotKeys)
         {
             uint modifiers = 3u;
-            bool purePlay = NativeMethods.RegisterHotKey(hwnd, 20576, modifiers, 0x36u);
+            bool splitKeyRegistered = NativeMethods.RegisterHotKey(hwnd, 20576, modifiers, 0x36u);
             NativeMethods.RegisterHotKey(hwnd, 20577, modifiers, 0x66u);
 
-            bool splitMode = NativeMethods.RegisterHotKey(hwnd, 20578, modifiers, 0x37u);
+            bool headsetKeyRegistered = NativeMethods.RegisterHotKey(hwnd, 20578, modifiers, 0x37u);
             NativeMethods.RegisterHotKey(hwnd, 20579, modifiers, 0x67u);
 
-            bool video = NativeMethods.RegisterHotKey(hwnd, 20580, modifiers, 0x38u);
+            bool speakerKeyRegistered = NativeMethods.RegisterHotKey(hwnd, 20580, modifiers, 0x38u);
             NativeMethods.RegisterHotKey(hwnd, 20581, modifiers, 0x68u);
 
-            isMinimizedToTray = purePlay || splitMode || video;
+            audioRouteHotKeysRegistered = splitKeyRegistered || headsetKeyRegistered || speakerKeyRegistered;
         }
     }
 
@@ -861,7 +861,7 @@ public partial class MainWindow : Window
         }
         else if (NativeMethods.ShowInstanceMessageId != 0u && msg == (int)NativeMethods.ShowInstanceMessageId)
         {
-            Action toggleFromSecond = OnCompleted;
+            Action toggleFromSecond = ShowRequested;
             if (toggleFromSecond != null)
             {
                 toggleFromSecond();
@@ -878,12 +878,12 @@ public partial class MainWindow : Window
             int reason = wParam.ToInt32();
             if (reason == 4)
             {
-                idleMonitor.RequestWakeAt(DateTime.Now);
+                wakeGuard.RequestWakeAt(DateTime.Now);
             }
             else if (reason == 18 || reason == 7)
             {
                 bool automaticResume = reason == 18;
-                idleMonitor.NoteActivity(DateTime.Now, automaticResume);
+                wakeGuard.NoteActivity(DateTime.Now, automaticResume);
 
                 Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(RefreshOnTick));
             }
@@ -908,7 +908,7 @@ public partial class MainWindow : Window
         DateTime now = DateTime.Now;
         clockTimer.Stop();
         clockTimer.Start();
-        appState.AdvanceOneSecond(now, SaveSettings);
+        scheduler.AdvanceOneSecond(now, SaveSettings);
         RefreshMainView(now);
     }
 
@@ -943,10 +943,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        appState.Settings.HasSavedMainPos = true;
-        appState.Settings.MainPosIsPhysical = true;
-        appState.Settings.MainLeft = left;
-        appState.Settings.MainTop = top;
+        scheduler.Settings.HasSavedMainPos = true;
+        scheduler.Settings.MainPosIsPhysical = true;
+        scheduler.Settings.MainLeft = left;
+        scheduler.Settings.MainTop = top;
         if (persist)
         {
             SaveSettings();
@@ -978,8 +978,8 @@ public partial class MainWindow : Window
         if (e.Mode == PowerModes.Suspend)
         {
             DateTime now = DateTime.Now;
-            appState.MarkPowerResume(now);
-            idleMonitor.RequestWakeAt(now);
+            scheduler.MarkPowerResume(now);
+            wakeGuard.RequestWakeAt(now);
             SaveSettings();
             return;
         }
@@ -1010,9 +1010,9 @@ public partial class MainWindow : Window
 
     public void ExitApplication()
     {
-        if (appState.Settings.IsPasswordLocked)
+        if (scheduler.Settings.IsPasswordLocked)
         {
-            var dialog = new PasswordPromptWindow(appState.Settings,
+            var dialog = new PasswordPromptWindow(scheduler.Settings,
                                                   "잠금 보호 상태에서 프로그램을 종료하려면 비밀번호가 필요합니다");
             if (IsVisible) dialog.Owner = this;
             bool? dialogResult = dialog.ShowDialog();
@@ -1036,10 +1036,10 @@ public partial class MainWindow : Window
     private void ReleaseResources()
     {
         clockTimer.Stop();
-        animationTimer.Stop();
+        audioPresetTimer.Stop();
         SystemEvents.PowerModeChanged -= OnPowerModeChanged;
-        idleMonitor.TimerFired -= OnRefreshRequested;
-        idleMonitor.Dispose();
+        wakeGuard.TimerFired -= OnRefreshRequested;
+        wakeGuard.Dispose();
         NativeMethods.ResetExecutionState();
 
         if (hwndSource != null && globalHotKeyRegistered)
@@ -1048,7 +1048,7 @@ public partial class MainWindow : Window
             globalHotKeyRegistered = false;
         }
 
-        if (hwndSource != null && isMinimizedToTray)
+        if (hwndSource != null && audioRouteHotKeysRegistered)
         {
             NativeMethods.UnregisterHotKey(hwndSource.Handle, 20576);
             NativeMethods.UnregisterHotKey(hwndSource.Handle, 20577);
@@ -1056,20 +1056,20 @@ public partial class MainWindow : Window
             NativeMethods.UnregisterHotKey(hwndSource.Handle, 20579);
             NativeMethods.UnregisterHotKey(hwndSource.Handle, 20580);
             NativeMethods.UnregisterHotKey(hwndSource.Handle, 20581);
-            isMinimizedToTray = false;
+            audioRouteHotKeysRegistered = false;
         }
 
-        if (reservationState != null)
+        if (currentToast != null)
         {
             try
             {
-                reservationState.Dismiss();
+                currentToast.Dismiss();
             }
             catch
             {
             }
 
-            reservationState = null;
+            currentToast = null;
         }
 
         CloseQuickTask();
@@ -1082,13 +1082,13 @@ public partial class MainWindow : Window
         {
         }
 
-        powerService.Dispose();
-        shellNotifier.Dispose();
+        trayMenu.Dispose();
+        trayIcon.Dispose();
     }
 
     public void ShowSoundPresetsDialog()
     {
-        var dialog = new AboutWindow(IsVisible ? this : null, appState.Settings, new Action(SaveSettings));
+        var dialog = new AboutWindow(IsVisible ? this : null, scheduler.Settings, new Action(SaveSettings));
         dialog.ShowDialog();
     }
 
@@ -1105,7 +1105,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            SettingsStore.Save(appState.Settings, null);
+            SettingsStore.Save(scheduler.Settings, null);
         }
         catch
         {
@@ -1144,14 +1144,14 @@ public partial class MainWindow : Window
     private void OnSessionRefresh(object sender, EventArgs e)
     {
         DateTime now = DateTime.Now;
-        appState.AdvanceOneSecond(now, SaveSettings);
+        scheduler.AdvanceOneSecond(now, SaveSettings);
         RefreshMainView(now);
         QueueAudioRouteRefresh();
     }
 
     private void OnAudioPresetTimer(object sender, EventArgs e)
     {
-        if (exiting || !appState.Settings.ShowSoundPresetsOnMiniTimer)
+        if (exiting || !scheduler.Settings.ShowSoundPresetsOnMiniTimer)
         {
             return;
         }

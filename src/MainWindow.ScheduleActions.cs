@@ -28,7 +28,7 @@ public partial class MainWindow
                 }
                 List<string> names = new List<string>(seen);
                 names.Sort(StringComparer.OrdinalIgnoreCase);
-                actionComboBox2.ItemsSource = names;
+                processComboBox.ItemsSource = names;
             }
             catch { }
         }
@@ -37,21 +37,21 @@ public partial class MainWindow
         {
             Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog { Title = "대상 실행 파일 선택", Filter = "프로그램 파일 (*.exe;*.bat;*.cmd;*.com)|*.exe;*.bat;*.cmd;*.com|모든 파일 (*.*)|*.*" };
             bool? result = dialog.ShowDialog(this);
-            if (result == true) nameTextBox.Text = dialog.FileName;
+            if (result == true) targetTextBox.Text = dialog.FileName;
         }
 
         private bool TryBuildSchedule(Phase repeat, int weeklyMask, int monthlyDay, out ScheduleEntry draft, out string error)
         {
             draft = null; error = string.Empty;
             PowerAction draftTask = GetSelectedAction();
-            string targetText = (nameTextBox.Text ?? string.Empty).Trim();
+            string targetText = (targetTextBox.Text ?? string.Empty).Trim();
             string argsText = (argumentsBox.Text ?? string.Empty).Trim();
             if (draftTask == PowerAction.Cancel || draftTask == PowerAction.Abort || draftTask == PowerAction.Custom)
             {
                 if (string.IsNullOrWhiteSpace(targetText)) { error = "대상 프로그램 이름 또는 경로를 입력해 주세요"; return false; }
             }
-            ScheduleEntry item = new ScheduleEntry { Task = draftTask, TaskParam = targetText, TaskArgs = argsText, Repeat = repeat, WeeklyDaysMask = weeklyMask, MonthlyDay = monthlyDay, LimitToSpecificDate = autoStartCheck.IsChecked == true, SpecificDateIso = (datePicker.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd") };
-            if (optionsHost == Level.Low)
+            ScheduleEntry item = new ScheduleEntry { Task = draftTask, TaskParam = targetText, TaskArgs = argsText, Repeat = repeat, WeeklyDaysMask = weeklyMask, MonthlyDay = monthlyDay, LimitToSpecificDate = specificDateCheck.IsChecked == true, SpecificDateIso = (datePicker.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd") };
+            if (selectedCondition == Level.Low)
             {
                 item.Condition = Level.Low;
                 item.Hours = ControlFactory.ReadIntOrDefault(delayHoursBox, 0, 999, 0);
@@ -61,20 +61,20 @@ public partial class MainWindow
                 if (total <= 0) { error = "지정 시간은 최소 1초 이상이어야 합니다"; return false; }
                 if (repeat != Phase.Initial && total < 60) { error = "반복 예약의 카운트다운 간격은 최소 1분 이상이어야 합니다"; return false; }
             }
-            else if (optionsHost == Level.Medium)
+            else if (selectedCondition == Level.Medium)
             {
                 item.Condition = Level.Medium;
-                int pickedHour = ControlFactory.ReadIntOrDefault(labelTextBox, 1, 12, 12);
+                int pickedHour = ControlFactory.ReadIntOrDefault(clockHourBox, 1, 12, 12);
                 bool pm = pmButton.IsChecked == true;
                 int hour24 = (pickedHour % 12) + (pm ? 12 : 0);
                 item.Hours = hour24;
-                item.Minutes = ControlFactory.ReadIntOrDefault(intervalTextBox, 0, 59, 0);
+                item.Minutes = ControlFactory.ReadIntOrDefault(clockMinuteBox, 0, 59, 0);
                 item.Seconds = ControlFactory.ReadIntOrDefault(timeSecondBox, 0, 59, 0);
             }
-            else if (optionsHost == Level.High)
+            else if (selectedCondition == Level.High)
             {
                 item.Condition = Level.High;
-                item.Hours = ControlFactory.ReadIntOrDefault(delayTextBox, 0, 999, 0);
+                item.Hours = ControlFactory.ReadIntOrDefault(idleHourBox, 0, 999, 0);
                 item.Minutes = ControlFactory.ReadIntOrDefault(idleMinuteBox, 0, 59, 0);
                 item.Seconds = 0;
                 if (item.GetTotalSeconds() < 60) { error = "유휴 시간 조건은 최소 1분 이상으로 지정해 주세요"; return false; }
@@ -82,8 +82,8 @@ public partial class MainWindow
             else
             {
                 item.Condition = Level.Critical;
-                item.Hours = ControlFactory.ReadIntOrDefault(pathTextBox, 0, 999, 0);
-                item.Minutes = ControlFactory.ReadIntOrDefault(commandTextBox, 0, 59, 0);
+                item.Hours = ControlFactory.ReadIntOrDefault(usageHourBox, 0, 999, 0);
+                item.Minutes = ControlFactory.ReadIntOrDefault(usageMinuteBox, 0, 59, 0);
                 item.Seconds = 0;
                 if (item.GetTotalSeconds() < 60) { error = "컴퓨터 사용 시간 한도는 최소 1분 이상으로 지정해 주세요"; return false; }
             }
@@ -94,30 +94,30 @@ public partial class MainWindow
 
         private void SaveDraft(ScheduleEntry item)
         {
-            AppSettings s = appState.Settings;
+            AppSettings s = scheduler.Settings;
             s.DraftTask = item.Task;
             s.DraftCondition = item.Condition;
             s.DraftCountdownHours = ControlFactory.ReadIntOrDefault(delayHoursBox, 0, 999, 0);
             s.DraftCountdownMinutes = ControlFactory.ReadIntOrDefault(delayMinutesBox, 0, 59, 30);
             s.DraftCountdownSeconds = ControlFactory.ReadIntOrDefault(delaySecondsBox, 0, 59, 0);
             s.DraftSpecificHour24 = item.Condition == Level.Medium ? item.Hours : s.DraftSpecificHour24;
-            s.DraftSpecificMinute = ControlFactory.ReadIntOrDefault(intervalTextBox, 0, 59, 0);
+            s.DraftSpecificMinute = ControlFactory.ReadIntOrDefault(clockMinuteBox, 0, 59, 0);
             s.DraftSpecificSecond = ControlFactory.ReadIntOrDefault(timeSecondBox, 0, 59, 0);
-            s.DraftIdleHours = ControlFactory.ReadIntOrDefault(delayTextBox, 0, 999, 0);
+            s.DraftIdleHours = ControlFactory.ReadIntOrDefault(idleHourBox, 0, 999, 0);
             s.DraftIdleMinutes = ControlFactory.ReadIntOrDefault(idleMinuteBox, 0, 59, 30);
-            s.DraftUsageHours = ControlFactory.ReadIntOrDefault(pathTextBox, 0, 999, 2);
-            s.DraftUsageMinutes = ControlFactory.ReadIntOrDefault(commandTextBox, 0, 59, 0);
+            s.DraftUsageHours = ControlFactory.ReadIntOrDefault(usageHourBox, 0, 999, 2);
+            s.DraftUsageMinutes = ControlFactory.ReadIntOrDefault(usageMinuteBox, 0, 59, 0);
             s.DraftTaskParam = item.TaskParam;
             s.DraftTaskArgs = item.TaskArgs;
         }
 
-        private void ShowStatus(string message, bool success = true) { listDot.Fill = success ? ControlFactory.SuccessBrush : ControlFactory.AccentBrush; listTitle.Text = message; listBorder.Visibility = Visibility.Visible; }
+        private void ShowStatus(string message, bool success = true) { messageDot.Fill = success ? ControlFactory.SuccessBrush : ControlFactory.AccentBrush; messageText.Text = message; messageBorder.Visibility = Visibility.Visible; }
 
         private void AddSchedule(Phase repeat, int weeklyMask, int monthlyDay)
         {
             ScheduleEntry item; string error;
             if (!TryBuildSchedule(repeat, weeklyMask, monthlyDay, out item, out error)) { DialogHelper.ShowInputConfirm(this, error, "입력 확인"); return; }
-            DateTime now = DateTime.Now; isDirty = false; appState.AddOrUpdate(item, now); SaveSettings(); RefreshMainView(now); ShowStatus("예약이 추가되었습니다 · " + ScheduleFormatter.GetRepeatLabel(item) + " · " + ScheduleFormatter.GetTaskLabel(item.Task) + " (" + ScheduleFormatter.GetTriggerLabel(item) + ")", true);
+            DateTime now = DateTime.Now; miniTimerDismissed = false; scheduler.AddOrUpdate(item, now); SaveSettings(); RefreshMainView(now); ShowStatus("예약이 추가되었습니다 · " + ScheduleFormatter.GetRepeatLabel(item) + " · " + ScheduleFormatter.GetTaskLabel(item.Task) + " (" + ScheduleFormatter.GetTriggerLabel(item) + ")", true);
         }
         private void OpenNewScheduleDialog()
         {
@@ -128,7 +128,7 @@ public partial class MainWindow
         private void RunTaskNow()
         {
             PowerAction effectiveTask = GetSelectedAction();
-            string targetName = (nameTextBox.Text ?? string.Empty).Trim();
+            string targetName = (targetTextBox.Text ?? string.Empty).Trim();
             string pasteArgs = (argumentsBox.Text ?? string.Empty).Trim();
             if (effectiveTask == PowerAction.Cancel || effectiveTask == PowerAction.Abort || effectiveTask == PowerAction.Custom)
             {
@@ -146,26 +146,26 @@ public partial class MainWindow
         }
         private void ToggleScheduleEnabled(string scheduleId, CheckBox checkBox)
         {
-            ScheduleEntry found = appState.GetSchedule(scheduleId); if (found == null) return;
+            ScheduleEntry found = scheduler.GetSchedule(scheduleId); if (found == null) return;
             bool wantEnabled = checkBox.IsChecked == true;
             if (!wantEnabled && found.Enabled)
             {
                 if (!EnsureUnlocked()) { checkBox.IsChecked = true; return; }
                 if (found.Repeat != Phase.Initial)
                 {
-                    ScheduleReenableDialog restartDays = new ScheduleReenableDialog(this, appState, found, false);
+                    ScheduleReenableDialog restartDays = new ScheduleReenableDialog(this, scheduler, found, false);
                     bool? restartResult = restartDays.ShowDialog();
                     if (restartResult != true) { checkBox.IsChecked = true; return; }
                     DateTime disableNow = DateTime.Now;
-                    appState.RepeatAutoEnable(found.Id, restartDays.ReenableTime, disableNow);
-                    idleMonitor.Reevaluate(disableNow, true);
+                    scheduler.RepeatAutoEnable(found.Id, restartDays.ReenableTime, disableNow);
+                    wakeGuard.Reevaluate(disableNow, true);
                     SaveSettings();
                     RefreshMainView(disableNow);
                     return;
                 }
                 DateTime now = DateTime.Now;
-                appState.RepeatAutoEnable(found.Id, null, now);
-                idleMonitor.Reevaluate(now, true);
+                scheduler.RepeatAutoEnable(found.Id, null, now);
+                wakeGuard.Reevaluate(now, true);
                 SaveSettings();
                 RefreshMainView(now);
                 return;
@@ -173,27 +173,27 @@ public partial class MainWindow
             DateTime refreshTime = DateTime.Now;
             found.Enabled = wantEnabled;
             found.AutoEnableAtUtcTicks = 0;
-            if (found.Enabled) { isDirty = false; appState.PrepareSchedule(found, refreshTime); }
-            idleMonitor.Reevaluate(refreshTime, true);
+            if (found.Enabled) { miniTimerDismissed = false; scheduler.PrepareSchedule(found, refreshTime); }
+            wakeGuard.Reevaluate(refreshTime, true);
             SaveSettings();
             RefreshMainView(refreshTime);
         }
         private void EditSchedule(string scheduleId)
         {
-            ScheduleEntry found = appState.GetSchedule(scheduleId); if (found == null) return; if (found.Repeat == Phase.Initial || found.Enabled) return;
+            ScheduleEntry found = scheduler.GetSchedule(scheduleId); if (found == null) return; if (found.Repeat == Phase.Initial || found.Enabled) return;
             if (!EnsureUnlocked()) return;
-            ScheduleReenableDialog dialog = new ScheduleReenableDialog(this, appState, found, true);
+            ScheduleReenableDialog dialog = new ScheduleReenableDialog(this, scheduler, found, true);
             bool? result = dialog.ShowDialog();
-            if (result == true) { DateTime now = DateTime.Now; appState.RepeatAutoEnable(found.Id, dialog.ReenableTime, now); idleMonitor.Reevaluate(now, true); SaveSettings(); RefreshMainView(now); }
+            if (result == true) { DateTime now = DateTime.Now; scheduler.RepeatAutoEnable(found.Id, dialog.ReenableTime, now); wakeGuard.Reevaluate(now, true); SaveSettings(); RefreshMainView(now); }
         }
 
         private void DeleteScheduleById(string scheduleId)
         {
             if (string.IsNullOrEmpty(scheduleId)) return;
             if (!EnsureUnlocked()) return;
-            for (int i = appState.Settings.Schedules.Count - 1; i >= 0; i--)
+            for (int i = scheduler.Settings.Schedules.Count - 1; i >= 0; i--)
             {
-                if (appState.Settings.Schedules[i].Id == scheduleId) { appState.Settings.Schedules.RemoveAt(i); break; }
+                if (scheduler.Settings.Schedules[i].Id == scheduleId) { scheduler.Settings.Schedules.RemoveAt(i); break; }
             }
             SaveSettings();
             RefreshMainView(DateTime.Now);
@@ -202,16 +202,16 @@ public partial class MainWindow
         private void DeleteMatchingSchedules()
         {
             if (!EnsureUnlocked()) return;
-            appState.Settings.Schedules.RemoveAll(IsPermanentlyDisabled);
+            scheduler.Settings.Schedules.RemoveAll(IsPermanentlyDisabled);
             SaveSettings();
             RefreshMainView(DateTime.Now);
         }
         private void DeleteAllSchedules()
         {
-            if (appState.Settings.Schedules.Count == 0) return;
+            if (scheduler.Settings.Schedules.Count == 0) return;
             if (!EnsureUnlocked()) return;
             if (!DialogHelper.ShowConfirm(this, "등록된 모든 예약을 삭제할까요?", "전체 삭제 확인", "전체 삭제", true)) return;
-            appState.Settings.Schedules.Clear();
+            scheduler.Settings.Schedules.Clear();
             SaveSettings();
             RefreshMainView(DateTime.Now);
         }
@@ -297,27 +297,27 @@ public partial class MainWindow
             isInitializing = true;
             try
             {
-                AppSettings s = appState.Settings;
+                AppSettings s = scheduler.Settings;
                 for (int k = 0; k < actionComboBox.Items.Count; k++) { ComboBoxItem item = actionComboBox.Items[k] as ComboBoxItem; if (item != null && item.Tag is PowerAction && (PowerAction)item.Tag == s.DraftTask) { actionComboBox.SelectedIndex = k; break; } }
-                RefreshActionToggles(); nameTextBox.Text = s.DraftTaskParam ?? string.Empty; argumentsBox.Text = s.DraftTaskArgs ?? string.Empty;
+                RefreshActionToggles(); targetTextBox.Text = s.DraftTaskParam ?? string.Empty; argumentsBox.Text = s.DraftTaskArgs ?? string.Empty;
                 delayHoursBox.Text = s.DraftCountdownHours.ToString(); delayMinutesBox.Text = s.DraftCountdownMinutes.ToString(); delaySecondsBox.Text = s.DraftCountdownSeconds.ToString();
                 bool pmInit = s.DraftSpecificHour24 >= 12; int hour12Init = s.DraftSpecificHour24 % 12; if (hour12Init == 0) hour12Init = 12;
                 SetClockMode(pmInit);
-                labelTextBox.Text = hour12Init.ToString("D2"); intervalTextBox.Text = s.DraftSpecificMinute.ToString("D2"); timeSecondBox.Text = s.DraftSpecificSecond.ToString("D2");
-                delayTextBox.Text = s.DraftIdleHours.ToString(); idleMinuteBox.Text = s.DraftIdleMinutes.ToString();
-                pathTextBox.Text = s.DraftUsageHours.ToString(); commandTextBox.Text = s.DraftUsageMinutes.ToString();
-                ShowPanel(s.DraftCondition); UpdateArgumentFields(); UpdateScheduleStatus(); autoStartCheck2.IsChecked = s.RunAtWindowsStartup; optionNotifyCheck.IsChecked = s.ShowMainWindowAtStartup; applyDefaultSoundCheck.IsChecked = s.ApplyDefaultSoundOnStartup; PopulateHotkeyCombo(); SelectHotkey(s.DefaultSoundHotkeyKey);
-                if (optionTopmostCheck != null) optionTopmostCheck.IsChecked = s.UseAudioRouteHotKeys;
+                clockHourBox.Text = hour12Init.ToString("D2"); clockMinuteBox.Text = s.DraftSpecificMinute.ToString("D2"); timeSecondBox.Text = s.DraftSpecificSecond.ToString("D2");
+                idleHourBox.Text = s.DraftIdleHours.ToString(); idleMinuteBox.Text = s.DraftIdleMinutes.ToString();
+                usageHourBox.Text = s.DraftUsageHours.ToString(); usageMinuteBox.Text = s.DraftUsageMinutes.ToString();
+                ShowPanel(s.DraftCondition); UpdateArgumentFields(); UpdateScheduleStatus(); runAtStartupCheck.IsChecked = s.RunAtWindowsStartup; showMainAtStartupCheck.IsChecked = s.ShowMainWindowAtStartup; applyDefaultSoundCheck.IsChecked = s.ApplyDefaultSoundOnStartup; PopulateHotkeyCombo(); SelectHotkey(s.DefaultSoundHotkeyKey);
+                if (audioRouteHotKeysCheck != null) audioRouteHotKeysCheck.IsChecked = s.UseAudioRouteHotKeys;
                 if (autoApplyOutputCheck != null) autoApplyOutputCheck.IsChecked = s.ApplyAudioRouteOnStartup;
-                if (optionMinimizeCheck != null) optionMinimizeCheck.IsChecked = s.ToggleSplitOnRepeatRouteHotKey;
+                if (toggleSplitOnRepeatCheck != null) toggleSplitOnRepeatCheck.IsChecked = s.ToggleSplitOnRepeatRouteHotKey;
                 SelectRouteToggle((int)s.DesiredAudioRouteMode);
                 UpdateAudioRouteText();
                 if (gameListTextBox != null) gameListTextBox.Text = s.SplitHeadsetProcessNames ?? "WardogsClient-Win64-Shipping.exe;TslGame.exe;ExecPubg.exe;Discord.exe;VALORANT-Win64-Shipping.exe;cs2.exe;Overwatch.exe;r5apex.exe;r5apex_dx12.exe;DeltaForceClient-Win64-Shipping.exe;EscapeFromTarkov.exe;cod.exe;RainbowSix.exe;Discovery.exe;Battlefield6.exe;bf2042.exe;HaloInfinite.exe;ShooterGame.exe";
-                previewCheck.IsChecked = s.UsePreExecutionAlert;
+                preExecutionAlertCheck.IsChecked = s.UsePreExecutionAlert;
                 confirmDialogCheck.IsChecked = s.ConfirmBeforeShutdownOrRestart;
-                screenTimeoutTextBox.Text = s.ConfirmTimeoutSeconds.ToString();
+                confirmTimeoutBox.Text = s.ConfirmTimeoutSeconds.ToString();
                 preventIdleSleepCheck.IsChecked = s.PreventSleepWhileScheduled;
-                screenSaverCheck.IsChecked = s.WakeFromSleepToExecute;
+                wakeFromSleepCheck.IsChecked = s.WakeFromSleepToExecute;
                 mediaExcludeCheck.IsChecked = s.NotIdleDuringSystemRequired;
                 forceKillModeCombo.SelectedIndex = (int)s.ForceMode;
                 alarmSoundCombo.SelectedIndex = (int)s.SoundMode;
@@ -328,18 +328,18 @@ public partial class MainWindow
                 autoShowMiniTimerBox.IsChecked = s.AlwaysShowMiniTimerWhenActive;
                 showSoundInMiniTimerBox.IsChecked = s.ShowSoundPresetsOnMiniTimer;
                 allTaskbarsCheck.IsChecked = s.ShowSystemTrayOnAllTaskbars;
-                trayClosingCheck.IsChecked = s.UseTimerWindowAsDefault;
+                timerWindowDefaultCheck.IsChecked = s.UseTimerWindowAsDefault;
                 globalHotkeyBox.IsChecked = s.UseGlobalHotKey;
                 clockModeChip.IsChecked = s.UseClockMode;
                 alwaysOnTopChip.IsChecked = s.TimerAlwaysOnTop;
-                tabUsageToggle.IsChecked = s.ShowDayOfWeek;
+                dayOfWeekChip.IsChecked = s.ShowDayOfWeek;
                 secondsChip.IsChecked = s.ShowSeconds;
                 fontComboBox.SelectedItem = "나눔스퀘어 네오 CT";
                 if (fontComboBox.SelectedIndex < 0 && fontComboBox.Items.Count > 0) fontComboBox.SelectedIndex = 0;
-                filterComboBox.SelectedItem = s.ClockFontSize;
-                if (filterComboBox.SelectedIndex < 0) filterComboBox.SelectedItem = 24;
+                fontSizeComboBox.SelectedItem = s.ClockFontSize;
+                if (fontSizeComboBox.SelectedIndex < 0) fontSizeComboBox.SelectedItem = 24;
                 ApplyTimerTheme(s.TimerThemeIndex, false);
-                volumeSlider.Value = s.WindowOpacityPercent;
+                opacitySlider.Value = s.WindowOpacityPercent;
                 opacityValueText.Text = string.Format("{0}%", s.WindowOpacityPercent);
             }
             finally { isInitializing = false; }
@@ -347,25 +347,25 @@ public partial class MainWindow
 
         private void SaveSettingsFromUi()
         {
-            AppSettings s = appState.Settings;
-            s.RunAtWindowsStartup = autoStartCheck2.IsChecked == true;
-            s.ShowMainWindowAtStartup = optionNotifyCheck.IsChecked == true;
+            AppSettings s = scheduler.Settings;
+            s.RunAtWindowsStartup = runAtStartupCheck.IsChecked == true;
+            s.ShowMainWindowAtStartup = showMainAtStartupCheck.IsChecked == true;
             s.ApplyDefaultSoundOnStartup = applyDefaultSoundCheck.IsChecked == true;
             s.DefaultSoundHotkeyKey = GetSelectedHotkey();
-            if (optionTopmostCheck != null) s.UseAudioRouteHotKeys = optionTopmostCheck.IsChecked == true;
+            if (audioRouteHotKeysCheck != null) s.UseAudioRouteHotKeys = audioRouteHotKeysCheck.IsChecked == true;
             if (autoApplyOutputCheck != null) s.ApplyAudioRouteOnStartup = autoApplyOutputCheck.IsChecked == true;
-            if (optionMinimizeCheck != null) s.ToggleSplitOnRepeatRouteHotKey = optionMinimizeCheck.IsChecked == true;
+            if (toggleSplitOnRepeatCheck != null) s.ToggleSplitOnRepeatRouteHotKey = toggleSplitOnRepeatCheck.IsChecked == true;
             if (gameListTextBox != null)
             {
                 string splitText = (gameListTextBox.Text ?? string.Empty).Trim();
                 s.SplitHeadsetProcessNames = string.IsNullOrEmpty(splitText) ? "WardogsClient-Win64-Shipping.exe;TslGame.exe;ExecPubg.exe;Discord.exe;VALORANT-Win64-Shipping.exe;cs2.exe;Overwatch.exe;r5apex.exe;r5apex_dx12.exe;DeltaForceClient-Win64-Shipping.exe;EscapeFromTarkov.exe;cod.exe;RainbowSix.exe;Discovery.exe;Battlefield6.exe;bf2042.exe;HaloInfinite.exe;ShooterGame.exe" : splitText;
             }
-            s.UsePreExecutionAlert = previewCheck.IsChecked == true;
+            s.UsePreExecutionAlert = preExecutionAlertCheck.IsChecked == true;
             s.ConfirmBeforeShutdownOrRestart = confirmDialogCheck.IsChecked == true;
-            s.ConfirmTimeoutSeconds = ControlFactory.ReadIntOrDefault(screenTimeoutTextBox, 3, 600, 15);
+            s.ConfirmTimeoutSeconds = ControlFactory.ReadIntOrDefault(confirmTimeoutBox, 3, 600, 15);
             if (!s.UsePreExecutionAlert && quickTaskWindow != null && !quickTaskWindow.IsClosed) CloseQuickTask();
             s.PreventSleepWhileScheduled = preventIdleSleepCheck.IsChecked == true;
-            s.WakeFromSleepToExecute = screenSaverCheck.IsChecked == true;
+            s.WakeFromSleepToExecute = wakeFromSleepCheck.IsChecked == true;
             s.NotIdleDuringSystemRequired = mediaExcludeCheck.IsChecked == true;
             int forceIndex = forceKillModeCombo.SelectedIndex;
             if (forceIndex >= 0 && forceIndex <= 2) s.ForceMode = (Mode)forceIndex;
@@ -376,35 +376,35 @@ public partial class MainWindow
             s.TranslucentToast = toastTransparentCheck.IsChecked == true;
             AutoStartManager.SetStartupEnabled(s.RunAtWindowsStartup);
             RegisterHotKeys();
-            idleMonitor.Reevaluate(DateTime.Now, true);
+            wakeGuard.Reevaluate(DateTime.Now, true);
             SaveSettings();
             RefreshMainView(DateTime.Now);
         }
 
         private void SaveClockSettings()
         {
-            AppSettings s = appState.Settings;
+            AppSettings s = scheduler.Settings;
             bool previousAlwaysShow = s.AlwaysShowMiniTimerWhenActive;
             s.AlwaysShowMiniTimerWhenActive = autoShowMiniTimerBox.IsChecked == true;
             s.ShowSoundPresetsOnMiniTimer = showSoundInMiniTimerBox.IsChecked == true;
             s.ShowSystemTrayOnAllTaskbars = allTaskbarsCheck.IsChecked == true;
-            shellNotifier.SetVisibilityMode(s.ShowSystemTrayOnAllTaskbars);
-            s.UseTimerWindowAsDefault = trayClosingCheck.IsChecked == true;
+            trayIcon.SetVisibilityMode(s.ShowSystemTrayOnAllTaskbars);
+            s.UseTimerWindowAsDefault = timerWindowDefaultCheck.IsChecked == true;
             s.UseGlobalHotKey = globalHotkeyBox.IsChecked == true;
             s.UseClockMode = clockModeChip.IsChecked == true;
             s.TimerAlwaysOnTop = alwaysOnTopChip.IsChecked == true;
-            s.ShowDayOfWeek = tabUsageToggle.IsChecked == true;
+            s.ShowDayOfWeek = dayOfWeekChip.IsChecked == true;
             s.ShowSeconds = secondsChip.IsChecked == true;
             s.ClockFontFamily = "나눔스퀘어 네오 CT";
-            if (filterComboBox.SelectedItem is int) s.ClockFontSize = (int)filterComboBox.SelectedItem;
-            s.WindowOpacityPercent = (int)Math.Round(volumeSlider.Value);
+            if (fontSizeComboBox.SelectedItem is int) s.ClockFontSize = (int)fontSizeComboBox.SelectedItem;
+            s.WindowOpacityPercent = (int)Math.Round(opacitySlider.Value);
             RegisterHotKeys();
             miniTimer.ApplyAppearance();
             DateTime now = DateTime.Now;
-            if (!previousAlwaysShow && s.AlwaysShowMiniTimerWhenActive) { isDirty = false; UpdateMiniTimerVisibility(CountEnabledSchedules()); }
-            else if (previousAlwaysShow && !s.AlwaysShowMiniTimerWhenActive && isClosing && !isHovering && !s.UseTimerWindowAsDefault)
+            if (!previousAlwaysShow && s.AlwaysShowMiniTimerWhenActive) { miniTimerDismissed = false; UpdateMiniTimerVisibility(CountEnabledSchedules()); }
+            else if (previousAlwaysShow && !s.AlwaysShowMiniTimerWhenActive && miniTimerAutoShown && !miniTimerOpenedWithoutSchedules && !s.UseTimerWindowAsDefault)
             {
-                isClosing = false;
+                miniTimerAutoShown = false;
                 if (miniTimer.IsVisible) miniTimer.Hide();
             }
             miniTimer.UpdateDisplay(now);

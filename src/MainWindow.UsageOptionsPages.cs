@@ -23,16 +23,16 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 16)
         };
 
-        cardGrid.Children.Add(CreateUsageCard("오늘 누적 사용", "자정 기준 초기화", out countdownText, new Thickness(0, 0, 8, 0)));
-        cardGrid.Children.Add(CreateUsageCard("이번 세션 유지", "프로그램 시작 이후", out elapsedText, new Thickness(4, 0, 4, 0)));
-        cardGrid.Children.Add(CreateUsageCard("현재 무입력 유휴", "마우스·키보드 기준", out idleClock, new Thickness(8, 0, 0, 0)));
+        cardGrid.Children.Add(CreateUsageCard("오늘 누적 사용", "자정 기준 초기화", out todayUsageText, new Thickness(0, 0, 8, 0)));
+        cardGrid.Children.Add(CreateUsageCard("이번 세션 유지", "프로그램 시작 이후", out sessionText, new Thickness(4, 0, 4, 0)));
+        cardGrid.Children.Add(CreateUsageCard("현재 무입력 유휴", "마우스·키보드 기준", out idleText, new Thickness(8, 0, 0, 0)));
         root.Children.Add(cardGrid);
 
         Border statusCard = ControlFactory.CreateCard(new Thickness(0));
 
         StackPanel statusRows = new StackPanel();
 
-        statusRows.Children.Add(CreateStatusRow("절전 방지 · 기상 타이머 상태", out audioText, true));
+        statusRows.Children.Add(CreateStatusRow("절전 방지 · 기상 타이머 상태", out wakeStatusText, true));
         statusRows.Children.Add(CreateStatusRow("외부 미디어 · 화면 유지 감지", out mediaGuardStatus, true));
         statusRows.Children.Add(CreateValueRow("오늘 프로그램 실행 횟수", out launchCountValue, true));
         statusRows.Children.Add(CreateValueRow("오늘 시스템 절전 진입 횟수", out sleepCountDisplay, true));
@@ -127,11 +127,11 @@ public partial class MainWindow : Window
 
         StackPanel startupRows = new StackPanel();
 
-        autoStartCheck2 = ControlFactory.CreateToggleSwitch(false);
-        startupRows.Children.Add(ControlFactory.CreateSettingRow("Windows 시작 시 자동 실행", "로그인 후 백그라운드에서 예약 감시를 자동으로 시작합니다", autoStartCheck2, true));
+        runAtStartupCheck = ControlFactory.CreateToggleSwitch(false);
+        startupRows.Children.Add(ControlFactory.CreateSettingRow("Windows 시작 시 자동 실행", "로그인 후 백그라운드에서 예약 감시를 자동으로 시작합니다", runAtStartupCheck, true));
 
-        optionNotifyCheck = ControlFactory.CreateToggleSwitch(false);
-        startupRows.Children.Add(ControlFactory.CreateSettingRow("프로그램 시작 시 기본 창 표시", "끄면 부팅이나 실행 직후 시스템 트레이에서만 조용히 대기합니다", optionNotifyCheck, true));
+        showMainAtStartupCheck = ControlFactory.CreateToggleSwitch(false);
+        startupRows.Children.Add(ControlFactory.CreateSettingRow("프로그램 시작 시 기본 창 표시", "끄면 부팅이나 실행 직후 시스템 트레이에서만 조용히 대기합니다", showMainAtStartupCheck, true));
 
         StackPanel hotkeyPanel = new StackPanel
         {
@@ -165,9 +165,9 @@ public partial class MainWindow : Window
         previewButton.Margin = new Thickness(0, 0, 12, 0);
         previewButton.Click += delegate { StartQuickTimer(); };
 
-        previewCheck = ControlFactory.CreateToggleSwitch(false);
+        preExecutionAlertCheck = ControlFactory.CreateToggleSwitch(false);
         previewPanel.Children.Add(previewButton);
-        previewPanel.Children.Add(previewCheck);
+        previewPanel.Children.Add(preExecutionAlertCheck);
 
         startupRows.Children.Add(ControlFactory.CreateSettingRow("종료·절전 1분 전 최상위 연장·취소 알림", "전체화면 게임 중에도 실행 60초 전에 최상단 레이어로 10분·30분 연장 및 취소를 띄웁니다", previewPanel, true));
 
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
 
-        screenTimeoutTextBox = ControlFactory.CreateCodeTextBox("15", 52, 32, 13.5);
+        confirmTimeoutBox = ControlFactory.CreateCodeTextBox("15", 52, 32, 13.5);
 
         TextBlock waitLabel = new TextBlock
         {
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
 
         confirmDialogCheck = ControlFactory.CreateToggleSwitch(false);
 
-        confirmPanel.Children.Add(screenTimeoutTextBox);
+        confirmPanel.Children.Add(confirmTimeoutBox);
         confirmPanel.Children.Add(waitLabel);
         confirmPanel.Children.Add(confirmDialogCheck);
 
@@ -322,17 +322,17 @@ public partial class MainWindow : Window
         Grid.SetColumn(shortcutInfo, 0);
         shortcutGrid.Children.Add(shortcutInfo);
 
-        optionTopmostCheck = ControlFactory.CreateToggleSwitch(false);
-        Grid.SetColumn(optionTopmostCheck, 1);
-        shortcutGrid.Children.Add(optionTopmostCheck);
+        audioRouteHotKeysCheck = ControlFactory.CreateToggleSwitch(false);
+        Grid.SetColumn(audioRouteHotKeysCheck, 1);
+        shortcutGrid.Children.Add(audioRouteHotKeysCheck);
         shortcutRow.Child = shortcutGrid;
 
         audioRows.Children.Add(shortcutRow);
         autoApplyOutputCheck = ControlFactory.CreateToggleSwitch(false);
         audioRows.Children.Add(ControlFactory.CreateSettingRow("시작 시 사운드 출력 모드 자동 적용", "부팅·실행 시 마지막으로 선택한 출력 모드(기본값 분리 모드)를 자동으로 맞춥니다", autoApplyOutputCheck, true));
 
-        optionMinimizeCheck = ControlFactory.CreateToggleSwitch(false);
-        audioRows.Children.Add(ControlFactory.CreateSettingRow("전체 출력 단축키 재입력 시 분리 모드 복귀", "전체 헤드셋(7)이나 전체 스피커(8) 상태에서 같은 단축키를 한 번 더 누르면 분리 모드(6)로 돌아옵니다", optionMinimizeCheck, true));
+        toggleSplitOnRepeatCheck = ControlFactory.CreateToggleSwitch(false);
+        audioRows.Children.Add(ControlFactory.CreateSettingRow("전체 출력 단축키 재입력 시 분리 모드 복귀", "전체 헤드셋(7)이나 전체 스피커(8) 상태에서 같은 단축키를 한 번 더 누르면 분리 모드(6)로 돌아옵니다", toggleSplitOnRepeatCheck, true));
 
         Border gameListRow = new Border
         {
@@ -395,8 +395,8 @@ public partial class MainWindow : Window
         preventIdleSleepCheck = ControlFactory.CreateToggleSwitch(false);
         powerRows.Children.Add(ControlFactory.CreateSettingRow("예약 대기 중 자동 절전 진입 방지", "모니터 자동 끄기는 유지하면서 본체가 먼저 유휴 절전되지 않도록 보호합니다", preventIdleSleepCheck, true));
 
-        screenSaverCheck = ControlFactory.CreateToggleSwitch(false);
-        powerRows.Children.Add(ControlFactory.CreateSettingRow("절전 모드에서 자동 기상하여 실행", "수동 절전 상태에서도 하드웨어 기상 타이머로 PC를 깨워 예약 작업을 수행합니다", screenSaverCheck, true));
+        wakeFromSleepCheck = ControlFactory.CreateToggleSwitch(false);
+        powerRows.Children.Add(ControlFactory.CreateSettingRow("절전 모드에서 자동 기상하여 실행", "수동 절전 상태에서도 하드웨어 기상 타이머로 PC를 깨워 예약 작업을 수행합니다", wakeFromSleepCheck, true));
 
         mediaExcludeCheck = ControlFactory.CreateToggleSwitch(false);
         powerRows.Children.Add(ControlFactory.CreateSettingRow("미디어 재생·화상회의 중 유휴 제외", "외부 프로그램이 화면 유지를 요청하는 동안에는 무입력 유휴로 간주하지 않습니다", mediaExcludeCheck, true));
@@ -510,11 +510,11 @@ public partial class MainWindow : Window
 
         Button siteButton = ControlFactory.CreateSecondaryButton("공식 사이트", 96, 34);
         siteButton.Margin = new Thickness(0, 0, 8, 0);
-        siteButton.Click += delegate { OpenBrowser(SiteLinks.GetOfficialSiteBase(appState.Settings)); };
+        siteButton.Click += delegate { OpenBrowser(SiteLinks.GetOfficialSiteBase(scheduler.Settings)); };
 
         Button guideButton = ControlFactory.CreateSecondaryButton("활용 가이드", 96, 34);
         guideButton.Margin = new Thickness(0, 0, 8, 0);
-        guideButton.Click += delegate { OpenBrowser(SiteLinks.GetGuidesUrl(appState.Settings)); };
+        guideButton.Click += delegate { OpenBrowser(SiteLinks.GetGuidesUrl(scheduler.Settings)); };
 
         Button supportButton = ControlFactory.CreatePrimaryButton("후원 · 정보", 104, 34);
         supportButton.Click += delegate { ShowSoundPresetsDialog(); };
@@ -529,21 +529,21 @@ public partial class MainWindow : Window
 
         RoutedEventHandler settingChanged = delegate { RefreshSettings(); };
 
-        autoStartCheck2.Click += settingChanged;
-        optionNotifyCheck.Click += settingChanged;
+        runAtStartupCheck.Click += settingChanged;
+        showMainAtStartupCheck.Click += settingChanged;
         applyDefaultSoundCheck.Click += settingChanged;
-        optionTopmostCheck.Click += settingChanged;
+        audioRouteHotKeysCheck.Click += settingChanged;
         autoApplyOutputCheck.Click += settingChanged;
-        optionMinimizeCheck.Click += settingChanged;
-        previewCheck.Click += settingChanged;
+        toggleSplitOnRepeatCheck.Click += settingChanged;
+        preExecutionAlertCheck.Click += settingChanged;
         confirmDialogCheck.Click += settingChanged;
         preventIdleSleepCheck.Click += settingChanged;
-        screenSaverCheck.Click += settingChanged;
+        wakeFromSleepCheck.Click += settingChanged;
         mediaExcludeCheck.Click += settingChanged;
         toastCheck.Click += settingChanged;
         toastTransparentCheck.Click += settingChanged;
 
-        screenTimeoutTextBox.LostFocus += delegate { RefreshSettings(); };
+        confirmTimeoutBox.LostFocus += delegate { RefreshSettings(); };
 
         hotkeyCombo.SelectionChanged += delegate { RefreshSettings(); };
         forceKillModeCombo.SelectionChanged += delegate { RefreshSettings(); };

@@ -157,7 +157,7 @@ public static class Launcher
                     mainWindow.ActivateTimerView();
                 };
 
-                mainWindow.OnCompleted = showMainWindow;
+                mainWindow.ShowRequested = showMainWindow;
                 waitRegistration = ThreadPool.RegisterWaitForSingleObject(
                     activateEvent,
                     (state, isTimedOut) =>
@@ -191,9 +191,9 @@ public static class Launcher
                             // 메인 창은 숨긴 채 핸들만 만들고 미니 타이머만 표시한다.
                             WindowInteropHelper timerHelper = new WindowInteropHelper(mainWindow);
                             timerHelper.EnsureHandle();
-                            mainWindow.QuickPanel.ApplyAppearance();
-                            mainWindow.QuickPanel.UpdateDisplay(DateTime.Now);
-                            mainWindow.QuickPanel.ShowMiniTimer(true);
+                            mainWindow.MiniTimer.ApplyAppearance();
+                            mainWindow.MiniTimer.UpdateDisplay(DateTime.Now);
+                            mainWindow.MiniTimer.ShowMiniTimer(true);
                         }
                         else
                         {
@@ -439,7 +439,7 @@ public static class Launcher
             ControlFactory.ApplyGlobalStyles(app);
             MainWindow mainWindow = new MainWindow(scheduler, actionRunner);
             mainWindow.ShowActivated = false; mainWindow.Opacity = 0;
-            mainWindow.QuickPanel.IsSuppressed = true; mainWindow.QuickPanel.ShowActivated = false; mainWindow.QuickPanel.Opacity = 0;
+            mainWindow.MiniTimer.IsSuppressed = true; mainWindow.MiniTimer.ShowActivated = false; mainWindow.MiniTimer.Opacity = 0;
             mainWindow.WindowStartupLocation = WindowStartupLocation.Manual; mainWindow.Left = -25600; mainWindow.Top = -25600;
             Exception failure = null;
             int tickCount = 0;
@@ -518,7 +518,7 @@ public static class Launcher
                     scheduler.RepeatAutoEnable(secondEntry.Id, scheduler.GetNextTriggerTime(secondEntry, now), now);
                     scheduler.RepeatAutoEnable(weeklyEntry.Id, null, now);
                     mainWindow.OnMidnightTick();
-                    if (!mainWindow.QuickPanel.IsVisible)
+                    if (!mainWindow.MiniTimer.IsVisible)
                         throw new InvalidOperationException(
                             "활성화된 예약이 있을 때 미니 타이머가 자동으로 표시되지 않았습니다.");
                     // 환경 변수로 지정한 폴더가 있으면 각 페이지를 PNG로 남겨
@@ -545,12 +545,12 @@ public static class Launcher
                     mainWindow.UpdateLayout();
                     scheduler.RepeatAutoEnable(firstEntry.Id, null, now);
                     mainWindow.OnMidnightTick();
-                    if (mainWindow.QuickPanel.IsVisible)
+                    if (mainWindow.MiniTimer.IsVisible)
                         throw new InvalidOperationException(
                             "활성 예약이 0건이 되었을 때 자동 표시 미니 타이머가 닫히지 않았습니다.");
                     firstEntry.Enabled = true;
                     mainWindow.OnMidnightTick();
-                    if (!mainWindow.QuickPanel.IsVisible)
+                    if (!mainWindow.MiniTimer.IsVisible)
                         throw new InvalidOperationException(
                             "예약 재활성화 후 미니 타이머가 다시 자동으로 표시되지 않았습니다.");
 
@@ -568,32 +568,32 @@ public static class Launcher
                         Launcher.SaveSnapshot(speakerDialog.Content as FrameworkElement, Path.Combine(screenshotDir, "audio_device_setup_smoke.png"));
                     speakerDialog.Close();
 
-                    mainWindow.QuickPanel.ApplyAppearance();
-                    mainWindow.QuickPanel.UpdateDisplay(DateTime.Now);
-                    mainWindow.QuickPanel.UpdateLayout();
-                    mainWindow.QuickPanel.RefreshContextMenu();
-                    System.Windows.Controls.ContextMenu contextMenu = mainWindow.QuickPanel.BodyMenu;
+                    mainWindow.MiniTimer.ApplyAppearance();
+                    mainWindow.MiniTimer.UpdateDisplay(DateTime.Now);
+                    mainWindow.MiniTimer.UpdateLayout();
+                    mainWindow.MiniTimer.RefreshContextMenu();
+                    System.Windows.Controls.ContextMenu contextMenu = mainWindow.MiniTimer.BodyMenu;
                     if (contextMenu == null || contextMenu.Items.Count < 4)
                         throw new InvalidOperationException("미니 타이머 컨텍스트 메뉴 항목이 정상 구성되지 않았습니다.");
-                    contextMenu.Opacity = 0; contextMenu.PlacementTarget = mainWindow.QuickPanel.Content as System.Windows.UIElement;
+                    contextMenu.Opacity = 0; contextMenu.PlacementTarget = mainWindow.MiniTimer.Content as System.Windows.UIElement;
                     contextMenu.IsOpen = true; contextMenu.UpdateLayout(); contextMenu.IsOpen = false; contextMenu.Opacity = 1;
                     bool previousHotKeys = settings.UseAudioRouteHotKeys;
                     settings.UseAudioRouteHotKeys = true;
-                    mainWindow.QuickPanel.Popup.TryRenderHints();
-                    mainWindow.QuickPanel.Popup.SuppressFadeIn = true;
-                    mainWindow.QuickPanel.ShowPopup(true);
-                    mainWindow.QuickPanel.Popup.UpdateLayout();
-                    if (!mainWindow.QuickPanel.Popup.IsVisible)
+                    mainWindow.MiniTimer.Popup.TryRenderHints();
+                    mainWindow.MiniTimer.Popup.SuppressFadeIn = true;
+                    mainWindow.MiniTimer.ShowPopup(true);
+                    mainWindow.MiniTimer.Popup.UpdateLayout();
+                    if (!mainWindow.MiniTimer.Popup.IsVisible)
                         throw new InvalidOperationException("미니 타이머 마우스 오버 단축키 목록 팝업이 표시되지 않았습니다.");
                     if (!string.IsNullOrWhiteSpace(screenshotDir) && Directory.Exists(screenshotDir))
-                        Launcher.SaveSnapshot(mainWindow.QuickPanel.Popup.Content as FrameworkElement, Path.Combine(screenshotDir, "mini_hover_shortcuts_smoke.png"));
-                    mainWindow.QuickPanel.StopWatching();
+                        Launcher.SaveSnapshot(mainWindow.MiniTimer.Popup.Content as FrameworkElement, Path.Combine(screenshotDir, "mini_hover_shortcuts_smoke.png"));
+                    mainWindow.MiniTimer.StopWatching();
                     settings.UseAudioRouteHotKeys = previousHotKeys;
-                    if (mainWindow.QuickPanel.Popup.IsVisible)
+                    if (mainWindow.MiniTimer.Popup.IsVisible)
                         throw new InvalidOperationException(
                             "미니 타이머 마우스 오버 팝업 닫기 후에도 창이 남아 있습니다.");
                     if (!string.IsNullOrWhiteSpace(screenshotDir) && Directory.Exists(screenshotDir))
-                        Launcher.SaveSnapshot(mainWindow.QuickPanel.Content as FrameworkElement,
+                        Launcher.SaveSnapshot(mainWindow.MiniTimer.Content as FrameworkElement,
                             Path.Combine(screenshotDir, "mini_timer_smoke.png"));
                     System.Collections.Generic.List<LayoutInfo> workAreas = NativeMethods.GetMonitorWorkAreas();
                     IntPtr mainHandle = new WindowInteropHelper(mainWindow).Handle;
@@ -630,10 +630,10 @@ public static class Launcher
                                         "다중 모니터 이동 후 가시성 판정 실패: ({0},{1} {2}x{3})", actualX, actualY, actualWidth, actualHeight));
                             }
                         }
-                        mainWindow.QuickPanel.ShowActivated = false;
-                        mainWindow.QuickPanel.Opacity = 0;
-                        mainWindow.QuickPanel.ShowMiniTimer(true);
-                        IntPtr panelHandle = new WindowInteropHelper(mainWindow.QuickPanel).Handle;
+                        mainWindow.MiniTimer.ShowActivated = false;
+                        mainWindow.MiniTimer.Opacity = 0;
+                        mainWindow.MiniTimer.ShowMiniTimer(true);
+                        IntPtr panelHandle = new WindowInteropHelper(mainWindow.MiniTimer).Handle;
                         if (panelHandle != System.IntPtr.Zero)
                         {
                             for (int panelIndex = 0; panelIndex < workAreas.Count; panelIndex++)
@@ -643,7 +643,7 @@ public static class Launcher
                                 int panelX = panelArea.Width + 64;
                                 int panelY = panelArea.Height + 6;
                                 NativeMethods.MoveWindowTo(panelHandle, panelX, panelY);
-                                ControlFactory.SnapToWorkArea(mainWindow.QuickPanel, 14.0);
+                                ControlFactory.SnapToWorkArea(mainWindow.MiniTimer, 14.0);
                                 int siX;
                                 int siY;
                                 int siW;
@@ -652,13 +652,13 @@ public static class Launcher
                                 if (NativeMethods.TryGetPhysicalWindowRect(panelHandle, out siX, out siY, out siW, out siH)
                                     && System.Math.Abs(siX - panelX) > 4)
                                 {
-                                    mainWindow.QuickPanel.Hide();
+                                    mainWindow.MiniTimer.Hide();
                                     throw new InvalidOperationException(string.Format(
                                         "미니 타이머 보조 모니터 스냅 중 X 좌표 이탈 발생: 요청={0}, 실제={1}", panelX, siX));
                                 }
                             }
                         }
-                        mainWindow.QuickPanel.Hide();
+                        mainWindow.MiniTimer.Hide();
                     }
                     ScheduleEntry reminderEntry = new ScheduleEntry { Task = PowerAction.Shutdown, Condition = Level.Medium, Repeat = Phase.Middle };
                     ReminderWindow reminder = new ReminderWindow(scheduler, reminderEntry, 60L, DateTime.Now.AddSeconds(60), true, null)
