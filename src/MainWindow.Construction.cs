@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         bool offScreen;
         scheduler = engine;
         actionExecutor = executor;
-        actionExecutor.Notifier = PostStatusMessage;
+        actionExecutor.Notifier = PostShowNote;
         Title = "PureOff Portable";
         Width = 920d;
         Height = 724d;
@@ -370,20 +370,20 @@ public partial class MainWindow : Window
         LoadSettingsToUi();
         SelectPage(0, false);
         RefreshMainView(DateTime.Now);
-        scheduler.ScheduleTriggered += new EventHandler<TaskExecutionEventArgs>(OnTaskStateChanged);
-        scheduler.PreAlertRaised += new EventHandler<TaskDueEventArgs>(OnDeviceChanged);
-        scheduler.ToastRequested += new EventHandler<TaskErrorEventArgs>(OnRouteChanged);
+        scheduler.ScheduleTriggered += new EventHandler<TaskExecutionEventArgs>(OnScheduleTriggered);
+        scheduler.PreAlertRaised += new EventHandler<TaskDueEventArgs>(OnPreAlertRaised);
+        scheduler.ToastRequested += new EventHandler<TaskErrorEventArgs>(OnToastRequested);
         SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(OnPowerModeChanged);
         clockTimer = new DispatcherTimer();
         clockTimer.Interval = TimeSpan.FromSeconds(1d);
-        clockTimer.Tick += OnSessionRefresh;
+        clockTimer.Tick += OnClockTick;
         clockTimer.Start();
         audioPresetTimer = new DispatcherTimer();
         audioPresetTimer.Interval = TimeSpan.FromMilliseconds(220d);
         audioPresetTimer.Tick += OnAudioPresetTimer;
         audioPresetTimer.Start();
         SourceInitialized += new EventHandler(OnSourceInitialized);
-        Loaded += new RoutedEventHandler(OnLocationChanged);
+        Loaded += new RoutedEventHandler(OnLoaded);
         StateChanged += new EventHandler(UpdateWindowChrome);
         LocationChanged += new EventHandler(OnMainWindowMoved);
         Closing += new System.ComponentModel.CancelEventHandler(OnClosing);
@@ -392,18 +392,18 @@ public partial class MainWindow : Window
     void BindControllerEvents()
     {
         trayMenu.OpenRequested = PostActivateTimerView;
-        trayMenu.ViewRequested = PostRouteIndex;
+        trayMenu.ViewRequested = PostSelectPage;
         trayMenu.MiniTimerRequested = PostToggleMiniWindow;
         trayMenu.AudioModeRequested = PostSwitchRoute;
-        trayMenu.DevicePickRequested = PostStatusRefresh;
-        trayMenu.WebsiteRequested = PostOpenHelpDialog;
-        trayMenu.TrayOnAllToggled = PostRefreshWidget;
-        trayIcon.LeftClickAction = PostToggleTimerView;
+        trayMenu.DevicePickRequested = PostRunSettingsDialog;
+        trayMenu.WebsiteRequested = PostOpenSoundPresetsDialog;
+        trayMenu.TrayOnAllToggled = PostToggleTrayOnAllTaskbars;
+        trayIcon.LeftClickAction = PostActivateTimerView;
         trayIcon.DoubleClickAction = PostActivateWindow;
-        trayIcon.RightClickAction = ReleasePowerRequest;
-        trayMenu.PasswordToggled = QueueRefresh;
-        trayMenu.PowerActionRequested = QueueShutdownAction;
-        trayMenu.ExitRequested = QueueStatusRefresh;
+        trayIcon.RightClickAction = ShowTrayMenu;
+        trayMenu.PasswordToggled = PostToggleLock;
+        trayMenu.PowerActionRequested = PostPowerAction;
+        trayMenu.ExitRequested = PostExitApplication;
     }
 
     void BuildLayout()

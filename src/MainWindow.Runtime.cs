@@ -356,7 +356,7 @@ public partial class MainWindow : Window
         trayMenu.UpdateTrayText(now);
     }
 
-    private void OnRouteChanged(object sender, TaskErrorEventArgs e)
+    private void OnToastRequested(object sender, TaskErrorEventArgs e)
     {
         var dispatcher = new RouteChangeDispatcher();
         dispatcher.run = e;
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(new Action(dispatcher.NotifyUpcomingRun), new object[0]);
     }
 
-    private void OnDeviceChanged(object sender, TaskDueEventArgs e)
+    private void OnPreAlertRaised(object sender, TaskDueEventArgs e)
     {
         var dispatcher = new DeviceChangeDispatcher();
         dispatcher.run = e;
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
         opener.handle.Show();
     }
 
-    private void OnTaskStateChanged(object sender, TaskExecutionEventArgs e)
+    private void OnScheduleTriggered(object sender, TaskExecutionEventArgs e)
     {
         var handler = new ImmediateRunHandler();
         handler.run = e;
@@ -689,7 +689,7 @@ public partial class MainWindow : Window
         UpdateMiniTimerVisibility(CountEnabledSchedules());
     }
 
-    private void OnLocationChanged(object sender, RoutedEventArgs e)
+    private void OnLoaded(object sender, RoutedEventArgs e)
     {
         CaptureMainPosition();
         SaveMainPosition(false);
@@ -1112,7 +1112,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void PostStatusMessage(string notePath)
+    private void PostShowNote(string notePath)
     {
         var launcher = new NoteLauncher();
         launcher.notePath = notePath;
@@ -1141,7 +1141,7 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(new Action(ShowSoundPresetsDialog), new object[0]);
     }
 
-    private void OnSessionRefresh(object sender, EventArgs e)
+    private void OnClockTick(object sender, EventArgs e)
     {
         DateTime now = DateTime.Now;
         scheduler.AdvanceOneSecond(now, SaveSettings);
@@ -1179,7 +1179,7 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(new Action(ActivateTimerView), new object[0]);
     }
 
-    private void PostRouteIndex(int pendingIndex)
+    private void PostSelectPage(int pendingIndex)
     {
         var selection = new DelayedSelection();
         selection.pendingIndex = pendingIndex;
@@ -1200,24 +1200,9 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(new Action(action.ApplyAudioRoute), new object[0]);
     }
 
-    private void PostStatusRefresh()
-    {
-        Dispatcher.BeginInvoke(new Action(RunSettingsDialog), new object[0]);
-    }
-
-    private void PostOpenHelpDialog()
-    {
-        Dispatcher.BeginInvoke(new Action(ShowSoundPresetsDialog), new object[0]);
-    }
-
-    private void PostRefreshWidget()
+    private void PostToggleTrayOnAllTaskbars()
     {
         Dispatcher.BeginInvoke(new Action(ToggleTrayOnAllTaskbars), new object[0]);
-    }
-
-    private void PostToggleTimerView()
-    {
-        Dispatcher.BeginInvoke(new Action(ActivateTimerView), new object[0]);
     }
 
     private void PostActivateWindow()
