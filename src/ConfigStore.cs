@@ -845,7 +845,7 @@ public static class ConfigStore
         {
             if (!IsCorrectConfigActive(configDir, configurationName))
             {
-                if (NativeMethods.CommandLoadConfigurationForm(configurationName, startHidden ? 2 : 0))
+                if (NativeMethods.SendLoadConfiguration(configurationName, startHidden ? 2 : 0))
                 {
                     Thread.Sleep(250);
                     ResetCache();

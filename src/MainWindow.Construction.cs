@@ -360,8 +360,8 @@ public partial class MainWindow : Window
         miniTimer.HideRequested = HideMiniTimerOnActivity;
         miniTimer.SettingsApplied = OnSettingsReloaded;
         miniTimer.OutputModeChanged = RequestRouteSwitch;
-        miniTimer.DeviceSelectRequested = PostRunSettingsDialog;
-        miniTimer.SiteRequested = PostOpenSoundPresetsDialog;
+        miniTimer.DeviceSelectRequested = PostDeviceSetupDialog;
+        miniTimer.SiteRequested = PostShowAboutWindow;
         trayMenu = new TrayMenu(scheduler);
         trayIcon = new TrayIconManager(scheduler);
         BindControllerEvents();
@@ -395,8 +395,8 @@ public partial class MainWindow : Window
         trayMenu.ViewRequested = PostSelectPage;
         trayMenu.MiniTimerRequested = PostToggleMiniWindow;
         trayMenu.AudioModeRequested = PostSwitchRoute;
-        trayMenu.DevicePickRequested = PostRunSettingsDialog;
-        trayMenu.WebsiteRequested = PostOpenSoundPresetsDialog;
+        trayMenu.DevicePickRequested = PostDeviceSetupDialog;
+        trayMenu.WebsiteRequested = PostShowAboutWindow;
         trayMenu.TrayOnAllToggled = PostToggleTrayOnAllTaskbars;
         trayIcon.LeftClickAction = PostActivateTimerView;
         trayIcon.DoubleClickAction = PostActivateWindow;
@@ -706,7 +706,7 @@ public partial class MainWindow : Window
 
         aboutButton.ToolTip = "최신 버전 다운로드 안내 및 개발 후원 창을 엽니다";
         WindowChrome.SetIsHitTestVisibleInChrome(aboutButton, true);
-        aboutButton.Click += delegate { ShowSoundPresetsDialog(); };
+        aboutButton.Click += delegate { ShowAboutWindow(); };
         Grid.SetColumn(aboutButton, 2);
         linkRow.Children.Add(guideButton);
         linkRow.Children.Add(aboutButton);

@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         }
     }
 
-    public bool ShowSettingsDialog(bool later)
+    public bool ShowDeviceSetupDialog(bool later)
     {
         if (exiting)
         {
@@ -1086,7 +1086,7 @@ public partial class MainWindow : Window
         trayIcon.Dispose();
     }
 
-    public void ShowSoundPresetsDialog()
+    public void ShowAboutWindow()
     {
         var dialog = new AboutWindow(IsVisible ? this : null, scheduler.Settings, new Action(SaveSettings));
         dialog.ShowDialog();
@@ -1131,14 +1131,14 @@ public partial class MainWindow : Window
         SwitchAudioRoute(route, false, true);
     }
 
-    private void PostRunSettingsDialog()
+    private void PostDeviceSetupDialog()
     {
-        Dispatcher.BeginInvoke(new Action(RunSettingsDialog), new object[0]);
+        Dispatcher.BeginInvoke(new Action(RunDeviceSetupDialog), new object[0]);
     }
 
-    private void PostOpenSoundPresetsDialog()
+    private void PostShowAboutWindow()
     {
-        Dispatcher.BeginInvoke(new Action(ShowSoundPresetsDialog), new object[0]);
+        Dispatcher.BeginInvoke(new Action(ShowAboutWindow), new object[0]);
     }
 
     private void OnClockTick(object sender, EventArgs e)
@@ -1169,9 +1169,9 @@ public partial class MainWindow : Window
         }
     }
 
-    private void RunSettingsDialog()
+    private void RunDeviceSetupDialog()
     {
-        ShowSettingsDialog(false);
+        ShowDeviceSetupDialog(false);
     }
 
     private void PostActivateTimerView()

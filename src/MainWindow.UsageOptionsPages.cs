@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         Button deviceButton = ControlFactory.CreateSecondaryButton("스피커 · 헤드셋 선택", 136, 32);
         deviceButton.FontSize = 12;
         deviceButton.VerticalAlignment = VerticalAlignment.Center;
-        deviceButton.Click += delegate { RunSettingsDialog(); };
+        deviceButton.Click += delegate { RunDeviceSetupDialog(); };
 
         Grid.SetColumn(deviceButton, 1);
         deviceGrid.Children.Add(deviceButton);
@@ -517,7 +517,7 @@ public partial class MainWindow : Window
         guideButton.Click += delegate { OpenBrowser(SiteLinks.GetGuidesUrl(scheduler.Settings)); };
 
         Button supportButton = ControlFactory.CreatePrimaryButton("후원 · 정보", 104, 34);
-        supportButton.Click += delegate { ShowSoundPresetsDialog(); };
+        supportButton.Click += delegate { ShowAboutWindow(); };
 
         infoButtons.Children.Add(siteButton);
         infoButtons.Children.Add(guideButton);

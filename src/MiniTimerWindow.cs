@@ -127,7 +127,7 @@ public class MiniTimerWindow : Window {
         _previewWindow.OutputModeChosen = delegate(SplitMode mode) {
             if (OutputModeChanged != null) OutputModeChanged(mode);
         };
-        _previewWindow.PresetChosen = delegate(string key) { PlayName(key); };
+        _previewWindow.PresetChosen = delegate(string key) { TriggerSoundPreset(key); };
         _previewWindow.Dismissed = delegate { if (_focusMainWindowAction != null) _focusMainWindowAction(); };
         _previewWindow.MouseLeftWindow = delegate { if (!_hoverPollTimer.IsEnabled) _hoverPollTimer.Start(); };
 
@@ -277,7 +277,7 @@ public class MiniTimerWindow : Window {
                     continue;
                 }
                 MenuItem presetItem = new MenuItem { Header = string.Format("{0}  ({1})", presetLabel, preset.HotkeyText), IsChecked = preset.IsSelected && hotkeySettings.EqualizerOn };
-                presetItem.Click += delegate { PlayName(presetKeyCaptured); };
+                presetItem.Click += delegate { TriggerSoundPreset(presetKeyCaptured); };
                 contextMenuLocal.Items.Add(presetItem);
             }
         }
@@ -294,7 +294,7 @@ public class MiniTimerWindow : Window {
         contextMenuLocal.Items.Add(hideTimerItem);
     }
 
-    private void PlayName(string keyName) {
+    private void TriggerSoundPreset(string keyName) {
         if (string.IsNullOrWhiteSpace(keyName)) return;
         ThreadPool.QueueUserWorkItem(delegate {
             ConfigStore.TriggerSoundHotkey(keyName, true, true);

@@ -117,7 +117,7 @@ public static class Launcher
 
                     if (pendingSetup)
                     {
-                        mainWindow.ShowSettingsDialog(true);
+                        mainWindow.ShowDeviceSetupDialog(true);
                         if (!pendingAudioMode.HasValue && queuedTask == null) return;
                     }
 
@@ -214,7 +214,7 @@ public static class Launcher
                             DispatcherPriority.ApplicationIdle,
                             (Action)(() =>
                             {
-                                if (!mainWindow.ShowSettingsDialog(true))
+                                if (!mainWindow.ShowDeviceSetupDialog(true))
                                 {
                                     if (audioModeOverride.HasValue || settings.ApplyAudioRouteOnStartup)
                                         mainWindow.SwitchAudioRoute(settings.DesiredAudioRouteMode, false, audioModeOverride.HasValue);
