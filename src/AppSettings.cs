@@ -400,7 +400,7 @@ public class AppSettings
         for (int i = 0; i < areas.Count; i++)
         {
             LayoutInfo area = areas[i];
-            if (FitsToastInWorkArea(left, top, width, height, area.Width, area.Height, area.Depth, area.Offset))
+            if (FitsToastInWorkArea(left, top, width, height, area.WorkLeft, area.WorkTop, area.WorkRight, area.WorkBottom))
             {
                 return true;
             }
@@ -417,14 +417,14 @@ public class AppSettings
         for (int i = 0; i < areas.Count; i++)
         {
             LayoutInfo area = areas[i];
-            if (area.Depth > area.Width && area.Offset > area.Height && !(top < area.Height - 8d))
+            if (area.WorkRight > area.WorkLeft && area.WorkBottom > area.WorkTop && !(top < area.WorkTop - 8d))
             {
-                double visibleTop = Math.Max(grabTop, (double)area.Height);
-                double visibleBottom = Math.Min(grabBottom, (double)area.Offset);
+                double visibleTop = Math.Max(grabTop, (double)area.WorkTop);
+                double visibleBottom = Math.Min(grabBottom, (double)area.WorkBottom);
                 if (!(visibleBottom - visibleTop < 18d))
                 {
-                    double visibleLeft = Math.Max(grabLeft, (double)area.Width);
-                    double visibleRight = Math.Min(grabRight, (double)area.Depth);
+                    double visibleLeft = Math.Max(grabLeft, (double)area.WorkLeft);
+                    double visibleRight = Math.Min(grabRight, (double)area.WorkRight);
                     if (visibleRight > visibleLeft)
                     {
                         visibleWidthSum += visibleRight - visibleLeft;
@@ -444,7 +444,7 @@ public class AppSettings
         {
             return false;
         }
-        if (area.Depth <= area.Width || area.Offset <= area.Height)
+        if (area.WorkRight <= area.WorkLeft || area.WorkBottom <= area.WorkTop)
         {
             return false;
         }
@@ -464,11 +464,11 @@ public class AppSettings
                     int verticalOverlap = Math.Min(top + height, other.Bottom) - Math.Max(top, other.Top);
                     if (verticalOverlap > 24)
                     {
-                        if (Math.Abs(area.Width - area.Left) <= 2 && Math.Abs(other.Right - area.Left) <= 4)
+                        if (Math.Abs(area.WorkLeft - area.Left) <= 2 && Math.Abs(other.Right - area.Left) <= 4)
                         {
                             leftShared = true;
                         }
-                        if (Math.Abs(area.Depth - area.Right) <= 2 && Math.Abs(other.Left - area.Right) <= 4)
+                        if (Math.Abs(area.WorkRight - area.Right) <= 2 && Math.Abs(other.Left - area.Right) <= 4)
                         {
                             rightShared = true;
                         }
@@ -476,11 +476,11 @@ public class AppSettings
                     int horizontalOverlap = Math.Min(left + width, other.Right) - Math.Max(left, other.Left);
                     if (horizontalOverlap > 24)
                     {
-                        if (Math.Abs(area.Height - area.Top) <= 2 && Math.Abs(other.Bottom - area.Top) <= 4)
+                        if (Math.Abs(area.WorkTop - area.Top) <= 2 && Math.Abs(other.Bottom - area.Top) <= 4)
                         {
                             topShared = true;
                         }
-                        if (Math.Abs(area.Offset - area.Bottom) <= 2 && Math.Abs(other.Top - area.Bottom) <= 4)
+                        if (Math.Abs(area.WorkBottom - area.Bottom) <= 2 && Math.Abs(other.Top - area.Bottom) <= 4)
                         {
                             bottomShared = true;
                         }
@@ -489,23 +489,23 @@ public class AppSettings
             }
         }
 
-        if (!leftShared && Math.Abs(left - area.Width) <= threshold)
+        if (!leftShared && Math.Abs(left - area.WorkLeft) <= threshold)
         {
-            snappedLeft = area.Width;
+            snappedLeft = area.WorkLeft;
         }
-        else if (!rightShared && Math.Abs(left + width - area.Depth) <= threshold)
+        else if (!rightShared && Math.Abs(left + width - area.WorkRight) <= threshold)
         {
-            snappedLeft = area.Depth - width;
+            snappedLeft = area.WorkRight - width;
         }
 
-        if (!topShared && Math.Abs(top - area.Height) <= threshold)
+        if (!topShared && Math.Abs(top - area.WorkTop) <= threshold)
         {
-            snappedTop = area.Height;
+            snappedTop = area.WorkTop;
         }
-        else if (!bottomShared && Math.Abs(top + height - area.Offset) <= threshold)
+        else if (!bottomShared && Math.Abs(top + height - area.WorkBottom) <= threshold)
         {
-            int candidateTop = area.Offset - height;
-            if (candidateTop >= area.Height)
+            int candidateTop = area.WorkBottom - height;
+            if (candidateTop >= area.WorkTop)
             {
                 snappedTop = candidateTop;
             }

@@ -1465,8 +1465,8 @@ public static class ControlFactory
             LayoutInfo workCoords;
             if (NativeMethods.TryGetCachedMonitor(out workCoords))
             {
-                int workWidth = workCoords.Depth - workCoords.Width;
-                int workHeight = workCoords.Offset - workCoords.Height;
+                int workWidth = workCoords.WorkRight - workCoords.WorkLeft;
+                int workHeight = workCoords.WorkBottom - workCoords.WorkTop;
                 double scaleX = workArea.Width > 0 ? workWidth / workArea.Width : 1.0;
                 double scaleY = workArea.Height > 0 ? workHeight / workArea.Height : 1.0;
                 if (scaleX <= 0.25 || scaleX > 6.0) scaleX = 1.0;
@@ -1479,13 +1479,13 @@ public static class ControlFactory
                 int top;
                 if (centered)
                 {
-                    left = Math.Max(workCoords.Width, workCoords.Width + ((workWidth - pixelWidth) / 2));
-                    top = Math.Max(workCoords.Height, workCoords.Height + ((workHeight - pixelHeight) / 2));
+                    left = Math.Max(workCoords.WorkLeft, workCoords.WorkLeft + ((workWidth - pixelWidth) / 2));
+                    top = Math.Max(workCoords.WorkTop, workCoords.WorkTop + ((workHeight - pixelHeight) / 2));
                 }
                 else
                 {
-                    left = Math.Max(workCoords.Width, workCoords.Depth - pixelWidth - pixelMargin);
-                    top = workCoords.Height + pixelMargin;
+                    left = Math.Max(workCoords.WorkLeft, workCoords.WorkRight - pixelWidth - pixelMargin);
+                    top = workCoords.WorkTop + pixelMargin;
                 }
 
                 if (NativeMethods.MoveWindowTo(hwndSource.Handle, left, top))

@@ -44,11 +44,11 @@ public struct LayoutInfo {
     public int Top;
     public int Right;
     public int Bottom;
-    public int Width;
-    public int Height;
-    public int Depth;
-    public int Offset;
-    public bool IsEnabled;
+    public int WorkLeft;
+    public int WorkTop;
+    public int WorkRight;
+    public int WorkBottom;
+    public bool IsPrimary;
 }
 
 public enum Priority {

@@ -11,7 +11,7 @@ using System.Windows.Automation;
 using Forms = System.Windows.Forms;
 
 public partial class MainWindow : Window {
-    // --- Core: selection ---
+    // 페이지 선택
     public void SelectPage(int index, bool animate) {
         if (index < 0 || index >= pageViews.Length) {
             index = 0;
@@ -38,7 +38,7 @@ public partial class MainWindow : Window {
         }
     }
 
-    // --- Core: title bar ---
+    // 제목 표시줄
     private UIElement BuildTitleBar() {
         Grid child = new Grid{Margin = new Thickness(28.0, 8.0, 12.0, 0.0)};
         child.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1.0, GridUnitType.Star)});
@@ -97,7 +97,7 @@ public partial class MainWindow : Window {
         return child;
     }
 
-    // --- Core: view header ---
+    // 페이지 머리글
     private static StackPanel CreateHeader(string title, string summary, UIElement trailing = null) {
         StackPanel view = new StackPanel{Margin = new Thickness(0, 0, 0, 16)};
         Grid parent = new Grid();

@@ -646,10 +646,10 @@ public class MiniTimerWindow : Window {
 
         int x = left;
         int y = top;
-        if (left + width > samePrimary.Depth) x = Math.Max(samePrimary.Width, samePrimary.Depth - width);
-        if (top + height > samePrimary.Offset) y = Math.Max(samePrimary.Height, samePrimary.Offset - height);
-        if (x < samePrimary.Width) x = samePrimary.Width;
-        if (y < samePrimary.Height) y = samePrimary.Height;
+        if (left + width > samePrimary.WorkRight) x = Math.Max(samePrimary.WorkLeft, samePrimary.WorkRight - width);
+        if (top + height > samePrimary.WorkBottom) y = Math.Max(samePrimary.WorkTop, samePrimary.WorkBottom - height);
+        if (x < samePrimary.WorkLeft) x = samePrimary.WorkLeft;
+        if (y < samePrimary.WorkTop) y = samePrimary.WorkTop;
         if (x == left && y == top) return;
 
         NativeMethods.MoveWindowTo(_sourceWindow.Handle, x, y);
@@ -707,8 +707,8 @@ public class MiniTimerWindow : Window {
                 if (NativeMethods.TryGetCachedMonitor(out preferredMonitor) && NativeMethods.TryGetPhysicalWindowRect(_sourceWindow.Handle, out miniLeft, out miniTop, out width, out height)) {
                     uint currentDpi = NativeMethods.GetWindowDpi(_sourceWindow.Handle);
                     int margin = Math.Max(16, (int)Math.Round(24.0 * (currentDpi / 96.0)));
-                    int x = Math.Max(preferredMonitor.Width, preferredMonitor.Depth - width - margin);
-                    int y = preferredMonitor.Height + margin;
+                    int x = Math.Max(preferredMonitor.WorkLeft, preferredMonitor.WorkRight - width - margin);
+                    int y = preferredMonitor.WorkTop + margin;
                     NativeMethods.MoveWindowTo(_sourceWindow.Handle, x, y);
                 } else ControlFactory.CenterWindow(this, false);
             }

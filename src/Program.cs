@@ -604,11 +604,11 @@ public static class Launcher
                             for (int index = 0; index < workAreas.Count; index++)
                             {
                                 LayoutInfo area = workAreas[index];
-                                int areaWidth = area.Depth - area.Width;
-                                int areaHeight = area.Offset - area.Height;
+                                int areaWidth = area.WorkRight - area.WorkLeft;
+                                int areaHeight = area.WorkBottom - area.WorkTop;
                                 if (areaWidth < 320 || areaHeight < 240) continue;
-                                int targetX = area.Width + System.Math.Min(120, System.Math.Max(32, areaWidth / 10));
-                                int targetY = area.Height + System.Math.Min(380, System.Math.Max(32, areaHeight / 4));
+                                int targetX = area.WorkLeft + System.Math.Min(120, System.Math.Max(32, areaWidth / 10));
+                                int targetY = area.WorkTop + System.Math.Min(380, System.Math.Max(32, areaHeight / 4));
                                 NativeMethods.MoveWindowTo(mainHandle, targetX, targetY);
                                 ControlFactory.SnapToWorkArea(mainWindow, 14.0);
                                 mainWindow.UpdateLayout();
@@ -639,9 +639,9 @@ public static class Launcher
                             for (int panelIndex = 0; panelIndex < workAreas.Count; panelIndex++)
                             {
                                 LayoutInfo panelArea = workAreas[panelIndex];
-                                if (panelArea.Depth - panelArea.Width < 320) continue;
-                                int panelX = panelArea.Width + 64;
-                                int panelY = panelArea.Height + 6;
+                                if (panelArea.WorkRight - panelArea.WorkLeft < 320) continue;
+                                int panelX = panelArea.WorkLeft + 64;
+                                int panelY = panelArea.WorkTop + 6;
                                 NativeMethods.MoveWindowTo(panelHandle, panelX, panelY);
                                 ControlFactory.SnapToWorkArea(mainWindow.MiniTimer, 14.0);
                                 int siX;

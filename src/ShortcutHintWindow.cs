@@ -492,8 +492,8 @@ public class ShortcutHintWindow : Window
             }
         }
 
-        int initialX = Math.Max(monitor.Width, Math.Min(anchorLeft, monitor.Depth - 120));
-        int initialY = Math.Max(monitor.Height, Math.Min(anchorTop, monitor.Offset - 120));
+        int initialX = Math.Max(monitor.WorkLeft, Math.Min(anchorLeft, monitor.WorkRight - 120));
+        int initialY = Math.Max(monitor.WorkTop, Math.Min(anchorTop, monitor.WorkBottom - 120));
         NativeMethods.MoveWindowTo(handle, initialX, initialY);
         UpdateLayout();
 
@@ -505,8 +505,8 @@ public class ShortcutHintWindow : Window
 
         uint dpi = NativeMethods.GetWindowDpi(handle);
         int gap = Math.Max(6, (int)Math.Round(8.0 * (dpi / 96.0)));
-        int spaceBelow = monitor.Offset - (anchorTop + anchorHeight);
-        int spaceAbove = anchorTop - monitor.Height;
+        int spaceBelow = monitor.WorkBottom - (anchorTop + anchorHeight);
+        int spaceAbove = anchorTop - monitor.WorkTop;
         int targetY;
         if (spaceBelow >= windowHeight + gap)
         {
@@ -518,32 +518,32 @@ public class ShortcutHintWindow : Window
         }
         else if (spaceAbove >= spaceBelow)
         {
-            targetY = Math.Max(monitor.Height, anchorTop - windowHeight - gap);
+            targetY = Math.Max(monitor.WorkTop, anchorTop - windowHeight - gap);
         }
         else
         {
-            targetY = Math.Min(monitor.Offset - windowHeight, anchorTop + anchorHeight + gap);
+            targetY = Math.Min(monitor.WorkBottom - windowHeight, anchorTop + anchorHeight + gap);
         }
 
         int targetX = anchorLeft;
-        if (targetX + windowWidth > monitor.Depth)
+        if (targetX + windowWidth > monitor.WorkRight)
         {
             targetX = anchorLeft + anchorWidth - windowWidth;
         }
 
-        if (targetX + windowWidth > monitor.Depth)
+        if (targetX + windowWidth > monitor.WorkRight)
         {
-            targetX = monitor.Depth - windowWidth;
+            targetX = monitor.WorkRight - windowWidth;
         }
 
-        if (targetX < monitor.Width)
+        if (targetX < monitor.WorkLeft)
         {
-            targetX = monitor.Width;
+            targetX = monitor.WorkLeft;
         }
 
-        if (targetY < monitor.Height)
+        if (targetY < monitor.WorkTop)
         {
-            targetY = monitor.Height;
+            targetY = monitor.WorkTop;
         }
 
         NativeMethods.MoveWindowTo(handle, targetX, targetY);
