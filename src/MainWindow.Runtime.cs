@@ -19,7 +19,7 @@ public partial class MainWindow : Window
 
         AppSettings settings = scheduler.Settings;
         ScheduleCandidate next = scheduler.GetNextSchedule(now);
-        bool counting = next != null && next.IsDue;
+        bool counting = next != null && next.IsCounting;
         SolidColorBrush background;
         SolidColorBrush border;
         SolidColorBrush accent;
@@ -73,14 +73,14 @@ public partial class MainWindow : Window
         else if (counting)
         {
             clockSubtitle.Text = ScheduleFormatter.GetTaskLabel(next.Item.Task) + " 남은 시간";
-            clockDisplay.Text = ScheduleFormatter.FormatClock(next.SecondsSinceActivity, settings.ShowSeconds);
+            clockDisplay.Text = ScheduleFormatter.FormatClock(next.RemainingSeconds, settings.ShowSeconds);
         }
         else
         {
             ScheduleCandidate nextRepeat = scheduler.GetNearestAutoEnableSchedule(now);
-            if (nextRepeat != null && nextRepeat.LastRunTime.HasValue)
+            if (nextRepeat != null && nextRepeat.AutoEnableTime.HasValue)
             {
-                DateTime reactivateAt = nextRepeat.LastRunTime.Value;
+                DateTime reactivateAt = nextRepeat.AutoEnableTime.Value;
                 clockSubtitle.Text = reactivateAt.Date == now.Date
                                      ? string.Format("{0:HH:mm} 재활성 대기", reactivateAt)
                                      : (reactivateAt.Date == now.Date.AddDays(1.0)
@@ -299,11 +299,11 @@ public partial class MainWindow : Window
         ScheduleCandidate next = scheduler.GetNextSchedule(now);
         string powerSummary = wakeGuard.GetPowerStatusSummary();
         dateText.Text = powerSummary ?? string.Empty;
-        if (next != null && next.IsDue)
+        if (next != null && next.IsCounting)
         {
             statusDot.Fill = ControlFactory.SuccessLightBrush;
             statusText.Text = "다음 예약 대기 중";
-            clockText.Text = ScheduleFormatter.FormatClock(next.SecondsSinceActivity, true);
+            clockText.Text = ScheduleFormatter.FormatClock(next.RemainingSeconds, true);
             hintText.Text = ScheduleFormatter.GetTaskDescription(next.Item);
         }
         else
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
             {
                 statusDot.Fill = ControlFactory.AccentLightBrush;
                 statusText.Text = "반복 예약 자동 재활성 대기";
-                hintText.Text = string.Format("{0} · {1}", ScheduleFormatter.GetTaskLabel(nextRepeat.Item.Task), nextRepeat.Note);
+                hintText.Text = string.Format("{0} · {1}", ScheduleFormatter.GetTaskLabel(nextRepeat.Item.Task), nextRepeat.StatusText);
             }
             else
             {

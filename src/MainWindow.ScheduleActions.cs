@@ -257,7 +257,7 @@ public partial class MainWindow
                 row.nameText.Text = ScheduleFormatter.GetTaskDescription(item.Item);
                 row.nameText.Foreground = enabled ? ControlFactory.TextBrush : hasPendingReenable ? ControlFactory.SecondaryTextBrush : ControlFactory.HintTextBrush;
                 row.timeText.Text = ScheduleFormatter.GetConditionLabel(item.Item.Condition) + " · " + ScheduleFormatter.GetRepeatLabel(item.Item) + " · " + ScheduleFormatter.GetTriggerLabel(item.Item);
-                row.detailPanel.Text = item.Note; row.detailPanel.Foreground = (enabled || hasPendingReenable) ? ControlFactory.AccentBrush : ControlFactory.HintTextBrush;
+                row.detailPanel.Text = item.StatusText; row.detailPanel.Foreground = (enabled || hasPendingReenable) ? ControlFactory.AccentBrush : ControlFactory.HintTextBrush;
                 Visibility desiredReenableVisibility = showReenableButton ? Visibility.Visible : Visibility.Collapsed;
                 if (row.editButton.Visibility != desiredReenableVisibility) row.editButton.Visibility = desiredReenableVisibility;
                 if (showReenableButton) { string label = hasPendingReenable ? "변경" : "재활성 설정"; if (!string.Equals(row.editButton.Content as string, label, StringComparison.Ordinal)) row.editButton.Content = label; }

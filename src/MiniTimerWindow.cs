@@ -537,7 +537,7 @@ public class MiniTimerWindow : Window {
         SolidColorBrush secondaryText;
         SolidColorBrush accent;
         GetThemeBrushes(settings.TimerThemeIndex, out windowBg, out border, out primaryText, out secondaryText, out accent);
-        bool running = currentEvent != null && currentEvent.IsDue;
+        bool running = currentEvent != null && currentEvent.IsCounting;
         _stateDot.Fill = running ? accent : secondaryText;
         _stateDot.Opacity = running ? 1.0 : 0.45;
 
@@ -545,7 +545,7 @@ public class MiniTimerWindow : Window {
             string dateStamp = settings.ShowDayOfWeek
                 ? string.Format("{0:MM월 dd일} ({1})", now, ScheduleFormatter.GetDayName(now.DayOfWeek))
                 : string.Format("{0:yyyy-MM-dd}", now);
-            if (running) _metaText.Text = string.Format("{0} · {1} {2} 남음", dateStamp, ScheduleFormatter.GetTaskLabel(currentEvent.Item.Task), ScheduleFormatter.FormatClock(currentEvent.SecondsSinceActivity, false));
+            if (running) _metaText.Text = string.Format("{0} · {1} {2} 남음", dateStamp, ScheduleFormatter.GetTaskLabel(currentEvent.Item.Task), ScheduleFormatter.FormatClock(currentEvent.RemainingSeconds, false));
             else _metaText.Text = dateStamp + " · 현재 시각";
 
             string ampm = (now.Hour < 12) ? "오전" : "오후";
@@ -553,12 +553,12 @@ public class MiniTimerWindow : Window {
             _mainText.Text = settings.ShowSeconds ? string.Format("{0} {1:D2}:{2:D2}:{3:D2}", ampm, hour12, now.Minute, now.Second) : string.Format("{0} {1:D2}:{2:D2}", ampm, hour12, now.Minute);
         } else if (running) {
             _metaText.Text = string.Format("{0} 남은 시간", ScheduleFormatter.GetTaskLabel(currentEvent.Item.Task));
-            _mainText.Text = ScheduleFormatter.FormatClock(currentEvent.SecondsSinceActivity, settings.ShowSeconds);
+            _mainText.Text = ScheduleFormatter.FormatClock(currentEvent.RemainingSeconds, settings.ShowSeconds);
         } else {
             ScheduleCandidate nextEvent = _schedulerEngine.GetNearestAutoEnableSchedule(now);
-            if (nextEvent != null && nextEvent.LastRunTime != null) {
+            if (nextEvent != null && nextEvent.AutoEnableTime != null) {
                 DateTime activation;
-                activation = nextEvent.LastRunTime.Value;
+                activation = nextEvent.AutoEnableTime.Value;
                 _metaText.Text = activation.Date == now.Date ? string.Format("{0:HH:mm} 재활성 대기", activation) : (activation.Date == now.Date.AddDays(1) ? string.Format("내일 {0:HH:mm} 재활성", activation) : string.Format("{0:MM-dd HH:mm} 재활성", activation));
             } else {
                 string weekdaySuffix = settings.ShowDayOfWeek ? string.Format(" ({0})", ScheduleFormatter.GetDayName(now.DayOfWeek)) : string.Empty;

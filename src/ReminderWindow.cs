@@ -384,13 +384,13 @@ public class ReminderWindow : Window
         Int64 effectiveIdle = engine.Settings.NotIdleDuringSystemRequired && systemRequired ? 0 : idleSeconds;
         ScheduleCandidate candidate = engine.ComputeTiming(current, DateTime.Now, effectiveIdle);
 
-        if (!candidate.IsDue || candidate.SecondsSinceActivity <= 0 || candidate.SecondsSinceActivity > 65)
+        if (!candidate.IsCounting || candidate.RemainingSeconds <= 0 || candidate.RemainingSeconds > 65)
         {
             Dismiss();
             return;
         }
 
-        UpdateCountdown(candidate.SecondsSinceActivity, candidate.NextRunTime);
+        UpdateCountdown(candidate.RemainingSeconds, candidate.NextRunTime);
     }
 
     private void UpdateCountdown(Int64 seconds, DateTime? dueTime)

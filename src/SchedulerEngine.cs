@@ -219,7 +219,7 @@ public class SchedulerEngine
         long idleSeconds = GetEffectiveIdleSeconds();
         ScheduleCandidate computedTiming = ComputeTiming(item, now, idleSeconds);
         DateTime baseTime = now;
-        if (computedTiming.IsDue && computedTiming.NextRunTime.HasValue && computedTiming.NextRunTime.Value > now)
+        if (computedTiming.IsCounting && computedTiming.NextRunTime.HasValue && computedTiming.NextRunTime.Value > now)
         {
             baseTime = computedTiming.NextRunTime.Value;
         }
@@ -319,7 +319,7 @@ public class SchedulerEngine
         }
 
         ScheduleCandidate timing = ComputeTiming(computed, now, 0);
-        if (timing.IsDue && timing.NextRunTime.HasValue)
+        if (timing.IsCounting && timing.NextRunTime.HasValue)
         {
             return timing.NextRunTime.Value;
         }
@@ -534,26 +534,26 @@ public class SchedulerEngine
             if (item != null && item.Enabled)
             {
                 ScheduleCandidate timing = ComputeTiming(item, now, effectiveIdleSeconds);
-                if (timing.IsDue && timing.SecondsSinceActivity > 0)
+                if (timing.IsCounting && timing.RemainingSeconds > 0)
                 {
-                    if (_state.UsePreExecutionAlert && IsTransientTask(item.Task) && timing.SecondsSinceActivity <= 60 && !_announcedPreActions.Contains(item.Id))
+                    if (_state.UsePreExecutionAlert && IsTransientTask(item.Task) && timing.RemainingSeconds <= 60 && !_announcedPreActions.Contains(item.Id))
                     {
                         _announcedPreActions.Add(item.Id);
                         preActions.Add(new TaskDueEventArgs
                         {
                             Item = item.Clone(),
-                            ElapsedSeconds = timing.SecondsSinceActivity,
+                            RemainingSeconds = timing.RemainingSeconds,
                             NextRunTime = timing.NextRunTime
                         });
                     }
 
                     if (_state.UseRemainingTimeToast)
                     {
-                        AnnounceRemainingMilestones(item, timing.SecondsSinceActivity);
+                        AnnounceRemainingMilestones(item, timing.RemainingSeconds);
                     }
                 }
 
-                if (timing.IsDue && timing.SecondsSinceActivity <= 0)
+                if (timing.IsCounting && timing.RemainingSeconds <= 0)
                 {
                     long delayElapsed = 0;
                     if (timing.NextRunTime.HasValue)
@@ -565,7 +565,7 @@ public class SchedulerEngine
                         }
                     }
 
-                    bool wasManuallyStarted = _announcedPreActions.Contains(item.Id);
+                    bool preAlertShown = _announcedPreActions.Contains(item.Id);
                     
                     // Perform reschedule first before executing potentially destructive task!
                     DateTime? prevTargetForAction = timing.NextRunTime;
@@ -576,8 +576,8 @@ public class SchedulerEngine
                         Item = item.Clone(),
                         TriggerTime = now,
                         ScheduledTime = prevTargetForAction,
-                        ElapsedSeconds = delayElapsed,
-                        WasExecuted = wasManuallyStarted
+                        OverdueSeconds = delayElapsed,
+                        PreAlertShown = preAlertShown
                     });
                 }
             }
@@ -627,7 +627,7 @@ public class SchedulerEngine
             if (item != null && item.Enabled)
             {
                 ScheduleCandidate timing = ComputeTiming(item, now, effectiveIdleSeconds);
-                if (timing.IsDue && (best == null || timing.SecondsSinceActivity < best.SecondsSinceActivity))
+                if (timing.IsCounting && (best == null || timing.RemainingSeconds < best.RemainingSeconds))
                 {
                     best = timing;
                 }
@@ -648,7 +648,7 @@ public class SchedulerEngine
             }
 
             ScheduleCandidate evaluation = ComputeTiming(item, now, 0);
-            if (evaluation.LastRunTime.HasValue && (best == null || evaluation.StartedTicks < best.StartedTicks))
+            if (evaluation.AutoEnableTime.HasValue && (best == null || evaluation.AutoEnableRemainingSeconds < best.AutoEnableRemainingSeconds))
             {
                 best = evaluation;
             }
@@ -679,8 +679,8 @@ public class SchedulerEngine
         evaluation.Item = item;
         if (!item.Enabled)
         {
-            evaluation.IsDue = false;
-            evaluation.SecondsSinceActivity = long.MaxValue;
+            evaluation.IsCounting = false;
+            evaluation.RemainingSeconds = long.MaxValue;
             if (item.AutoEnableAtUtcTicks > 0)
             {
                 DateTime autoUtc = new DateTime(item.AutoEnableAtUtcTicks, DateTimeKind.Utc);
@@ -690,13 +690,13 @@ public class SchedulerEngine
                 {
                     autoRemaining = 0;
                 }
-                evaluation.LastRunTime = autoLocal;
-                evaluation.StartedTicks = autoRemaining;
-                evaluation.Note = FormatReactivateText(autoLocal, autoRemaining, now);
+                evaluation.AutoEnableTime = autoLocal;
+                evaluation.AutoEnableRemainingSeconds = autoRemaining;
+                evaluation.StatusText = FormatReactivateText(autoLocal, autoRemaining, now);
             }
             else
             {
-                evaluation.Note = "비활성";
+                evaluation.StatusText = "비활성";
             }
             return evaluation;
         }
@@ -708,10 +708,10 @@ public class SchedulerEngine
             DateTime targetUtc = new DateTime(item.TargetUtcTicks, DateTimeKind.Utc);
             long remaining = (long)Math.Ceiling((targetUtc - nowUtc).TotalSeconds);
             if (remaining < 0) remaining = 0;
-            evaluation.IsDue = true;
-            evaluation.SecondsSinceActivity = remaining;
+            evaluation.IsCounting = true;
+            evaluation.RemainingSeconds = remaining;
             evaluation.NextRunTime = targetUtc.ToLocalTime();
-            evaluation.Note = FormatScheduleRunText(evaluation.NextRunTime.Value, remaining, now);
+            evaluation.StatusText = FormatScheduleRunText(evaluation.NextRunTime.Value, remaining, now);
             return evaluation;
         }
 
@@ -726,16 +726,16 @@ public class SchedulerEngine
                         DateTime spd = specificDate.Date;
                         DateTime futureTarget = spd.AddSeconds(item.GetTotalSeconds());
                         long futureRemaining = (long)Math.Ceiling((futureTarget - now).TotalSeconds);
-                        evaluation.IsDue = true;
-                        evaluation.SecondsSinceActivity = futureRemaining;
+                        evaluation.IsCounting = true;
+                        evaluation.RemainingSeconds = futureRemaining;
                         evaluation.NextRunTime = futureTarget;
-                        evaluation.Note = FormatScheduleRunText(futureTarget, futureRemaining, now);
+                        evaluation.StatusText = FormatScheduleRunText(futureTarget, futureRemaining, now);
                         return evaluation;
                     }
 
-                    evaluation.IsDue = false;
-                    evaluation.SecondsSinceActivity = long.MaxValue;
-                    evaluation.Note = "지정 날짜 경과";
+                    evaluation.IsCounting = false;
+                    evaluation.RemainingSeconds = long.MaxValue;
+                    evaluation.StatusText = "지정 날짜 경과";
                     return evaluation;
                 }
 
@@ -748,72 +748,72 @@ public class SchedulerEngine
                 DateTime targetUtc = new DateTime(item.TargetUtcTicks, DateTimeKind.Utc);
                 long remaining = (long)Math.Ceiling((targetUtc - nowUtc).TotalSeconds);
                 if (remaining < 0) remaining = 0;
-                evaluation.IsDue = true;
-                evaluation.SecondsSinceActivity = remaining;
+                evaluation.IsCounting = true;
+                evaluation.RemainingSeconds = remaining;
                 evaluation.NextRunTime = targetUtc.ToLocalTime();
-                evaluation.Note = FormatScheduleRunText(evaluation.NextRunTime.Value, remaining, now);
+                evaluation.StatusText = FormatScheduleRunText(evaluation.NextRunTime.Value, remaining, now);
                 return evaluation;
 
             case Level.Medium:
                 DateTime? next = ComputeNextTriggerLocal(item, now);
                 if (!next.HasValue)
                 {
-                    evaluation.IsDue = false;
-                    evaluation.SecondsSinceActivity = long.MaxValue;
-                    evaluation.Note = "실행 예정 없음";
+                    evaluation.IsCounting = false;
+                    evaluation.RemainingSeconds = long.MaxValue;
+                    evaluation.StatusText = "실행 예정 없음";
                     return evaluation;
                 }
 
                 long fixedRemaining = (long)Math.Ceiling((next.Value - now).TotalSeconds);
                 if (fixedRemaining < 0) fixedRemaining = 0;
-                evaluation.IsDue = true;
-                evaluation.SecondsSinceActivity = fixedRemaining;
+                evaluation.IsCounting = true;
+                evaluation.RemainingSeconds = fixedRemaining;
                 evaluation.NextRunTime = next.Value;
-                evaluation.Note = FormatScheduleRunText(next.Value, fixedRemaining, now);
+                evaluation.StatusText = FormatScheduleRunText(next.Value, fixedRemaining, now);
                 return evaluation;
 
             case Level.High:
                 if (!IsConditionAvailableToday(item, now.Date))
                 {
-                    evaluation.IsDue = false;
-                    evaluation.SecondsSinceActivity = long.MaxValue;
-                    evaluation.Note = "오늘 조건 대상 아님";
+                    evaluation.IsCounting = false;
+                    evaluation.RemainingSeconds = long.MaxValue;
+                    evaluation.StatusText = "오늘 조건 대상 아님";
                     return evaluation;
                 }
 
                 string idleKey = string.Format("idle:{0}:{1}", now.ToString("yyyy-MM-dd"), _activityEpoch);
                 if (item.LastTriggeredKey == idleKey)
                 {
-                    evaluation.IsDue = false;
-                    evaluation.SecondsSinceActivity = long.MaxValue;
-                    evaluation.Note = "유휴 실행 완료 (입력 시 재대기)";
+                    evaluation.IsCounting = false;
+                    evaluation.RemainingSeconds = long.MaxValue;
+                    evaluation.StatusText = "유휴 실행 완료 (입력 시 재대기)";
                     return evaluation;
                 }
 
                 int requiredIdle = Math.Max(1, item.GetTotalSeconds());
                 long idleRemaining = requiredIdle - effectiveIdleSeconds;
                 if (idleRemaining < 0) idleRemaining = 0;
-                evaluation.IsDue = true;
-                evaluation.SecondsSinceActivity = idleRemaining;
+                evaluation.IsCounting = true;
+                evaluation.RemainingSeconds = idleRemaining;
                 evaluation.NextRunTime = now.AddSeconds(idleRemaining);
-                evaluation.Note = string.Format("유휴 {0} / 목표 {1}", ScheduleFormatter.FormatClock(effectiveIdleSeconds, true), ScheduleFormatter.FormatClock(requiredIdle, true));
+                evaluation.StatusText = string.Format("유휴 {0} / 목표 {1}", ScheduleFormatter.FormatClock(effectiveIdleSeconds, true), ScheduleFormatter.FormatClock(requiredIdle, true));
                 return evaluation;
 
             case Level.Critical:
                 if (!IsConditionAvailableToday(item, now.Date))
                 {
-                    evaluation.IsDue = false;
-                    evaluation.SecondsSinceActivity = long.MaxValue;
-                    evaluation.Note = "오늘 조건 대상 아님";
+                    evaluation.IsCounting = false;
+                    evaluation.RemainingSeconds = long.MaxValue;
+                    evaluation.StatusText = "오늘 조건 대상 아님";
                     return evaluation;
                 }
 
                 string usageKey = "usage:" + now.ToString("yyyy-MM-dd");
                 if (item.LastTriggeredKey == usageKey)
                 {
-                    evaluation.IsDue = false;
-                    evaluation.SecondsSinceActivity = long.MaxValue;
-                    evaluation.Note = "오늘 한도 실행 완료";
+                    evaluation.IsCounting = false;
+                    evaluation.RemainingSeconds = long.MaxValue;
+                    evaluation.StatusText = "오늘 한도 실행 완료";
                     return evaluation;
                 }
 
@@ -821,16 +821,16 @@ public class SchedulerEngine
                 long usedToday = _state.Stats.TodayUsageSeconds;
                 long usageRemaining = dailyLimit - usedToday;
                 if (usageRemaining < 0) usageRemaining = 0;
-                evaluation.IsDue = true;
-                evaluation.SecondsSinceActivity = usageRemaining;
+                evaluation.IsCounting = true;
+                evaluation.RemainingSeconds = usageRemaining;
                 evaluation.NextRunTime = now.AddSeconds(usageRemaining);
-                evaluation.Note = string.Format("남은 사용 {0}", ScheduleFormatter.FormatClock(usageRemaining, true));
+                evaluation.StatusText = string.Format("남은 사용 {0}", ScheduleFormatter.FormatClock(usageRemaining, true));
                 return evaluation;
 
             default:
-                evaluation.IsDue = false;
-                evaluation.SecondsSinceActivity = long.MaxValue;
-                evaluation.Note = "-";
+                evaluation.IsCounting = false;
+                evaluation.RemainingSeconds = long.MaxValue;
+                evaluation.StatusText = "-";
                 return evaluation;
         }
     }
@@ -1052,7 +1052,7 @@ public class SchedulerEngine
                         ToastRequested(this, new TaskErrorEventArgs
                         {
                             Item = item.Clone(),
-                            ElapsedSeconds = remainingSeconds,
+                            RemainingSeconds = remainingSeconds,
                             Message = string.Format("{0} 후 '{1}' 작업이 실행됩니다.", milestoneLabel, ScheduleFormatter.GetTaskLabel(item.Task))
                         });
                     }

@@ -112,7 +112,7 @@ public class TrayMenu : ContextMenuStrip
     {
         ScheduleCandidate next = engine.GetNextSchedule(now);
         string text = next != null && next.Item != null
-            ? ScheduleFormatter.GetTaskLabel(next.Item.Task) + " · " + ScheduleFormatter.FormatClock(next.SecondsSinceActivity, true)
+            ? ScheduleFormatter.GetTaskLabel(next.Item.Task) + " · " + ScheduleFormatter.FormatClock(next.RemainingSeconds, true)
             : "대기 중인 예약 없음";
         if (headerItem.Text != text) headerItem.Text = text;
     }

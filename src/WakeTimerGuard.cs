@@ -173,7 +173,7 @@ public sealed class WakeTimerGuard : IDisposable
         for (i = 0; i < items.Count; i++)
         {
             planned = items[i];
-            if (planned.Item == null || !planned.Item.Enabled || !planned.IsDue) continue;
+            if (planned.Item == null || !planned.Item.Enabled || !planned.IsCounting) continue;
             if (planned.Item.Condition != Level.High) continue;
             if (planned.Item.Task != PowerAction.Sleep && planned.Item.Task != PowerAction.Hibernate) continue;
             hasSleepMaskRisk = true;
@@ -211,7 +211,7 @@ public sealed class WakeTimerGuard : IDisposable
                 continue;
             }
 
-            if (!candidate.IsDue || !CanKeepSystemAwake(candidate.Item.Task)) continue;
+            if (!candidate.IsCounting || !CanKeepSystemAwake(candidate.Item.Task)) continue;
 
             hasSuspendRelevantTask = true;
             wakeTimerEligible = candidate.NextRunTime.HasValue &&
@@ -229,7 +229,7 @@ public sealed class WakeTimerGuard : IDisposable
                 long maxLeadSeconds = candidate.Item.Condition == Level.Low && candidate.Item.Repeat == Phase.Initial
                     ? OneShotLeadSeconds
                     : RecurringLeadSeconds;
-                if (candidate.SecondsSinceActivity <= maxLeadSeconds)
+                if (candidate.RemainingSeconds <= maxLeadSeconds)
                 {
                     preventSuspend = true;
                 }

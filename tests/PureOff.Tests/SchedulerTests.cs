@@ -186,14 +186,14 @@ public class SchedulerTests
     {
         var toasts = new List<long>();
         var alerts = new List<long>();
-        engine.ToastRequested += (s, e) => toasts.Add(e.ElapsedSeconds);
-        engine.PreAlertRaised += (s, e) => alerts.Add(e.ElapsedSeconds);
+        engine.ToastRequested += (s, e) => toasts.Add(e.RemainingSeconds);
+        engine.PreAlertRaised += (s, e) => alerts.Add(e.RemainingSeconds);
         DateTime start = Monday.AddHours(12);
         Add(Level.Low, Phase.Initial, 0, 11, 40, start);
         Run(start.AddSeconds(1), 720);
         Assert.Equal(new long[] { 600, 300, 180, 60 }, toasts.ToArray());
         Assert.Equal(new long[] { 60 }, alerts.ToArray());
-        Assert.True(Assert.Single(fired).WasExecuted);
+        Assert.True(Assert.Single(fired).PreAlertShown);
     }
 
     [Fact]
