@@ -97,8 +97,6 @@ public static class ConfigStore
             if (NativeMethods.TryReadActiveConfigurationPath(out peacePath) && !string.IsNullOrEmpty(peacePath))
                 signature = (signature * 31) + peacePath.GetHashCode();
 
-            bool result = false;
-
             lock (_cacheLock)
             {
                 if (_cacheSignature == 0)
@@ -115,7 +113,7 @@ public static class ConfigStore
                 }
             }
 
-            return result;
+            return false;
         }
         catch
         {

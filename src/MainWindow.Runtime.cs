@@ -737,7 +737,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        ThreadPool.QueueUserWorkItem(RunCleanupWorker);
+        ThreadPool.QueueUserWorkItem(PinSplitProcessesWorker);
     }
 
     public void SwitchAudioRoute(SplitMode mode, bool isRepeatClick, bool showToast)

@@ -145,7 +145,7 @@ public partial class MainWindow : Window
 
         Button applyNowButton = ControlFactory.CreateSecondaryButton("지금 적용", 72, 32);
         applyNowButton.Margin = new Thickness(0, 0, 12, 0);
-        applyNowButton.Click += StartCleanupAsync;
+        applyNowButton.Click += ApplySelectedSoundPreset;
 
         applyDefaultSoundCheck = ControlFactory.CreateToggleSwitch(false);
 

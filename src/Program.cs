@@ -50,7 +50,7 @@ public static class Launcher
     private static int Run(string[] args)
     {
         ScheduleEntry pendingQuickTask = null; bool isStartupLaunch = false, smokeCheck = false, cleanTraces = false, setupDevices = false; List<string> apoDevices = null;
-        System.Nullable<SplitMode> audioModeOverride = default(System.Nullable<SplitMode>);
+        SplitMode? audioModeOverride = null;
         bool audioOnce = false;
         pendingQuickTask = ParseArguments(args, out isStartupLaunch, out smokeCheck, out cleanTraces, out setupDevices, out apoDevices, out audioModeOverride, out audioOnce);
 
@@ -112,7 +112,7 @@ public static class Launcher
                 Action showMainWindow = () =>
                 {
                     bool pendingSetup = ConsumePendingSetup();
-                    System.Nullable<SplitMode> pendingAudioMode = ConsumePendingAudioMode();
+                    SplitMode? pendingAudioMode = ConsumePendingAudioMode();
                     ScheduleEntry queuedTask = ConsumePendingQuickTask();
 
                     if (pendingSetup)
@@ -258,10 +258,10 @@ public static class Launcher
         }
     }
 
-    private static ScheduleEntry ParseArguments(string[] args, out bool isStartupLaunch, out bool smokeCheck, out bool cleanTraces, out bool setupDevices, out List<string> apoDevices, out System.Nullable<SplitMode> audioModeOverride, out bool audioOnce)
+    private static ScheduleEntry ParseArguments(string[] args, out bool isStartupLaunch, out bool smokeCheck, out bool cleanTraces, out bool setupDevices, out List<string> apoDevices, out SplitMode? audioModeOverride, out bool audioOnce)
     {
         isStartupLaunch = false; smokeCheck = false; cleanTraces = false; setupDevices = false; apoDevices = null;
-        audioModeOverride = default(System.Nullable<SplitMode>); audioOnce = false;
+        audioModeOverride = null; audioOnce = false;
         if (args == null || args.Length == 0) return null;
 
         bool hasQuickTask = false; int taskValue = 0, conditionValue = 0, hours = 0, minutes = 0, seconds = 0;
@@ -368,18 +368,18 @@ public static class Launcher
         catch { }
     }
 
-    private static System.Nullable<SplitMode> ConsumePendingAudioMode()
+    private static SplitMode? ConsumePendingAudioMode()
     {
         try
         {
             string path = GetPendingAudioModePath();
-            if (!File.Exists(path)) return default(System.Nullable<SplitMode>);
+            if (!File.Exists(path)) return null;
             string text = File.ReadAllText(path, System.Text.Encoding.UTF8).Trim();
             File.Delete(path);
             if (int.TryParse(text, out int value) && Enum.IsDefined(typeof(SplitMode), value)) return (SplitMode)value;
         }
         catch { }
-        return default(System.Nullable<SplitMode>);
+        return null;
     }
 
     private static string GetPendingQuickTaskPath()

@@ -6,7 +6,7 @@ public class SchedulerEngine
 {
     public const int LongIntervalSeconds = 300;
     public const int DefaultIntervalSeconds = 60;
-    private readonly AppSettings _state;
+    private readonly AppSettings _settings;
     private readonly Dictionary<string, HashSet<int>> _announcedRemainingMilestones;
     private readonly HashSet<string> _announcedPreActions;
     private long _activityEpoch;
@@ -29,7 +29,7 @@ public class SchedulerEngine
             throw new ArgumentNullException("settings");
         }
 
-        _state = settings;
+        _settings = settings;
         _announcedRemainingMilestones = new Dictionary<string, HashSet<int>>();
         _announcedPreActions = new HashSet<string>();
         _activityEpoch = 1;
@@ -59,24 +59,24 @@ public class SchedulerEngine
 
     public AppSettings Settings
     {
-        get { return _state; }
+        get { return _settings; }
     }
 
     public void MarkAppLaunch(DateTime now)
     {
         // 날짜가 바뀐 첫 실행은 EnsureToday가 이미 1회로 센다.
-        bool sameDay = _state.Stats.TodayDateIso == now.ToString("yyyy-MM-dd");
+        bool sameDay = _settings.Stats.TodayDateIso == now.ToString("yyyy-MM-dd");
         EnsureToday(now);
-        if (sameDay) _state.Stats.TodayRunCount += 1;
-        _state.Stats.RecentRunTimeIso = now.ToString("yyyy-MM-dd HH:mm:ss");
-        _state.Stats.CurrentSessionSeconds = 0;
+        if (sameDay) _settings.Stats.TodayRunCount += 1;
+        _settings.Stats.RecentRunTimeIso = now.ToString("yyyy-MM-dd HH:mm:ss");
+        _settings.Stats.CurrentSessionSeconds = 0;
         RefreshAutoEnableSchedules(now, true);
     }
 
     public void MarkPowerResume(DateTime now)
     {
         EnsureToday(now);
-        _state.Stats.TodaySleepCount += 1;
+        _settings.Stats.TodaySleepCount += 1;
     }
 
     public void PrepareSchedule(ScheduleEntry item, DateTime now)
@@ -127,14 +127,14 @@ public class SchedulerEngine
         }
 
         PrepareSchedule(item, now);
-        int index = _state.Schedules.IndexOf(GetSchedule(item.Id));
+        int index = _settings.Schedules.IndexOf(GetSchedule(item.Id));
         if (index >= 0)
         {
-            _state.Schedules[index] = item;
+            _settings.Schedules[index] = item;
         }
         else
         {
-            _state.Schedules.Add(item);
+            _settings.Schedules.Add(item);
         }
         return item;
     }
@@ -165,7 +165,7 @@ public class SchedulerEngine
             managed.AutoEnableAtUtcTicks = 0;
             managed.PendingBaseScheduleKey = string.Empty;
             managed.TargetUtcTicks = now.ToUniversalTime().AddSeconds(seconds).Ticks;
-            _state.Schedules.Add(managed);
+            _settings.Schedules.Add(managed);
         }
         else
         {
@@ -332,9 +332,9 @@ public class SchedulerEngine
         DateTime nowUtc = now.ToUniversalTime();
         long nowTicks = nowUtc.Ticks;
         bool changed = false;
-        for (int i = 0; i < _state.Schedules.Count; i++)
+        for (int i = 0; i < _settings.Schedules.Count; i++)
         {
-            ScheduleEntry item = _state.Schedules[i];
+            ScheduleEntry item = _settings.Schedules[i];
             if (item == null)
             {
                 continue;
@@ -441,7 +441,7 @@ public class SchedulerEngine
     {
         long idleSeconds = IdleSecondsProvider != null ? IdleSecondsProvider() : 0;
         bool systemRequired = SystemRequiredProvider != null && SystemRequiredProvider();
-        if (!_state.NotIdleDuringSystemRequired || !systemRequired)
+        if (!_settings.NotIdleDuringSystemRequired || !systemRequired)
         {
             return idleSeconds;
         }
@@ -482,11 +482,11 @@ public class SchedulerEngine
             return null;
         }
 
-        for (int i = 0; i < _state.Schedules.Count; i++)
+        for (int i = 0; i < _settings.Schedules.Count; i++)
         {
-            if (_state.Schedules[i].Id == id)
+            if (_settings.Schedules[i].Id == id)
             {
-                return _state.Schedules[i];
+                return _settings.Schedules[i];
             }
         }
         return null;
@@ -494,9 +494,9 @@ public class SchedulerEngine
 
     public bool HasEnabledSchedule()
     {
-        for (int i = 0; i < _state.Schedules.Count; i++)
+        for (int i = 0; i < _settings.Schedules.Count; i++)
         {
-            ScheduleEntry item = _state.Schedules[i];
+            ScheduleEntry item = _settings.Schedules[i];
             if (item != null && item.Enabled)
             {
                 return true;
@@ -508,13 +508,13 @@ public class SchedulerEngine
     public void AdvanceOneSecond(DateTime now, Action persistAction = null)
     {
         EnsureToday(now);
-        _state.Stats.TodayUsageSeconds += 1;
-        _state.Stats.CurrentSessionSeconds += 1;
+        _settings.Stats.TodayUsageSeconds += 1;
+        _settings.Stats.CurrentSessionSeconds += 1;
         bool schedulesChanged = RefreshAutoEnableSchedules(now);
 
         long idleSeconds = IdleSecondsProvider != null ? IdleSecondsProvider() : 0;
         bool systemRequired = SystemRequiredProvider != null && SystemRequiredProvider();
-        long effectiveIdleSeconds = _state.NotIdleDuringSystemRequired && systemRequired ? 0L : idleSeconds;
+        long effectiveIdleSeconds = _settings.NotIdleDuringSystemRequired && systemRequired ? 0L : idleSeconds;
 
         if (effectiveIdleSeconds < 3 && _idleArmed)
         {
@@ -528,15 +528,15 @@ public class SchedulerEngine
 
         List<TaskDueEventArgs> preActions = new List<TaskDueEventArgs>();
         List<TaskExecutionEventArgs> triggeredEvents = new List<TaskExecutionEventArgs>();
-        for (int i = 0; i < _state.Schedules.Count; i++)
+        for (int i = 0; i < _settings.Schedules.Count; i++)
         {
-            ScheduleEntry item = _state.Schedules[i];
+            ScheduleEntry item = _settings.Schedules[i];
             if (item != null && item.Enabled)
             {
                 ScheduleCandidate timing = ComputeTiming(item, now, effectiveIdleSeconds);
                 if (timing.IsCounting && timing.RemainingSeconds > 0)
                 {
-                    if (_state.UsePreExecutionAlert && IsTransientTask(item.Task) && timing.RemainingSeconds <= 60 && !_announcedPreActions.Contains(item.Id))
+                    if (_settings.UsePreExecutionAlert && IsTransientTask(item.Task) && timing.RemainingSeconds <= DefaultIntervalSeconds && !_announcedPreActions.Contains(item.Id))
                     {
                         _announcedPreActions.Add(item.Id);
                         preActions.Add(new TaskDueEventArgs
@@ -547,7 +547,7 @@ public class SchedulerEngine
                         });
                     }
 
-                    if (_state.UseRemainingTimeToast)
+                    if (_settings.UseRemainingTimeToast)
                     {
                         AnnounceRemainingMilestones(item, timing.RemainingSeconds);
                     }
@@ -619,11 +619,11 @@ public class SchedulerEngine
     {
         long idleSeconds = IdleSecondsProvider != null ? IdleSecondsProvider() : 0;
         bool systemRequired = SystemRequiredProvider != null && SystemRequiredProvider();
-        long effectiveIdleSeconds = _state.NotIdleDuringSystemRequired && systemRequired ? 0 : idleSeconds;
+        long effectiveIdleSeconds = _settings.NotIdleDuringSystemRequired && systemRequired ? 0 : idleSeconds;
         ScheduleCandidate best = null;
-        for (int i = 0; i < _state.Schedules.Count; i++)
+        for (int i = 0; i < _settings.Schedules.Count; i++)
         {
-            ScheduleEntry item = _state.Schedules[i];
+            ScheduleEntry item = _settings.Schedules[i];
             if (item != null && item.Enabled)
             {
                 ScheduleCandidate timing = ComputeTiming(item, now, effectiveIdleSeconds);
@@ -639,9 +639,9 @@ public class SchedulerEngine
     public ScheduleCandidate GetNearestAutoEnableSchedule(DateTime now)
     {
         ScheduleCandidate best = null;
-        for (int i = 0; i < _state.Schedules.Count; i++)
+        for (int i = 0; i < _settings.Schedules.Count; i++)
         {
-            ScheduleEntry item = _state.Schedules[i];
+            ScheduleEntry item = _settings.Schedules[i];
             if (item == null || item.Enabled || item.AutoEnableAtUtcTicks <= 0)
             {
                 continue;
@@ -660,11 +660,11 @@ public class SchedulerEngine
     {
         long idleSeconds = IdleSecondsProvider != null ? IdleSecondsProvider() : 0;
         bool systemRequired = SystemRequiredProvider != null && SystemRequiredProvider();
-        long effectiveIdleSeconds = _state.NotIdleDuringSystemRequired && systemRequired ? 0 : idleSeconds;
-        List<ScheduleCandidate> values = new List<ScheduleCandidate>(_state.Schedules.Count);
-        for (int i = 0; i < _state.Schedules.Count; i++)
+        long effectiveIdleSeconds = _settings.NotIdleDuringSystemRequired && systemRequired ? 0 : idleSeconds;
+        List<ScheduleCandidate> values = new List<ScheduleCandidate>(_settings.Schedules.Count);
+        for (int i = 0; i < _settings.Schedules.Count; i++)
         {
-            ScheduleEntry item = _state.Schedules[i];
+            ScheduleEntry item = _settings.Schedules[i];
             if (item != null)
             {
                 values.Add(ComputeTiming(item, now, effectiveIdleSeconds));
@@ -818,7 +818,7 @@ public class SchedulerEngine
                 }
 
                 int dailyLimit = Math.Max(1, item.GetTotalSeconds());
-                long usedToday = _state.Stats.TodayUsageSeconds;
+                long usedToday = _settings.Stats.TodayUsageSeconds;
                 long usageRemaining = dailyLimit - usedToday;
                 if (usageRemaining < 0) usageRemaining = 0;
                 evaluation.IsCounting = true;
@@ -842,7 +842,7 @@ public class SchedulerEngine
             return true;
         }
 
-        if (now <= target.AddSeconds(300))
+        if (now <= target.AddSeconds(LongIntervalSeconds))
         {
             if (item.CreatedAtUtcTicks <= 0)
             {
@@ -1103,12 +1103,12 @@ public class SchedulerEngine
     private void EnsureToday(DateTime now)
     {
         string todayKey = now.ToString("yyyy-MM-dd");
-        if (_state.Stats.TodayDateIso != todayKey)
+        if (_settings.Stats.TodayDateIso != todayKey)
         {
-            _state.Stats.TodayDateIso = todayKey;
-            _state.Stats.TodayUsageSeconds = 0;
-            _state.Stats.TodayRunCount = 1;
-            _state.Stats.TodaySleepCount = 0;
+            _settings.Stats.TodayDateIso = todayKey;
+            _settings.Stats.TodayUsageSeconds = 0;
+            _settings.Stats.TodayRunCount = 1;
+            _settings.Stats.TodaySleepCount = 0;
         }
     }
 
