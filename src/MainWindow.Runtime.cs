@@ -500,9 +500,9 @@ public partial class MainWindow : Window
         SaveSettings();
         TaskRegistration outcome = actionExecutor.Execute(action, taskParam, taskArgs, scheduler.Settings, silent);
         RefreshMainView(DateTime.Now);
-        if (!outcome.Enabled && manual)
+        if (!outcome.Succeeded && manual)
         {
-            DialogHelper.ShowInputConfirm(this, outcome.Label, "실행 결과 안내");
+            DialogHelper.ShowInputConfirm(this, outcome.Message, "실행 결과 안내");
         }
     }
 

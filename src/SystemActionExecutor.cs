@@ -26,55 +26,55 @@ public class SystemActionExecutor
         {
             var dryResult = new TaskRegistration
             {
-                Enabled = true,
+                Succeeded = true,
                 Task = task,
-                Locked = true,
-                Label = $"[DryRun] {ScheduleFormatter.GetTaskLabel(task)} | param={paramStr ?? ""} | args={args ?? ""} | unattended={unattended}"
+                IsDryRun = true,
+                Message = $"[DryRun] {ScheduleFormatter.GetTaskLabel(task)} | param={paramStr ?? ""} | args={args ?? ""} | unattended={unattended}"
             };
             Results.Add(dryResult);
             return dryResult;
         }
 
-        var result = new TaskRegistration { Task = task, Locked = false };
+        var result = new TaskRegistration { Task = task, IsDryRun = false };
 
         try
         {
             switch (task)
             {
                 case PowerAction.Shutdown:
-                    result.Enabled = NativeMethods.InitiateShutdown(forceMode, unattended);
-                    result.Label = "시스템 종료 요청 완료";
+                    result.Succeeded = NativeMethods.InitiateShutdown(forceMode, unattended);
+                    result.Message = "시스템 종료 요청 완료";
                     break;
                 case PowerAction.Restart:
-                    result.Enabled = NativeMethods.InitiateRestart(forceMode, unattended);
-                    result.Label = "시스템 다시 시작 요청 완료";
+                    result.Succeeded = NativeMethods.InitiateRestart(forceMode, unattended);
+                    result.Message = "시스템 다시 시작 요청 완료";
                     break;
                 case PowerAction.Sleep:
-                    result.Enabled = NativeMethods.InitiateSleep();
-                    result.Label = "절전 모드 진입 요청 완료";
+                    result.Succeeded = NativeMethods.InitiateSleep();
+                    result.Message = "절전 모드 진입 요청 완료";
                     break;
                 case PowerAction.Hibernate:
-                    result.Enabled = NativeMethods.InitiateHibernate();
-                    result.Label = "최대 절전 모드 진입 요청 완료";
+                    result.Succeeded = NativeMethods.InitiateHibernate();
+                    result.Message = "최대 절전 모드 진입 요청 완료";
                     break;
                 case PowerAction.Logoff:
                     NativeMethods.TurnMonitorOff();
-                    result.Enabled = true;
-                    result.Label = "디스플레이 끄기 신호 전송 완료";
+                    result.Succeeded = true;
+                    result.Message = "디스플레이 끄기 신호 전송 완료";
                     break;
                 case PowerAction.SwitchUser:
                     NativeMethods.WakeMonitor();
-                    result.Enabled = true;
-                    result.Label = "디스플레이 켜기 신호 전송 완료";
+                    result.Succeeded = true;
+                    result.Message = "디스플레이 켜기 신호 전송 완료";
                     break;
                 case PowerAction.Standby:
                     NativeMethods.ActivateScreenSaver();
-                    result.Enabled = true;
-                    result.Label = "화면 보호기 실행 신호 전송 완료";
+                    result.Succeeded = true;
+                    result.Message = "화면 보호기 실행 신호 전송 완료";
                     break;
                 case PowerAction.LockWorkStation:
-                    result.Enabled = NativeMethods.LockWorkStation();
-                    result.Label = "컴퓨터 잠금 완료";
+                    result.Succeeded = NativeMethods.LockWorkStation();
+                    result.Message = "컴퓨터 잠금 완료";
                     break;
                 case PowerAction.Suspend:
                     NativeMethods.PlayNotificationSound(soundMode, customPath);
@@ -84,31 +84,31 @@ public class SystemActionExecutor
                         string alarmMsg = string.IsNullOrWhiteSpace(paramStr) ? "예약된 알람 시각이 되었습니다." : paramStr;
                         Notifier.Invoke(alarmMsg);
                     }
-                    result.Enabled = true;
-                    result.Label = "알람 표시 완료";
+                    result.Succeeded = true;
+                    result.Message = "알람 표시 완료";
                     break;
                 case PowerAction.Cancel:
-                    result.Enabled = StartApplication(paramStr, args, out string appMsg);
-                    result.Label = appMsg;
+                    result.Succeeded = StartApplication(paramStr, args, out string appMsg);
+                    result.Message = appMsg;
                     break;
                 case PowerAction.Abort:
-                    result.Enabled = ExecuteProcessKill(paramStr, forceMode, out string killMsg, out _);
-                    result.Label = killMsg;
+                    result.Succeeded = ExecuteProcessKill(paramStr, forceMode, out string killMsg, out _);
+                    result.Message = killMsg;
                     break;
                 case PowerAction.Custom:
-                    result.Enabled = ExecuteProcessRestart(paramStr, args, forceMode, out string restartMsg);
-                    result.Label = restartMsg;
+                    result.Succeeded = ExecuteProcessRestart(paramStr, args, forceMode, out string restartMsg);
+                    result.Message = restartMsg;
                     break;
                 default:
-                    result.Enabled = false;
-                    result.Label = "지원되지 않는 작업 유형입니다.";
+                    result.Succeeded = false;
+                    result.Message = "지원되지 않는 작업 유형입니다.";
                     break;
             }
         }
         catch (Exception ex)
         {
-            result.Enabled = false;
-            result.Label = ex.Message;
+            result.Succeeded = false;
+            result.Message = ex.Message;
         }
 
         return result;

@@ -1,7 +1,7 @@
 public class TaskRegistration
 {
-    public bool Enabled { get; set; }
+    public bool Succeeded { get; set; }
     public PowerAction Task { get; set; }
-    public string Label { get; set; }
-    public bool Locked { get; set; }
+    public string Message { get; set; }
+    public bool IsDryRun { get; set; }
 }

@@ -8,10 +8,10 @@ public class ActionTests
     {
         var executor = new SystemActionExecutor(true);
         TaskRegistration result = executor.Execute(PowerAction.Restart, "p", "a", new AppSettings(), true);
-        Assert.True(result.Enabled);
+        Assert.True(result.Succeeded);
         Assert.Same(result, Assert.Single(executor.Results));
         Assert.Equal(PowerAction.Restart, result.Task);
-        Assert.Contains("unattended=True", result.Label);
+        Assert.Contains("unattended=True", result.Message);
     }
 
     [Theory]
@@ -21,8 +21,8 @@ public class ActionTests
     public void ProgramActionsReportAnEmptyTarget(PowerAction task, string message)
     {
         TaskRegistration result = new SystemActionExecutor(false).Execute(task, "  ", string.Empty, null);
-        Assert.False(result.Enabled);
-        Assert.Equal(message, result.Label);
+        Assert.False(result.Succeeded);
+        Assert.Equal(message, result.Message);
     }
 
     [Fact]
