@@ -236,27 +236,27 @@ public class MiniTimerWindow : Window {
         };
         contextMenuLocal.Items.Add(alwaysOnTopItem);
 
-        MenuItem showSoundPresetsItem2 = new MenuItem { Header = "우측에 활성 사운드 설정 표시", IsCheckable = true, IsChecked = _schedulerEngine.Settings.ShowSoundPresetsOnMiniTimer };
-        showSoundPresetsItem2.Click += delegate {
-            _schedulerEngine.Settings.ShowSoundPresetsOnMiniTimer = showSoundPresetsItem2.IsChecked;
+        MenuItem showSoundPresetsItem = new MenuItem { Header = "우측에 활성 사운드 설정 표시", IsCheckable = true, IsChecked = _schedulerEngine.Settings.ShowSoundPresetsOnMiniTimer };
+        showSoundPresetsItem.Click += delegate {
+            _schedulerEngine.Settings.ShowSoundPresetsOnMiniTimer = showSoundPresetsItem.IsChecked;
             _renderedSoundKey = string.Empty;
             UpdateDisplay(DateTime.Now);
             if (_requestSaveSettingsAction != null) _requestSaveSettingsAction();
             if (SettingsApplied != null) SettingsApplied();
         };
-        contextMenuLocal.Items.Add(showSoundPresetsItem2);
+        contextMenuLocal.Items.Add(showSoundPresetsItem);
 
-        CacheKey headset = AudioRouteResolver.Resolve(_schedulerEngine.Settings, true);
-        if (headset != null && headset.DevicesFound) {
+        CacheKey route = AudioRouteResolver.Resolve(_schedulerEngine.Settings, true);
+        if (route != null && route.DevicesFound) {
             contextMenuLocal.Items.Add(ControlFactory.CreateSeparator());
             bool splitToMr4 = _schedulerEngine.Settings.SpeakerDeviceKeyword != null && _schedulerEngine.Settings.SpeakerDeviceKeyword.IndexOf("MR4", System.StringComparison.OrdinalIgnoreCase) >= 0;
-            MenuItem routingSplitItem = new MenuItem { Header = splitToMr4 ? "출력 분리 · MR4 + 게임 헤드셋  (Ctrl+Alt+6)" : "출력 분리 · 스피커 + 게임 헤드셋  (Ctrl+Alt+6)", IsChecked = !headset.ModeUnconfirmed && headset.Mode == SplitMode.Split };
+            MenuItem routingSplitItem = new MenuItem { Header = splitToMr4 ? "출력 분리 · MR4 + 게임 헤드셋  (Ctrl+Alt+6)" : "출력 분리 · 스피커 + 게임 헤드셋  (Ctrl+Alt+6)", IsChecked = !route.ModeUnconfirmed && route.Mode == SplitMode.Split };
             routingSplitItem.Click += delegate { if (OutputModeChanged != null) OutputModeChanged(SplitMode.Split); };
             contextMenuLocal.Items.Add(routingSplitItem);
-            MenuItem routingBroadcastItem = new MenuItem { Header = "출력 통합 · 전체 헤드셋  (Ctrl+Alt+7)", IsChecked = !headset.ModeUnconfirmed && headset.Mode == SplitMode.Join };
+            MenuItem routingBroadcastItem = new MenuItem { Header = "출력 통합 · 전체 헤드셋  (Ctrl+Alt+7)", IsChecked = !route.ModeUnconfirmed && route.Mode == SplitMode.Join };
             routingBroadcastItem.Click += delegate { if (OutputModeChanged != null) OutputModeChanged(SplitMode.Join); };
             contextMenuLocal.Items.Add(routingBroadcastItem);
-            MenuItem routingBroadcastAllItem = new MenuItem { Header = "출력 통합 · 전체 스피커·게임 포함  (Ctrl+Alt+8)", IsChecked = !headset.ModeUnconfirmed && headset.Mode == SplitMode.Merge };
+            MenuItem routingBroadcastAllItem = new MenuItem { Header = "출력 통합 · 전체 스피커·게임 포함  (Ctrl+Alt+8)", IsChecked = !route.ModeUnconfirmed && route.Mode == SplitMode.Merge };
             routingBroadcastAllItem.Click += delegate { if (OutputModeChanged != null) OutputModeChanged(SplitMode.Merge); };
             contextMenuLocal.Items.Add(routingBroadcastAllItem);
             MenuItem routingPickerItem = new MenuItem { Header = "스피커 · 헤드셋 장치 선택" };
@@ -580,12 +580,12 @@ public class MiniTimerWindow : Window {
             _renderedSoundKey = "hidden";
             return;
         }
-        HotkeySettings dispatchSettings = ConfigStore.LoadConfiguration();
-        CacheKey headset = AudioRouteResolver.Resolve(settings, true);
-        string signature = settings.TimerThemeIndex.ToString() + "|" + headset.ToKey() + "|" + dispatchSettings.Serialize();
+        HotkeySettings soundSettings = ConfigStore.LoadConfiguration();
+        CacheKey route = AudioRouteResolver.Resolve(settings, true);
+        string signature = settings.TimerThemeIndex.ToString() + "|" + route.ToKey() + "|" + soundSettings.Serialize();
         if (string.Equals(_renderedSoundKey, signature, StringComparison.Ordinal)) return;
         _renderedSoundKey = signature;
-        bool hasContent = BuildSoundPanel(_miniSoundActionGrid, dispatchSettings, headset, settings.TimerThemeIndex, false);
+        bool hasContent = BuildSoundPanel(_miniSoundActionGrid, soundSettings, route, settings.TimerThemeIndex, false);
         _miniSeparator.Visibility = hasContent ? Visibility.Visible : Visibility.Collapsed;
         _miniSoundActionGrid.Visibility = hasContent ? Visibility.Visible : Visibility.Collapsed;
     }
