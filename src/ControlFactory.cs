@@ -1406,7 +1406,7 @@ public static class ControlFactory
     }
 
     // 목적: 창이 화면 안에 보이는 위치인지 판정한다.
-    public static bool IsWindowOffScreen(Window window)
+    public static bool IsWindowOnScreen(Window window)
     {
         if (window == null) return false;
 
@@ -1452,7 +1452,7 @@ public static class ControlFactory
     public static bool CenterWindow(Window window, bool centered = true)
     {
         if (window == null) return false;
-        if (IsWindowOffScreen(window)) return false;
+        if (IsWindowOnScreen(window)) return false;
 
         double width = window.ActualWidth > 0 ? window.ActualWidth : (!double.IsNaN(window.Width) && window.Width > 0 ? window.Width : 220);
         double height = window.ActualHeight > 0 ? window.ActualHeight : (!double.IsNaN(window.Height) && window.Height > 0 ? window.Height : 96);

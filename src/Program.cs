@@ -451,7 +451,7 @@ public static class Launcher
                     try
                     {
                         mainWindow.UpdateLayout();
-                        if (!AppSettings.IsValidPosition(mainWindow.Left, mainWindow.Top) || !ControlFactory.IsWindowOffScreen(mainWindow))
+                        if (!AppSettings.IsValidPosition(mainWindow.Left, mainWindow.Top) || !ControlFactory.IsWindowOnScreen(mainWindow))
                             throw new InvalidOperationException(string.Format(
                                 "1단계 오프스크린 복구 실패: Left={0}, Top={1}", mainWindow.Left, mainWindow.Top));
                         mainWindow.Left = -25600; mainWindow.Top = -25600;
@@ -468,7 +468,7 @@ public static class Launcher
                 try
                 {
                     mainWindow.UpdateLayout();
-                    if (!AppSettings.IsValidPosition(mainWindow.Left, mainWindow.Top) || !ControlFactory.IsWindowOffScreen(mainWindow))
+                    if (!AppSettings.IsValidPosition(mainWindow.Left, mainWindow.Top) || !ControlFactory.IsWindowOnScreen(mainWindow))
                         throw new InvalidOperationException(string.Format(
                             "3단계 재활성화 복구 실패: Left={0}, Top={1}", mainWindow.Left, mainWindow.Top));
                     // 물리 서체 회귀 검증: WPF Font 적용 이름이 아니라
@@ -625,7 +625,7 @@ public static class Launcher
                                     throw new InvalidOperationException(string.Format(
                                         "다중 모니터 배율 전환 후 논리 창 크기 왜곡 발생: {0:F1}x{1:F1}",
                                         mainWindow.ActualWidth, mainWindow.ActualHeight));
-                                if (!ControlFactory.IsWindowOffScreen(mainWindow))
+                                if (!ControlFactory.IsWindowOnScreen(mainWindow))
                                     throw new InvalidOperationException(string.Format(
                                         "다중 모니터 이동 후 가시성 판정 실패: ({0},{1} {2}x{3})", actualX, actualY, actualWidth, actualHeight));
                             }
