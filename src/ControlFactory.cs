@@ -629,7 +629,7 @@ public static class ControlFactory
 
         FrameworkElementFactory markFactory = new FrameworkElementFactory(typeof(System.Windows.Shapes.Path));
         markFactory.Name = "ChkMark";
-        markFactory.SetValue(System.Windows.Shapes.Path.DataProperty, Geometry.Parse("M 3.2,8.4 L 6.5,11.6 L 12.8,4.6"));
+        markFactory.SetValue(System.Windows.Shapes.Path.DataProperty, Geometry.Parse(IconPaths.CheckIcon));
         markFactory.SetValue(System.Windows.Shapes.Shape.StrokeProperty, Brushes.White);
         markFactory.SetValue(System.Windows.Shapes.Shape.StrokeThicknessProperty, 1.8);
         markFactory.SetValue(System.Windows.Shapes.Shape.StrokeStartLineCapProperty, PenLineCap.Round);
@@ -906,7 +906,7 @@ public static class ControlFactory
         bd.SetValue(RenderOptions.ClearTypeHintProperty, ClearTypeHint.Enabled);
 
         FrameworkElementFactory arrow = new FrameworkElementFactory(typeof(System.Windows.Shapes.Path));
-        arrow.SetValue(System.Windows.Shapes.Path.DataProperty, Geometry.Parse("M 4.2,6.2 L 8,10 L 11.8,6.2"));
+        arrow.SetValue(System.Windows.Shapes.Path.DataProperty, Geometry.Parse(IconPaths.ChevronDownIcon));
         arrow.SetValue(System.Windows.Shapes.Path.StrokeProperty, HintTextBrush);
         arrow.SetValue(System.Windows.Shapes.Path.StrokeThicknessProperty, 1.5);
         arrow.SetValue(System.Windows.Shapes.Shape.StrokeStartLineCapProperty, PenLineCap.Round);
@@ -1184,7 +1184,7 @@ public static class ControlFactory
         FrameworkElementFactory chkFactory = new FrameworkElementFactory(typeof(Path));
         chkFactory.Name = "MiChk";
         chkFactory.SetValue(Path.DataProperty,
-            Geometry.Parse("M 3.2,8.4 L 6.5,11.6 L 12.8,4.6"));
+            Geometry.Parse(IconPaths.CheckIcon));
         chkFactory.SetValue(Shape.StrokeProperty, AccentBrush);
         chkFactory.SetValue(Shape.StrokeThicknessProperty, 1.7);
         chkFactory.SetValue(Shape.StretchProperty, Stretch.Uniform);
@@ -1592,15 +1592,15 @@ public static class ControlFactory
         public const string ListIcon = "M 3,4 L 13,4 M 3,8 L 13,8 M 3,12 L 13,12";
         public const string BarChartIcon = "M 2.5,12.5 L 2.5,8.5 M 6.2,12.5 L 6.2,4.5 M 9.8,12.5 L 9.8,6.8 M 13.5,12.5 L 13.5,3";
         public const string SlidersIcon = "M 2.5,4.5 L 13.5,4.5 M 5.5,2.7 L 5.5,6.3 M 2.5,11.5 L 13.5,11.5 M 10.5,9.7 L 10.5,13.3";
-        public const string Monitor = "M 2,3.2 L 14,3.2 L 14,10.8 L 2,10.8 Z M 5.5,13.2 L 10.5,13.2 M 8,10.8 L 8,13.2";
+        public const string MonitorIcon = "M 2,3.2 L 14,3.2 L 14,10.8 L 2,10.8 Z M 5.5,13.2 L 10.5,13.2 M 8,10.8 L 8,13.2";
         public const string LockIcon = "M 4,7.2 L 12,7.2 L 12,13.5 L 4,13.5 Z M 5.5,7.2 L 5.5,5 A 2.5,2.5 0 0 1 10.5,5 L 10.5,7.2";
         public const string UnlockIcon = "M 4,7.2 L 12,7.2 L 12,13.5 L 4,13.5 Z M 5.5,7.2 L 5.5,4.8 A 2.5,2.5 0 0 1 10.3,4";
         public const string TrashIcon = "M 3,4.2 L 13,4.2 M 6,4.2 L 6,2.6 L 10,2.6 L 10,4.2 M 4.4,4.2 L 5,13.4 L 11,13.4 L 11.6,4.2";
         public const string ChevronDownIcon = "M 4.2,6.2 L 8,10 L 11.8,6.2";
         public const string CheckIcon = "M 3.2,8.4 L 6.5,11.6 L 12.8,4.6";
         public const string FolderIcon = "M 2,4.2 L 6.2,4.2 L 7.6,5.8 L 14,5.8 L 14,12.8 L 2,12.8 Z";
-        public const string Play = "M 5,3.2 L 12.6,8 L 5,12.8 Z";
-        public const string Repeat = "M 3,5.5 L 12.5,5.5 M 10,3 L 12.8,5.5 L 10,8 M 13,10.5 L 3.5,10.5 M 6,8 L 3.2,10.5 L 6,13";
+        public const string PlayIcon = "M 5,3.2 L 12.6,8 L 5,12.8 Z";
+        public const string RepeatIcon = "M 3,5.5 L 12.5,5.5 M 10,3 L 12.8,5.5 L 10,8 M 13,10.5 L 3.5,10.5 M 6,8 L 3.2,10.5 L 6,13";
         public const string PlusIcon = "M 8,3 L 8,13 M 3,8 L 13,8";
         public const string GlobeIcon = "M 8,1.8 A 6.2,6.2 0 1 1 7.99,1.8 Z M 2,8 L 14,8 M 8,1.8 C 9.8,3.6 10.6,5.8 10.6,8 C 10.6,10.2 9.8,12.4 8,14.2 C 6.2,12.4 5.4,10.2 5.4,8 C 5.4,5.8 6.2,3.6 8,1.8 Z";
         public const string HeartIcon = "M 8,13.4 L 3.1,8.6 A 3.1,3.1 0 0 1 7.5,4.2 L 8,4.8 L 8.5,4.2 A 3.1,3.1 0 0 1 12.9,8.6 Z";

@@ -59,7 +59,7 @@ public static class DialogHelper
 
         if (onClose != null)
         {
-            Button closeButton = ControlFactory.CreateChromeButton("M 3.5,3.5 L 12.5,12.5 M 12.5,3.5 L 3.5,12.5", "닫기", true);
+            Button closeButton = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.CloseIcon, "닫기", true);
             closeButton.Click += delegate { onClose(); };
             Grid.SetColumn(closeButton, 1);
             titleBar.Children.Add(closeButton);

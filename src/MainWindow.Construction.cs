@@ -42,11 +42,11 @@ public partial class MainWindow : Window
 
     readonly UIElement[] conditionPanels = new UIElement[4];
 
-    readonly List<PanelItem> panelItems = new List<PanelItem>();
+    readonly List<PanelItem> scheduleRows = new List<PanelItem>();
 
-    readonly ToggleButton[] modeButtons = new ToggleButton[3];
+    readonly ToggleButton[] routeToggles = new ToggleButton[3];
 
-    readonly Border[] navBorders = new Border[5];
+    readonly Border[] themeSwatches = new Border[5];
 
     HwndSource hwndSource;
 
@@ -80,9 +80,9 @@ public partial class MainWindow : Window
 
     Border rootBorder;
 
-    Button MaximizeButton;
+    Button maximizeButton;
 
-    ContentControl ContentHost;
+    ContentControl contentHost;
 
     int currentPage;
 
@@ -443,13 +443,13 @@ public partial class MainWindow : Window
         pageViews[2] = BuildUsagePage();
         pageViews[3] = BuildOptionsPage();
         pageViews[4] = BuildDisplayPage();
-        ContentHost = new ContentControl
+        contentHost = new ContentControl
         {
             Margin = new Thickness(28d, 4d, 28d, 20d),
             Focusable = false
         };
-        Grid.SetRow(ContentHost, 1);
-        main.Children.Add(ContentHost);
+        Grid.SetRow(contentHost, 1);
+        main.Children.Add(contentHost);
         Grid.SetColumn(main, 1);
         body.Children.Add(main);
         rootBorder.Child = body;
@@ -575,11 +575,11 @@ public partial class MainWindow : Window
         {
             Margin = new Thickness(12d, 4d, 12d, 0d)
         };
-        navList.Children.Add(CreateNavItem(0, "빠른 예약", "M 8,1.5 A 6.5,6.5 0 1 1 7.99,1.5 Z M 8,4.2 L 8,8 L 10.6,9.6", showCount: false));
-        navList.Children.Add(CreateNavItem(1, "예약 목록", "M 3,4 L 13,4 M 3,8 L 13,8 M 3,12 L 13,12", showCount: true));
-        navList.Children.Add(CreateNavItem(2, "사용 현황", "M 2.5,12.5 L 2.5,8.5 M 6.2,12.5 L 6.2,4.5 M 9.8,12.5 L 9.8,6.8 M 13.5,12.5 L 13.5,3", showCount: false));
-        navList.Children.Add(CreateNavItem(3, "실행 옵션", "M 2.5,4.5 L 13.5,4.5 M 5.5,2.7 L 5.5,6.3 M 2.5,11.5 L 13.5,11.5 M 10.5,9.7 L 10.5,13.3", showCount: false));
-        navList.Children.Add(CreateNavItem(4, "화면 · 타이머", "M 2,3.2 L 14,3.2 L 14,10.8 L 2,10.8 Z M 5.5,13.2 L 10.5,13.2 M 8,10.8 L 8,13.2", showCount: false));
+        navList.Children.Add(CreateNavItem(0, "빠른 예약", ControlFactory.IconPaths.ClockIcon, showCount: false));
+        navList.Children.Add(CreateNavItem(1, "예약 목록", ControlFactory.IconPaths.ListIcon, showCount: true));
+        navList.Children.Add(CreateNavItem(2, "사용 현황", ControlFactory.IconPaths.BarChartIcon, showCount: false));
+        navList.Children.Add(CreateNavItem(3, "실행 옵션", ControlFactory.IconPaths.SlidersIcon, showCount: false));
+        navList.Children.Add(CreateNavItem(4, "화면 · 타이머", ControlFactory.IconPaths.MonitorIcon, showCount: false));
         Grid.SetRow(navList, 1);
         layout.Children.Add(navList);
 

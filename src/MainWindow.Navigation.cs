@@ -32,7 +32,7 @@ public partial class MainWindow : Window {
                 }
             }
         }
-        ContentHost.Content = pageViews[index];
+        contentHost.Content = pageViews[index];
         if (animate) {
             ControlFactory.PlayFadeIn(pageViews[index]);
         }
@@ -81,15 +81,15 @@ public partial class MainWindow : Window {
         button.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
         System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(button, true);
         button.Click += delegate { Close(); };
-        Button winButton = ControlFactory.CreateChromeButton("M 3,8 L 13,8", "최소화", false);
+        Button winButton = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.MinusIcon, "최소화", false);
         winButton.Click += delegate { WindowState = WindowState.Minimized; };
-        MaximizeButton = ControlFactory.CreateChromeButton("M 3.5,3.5 L 12.5,3.5 L 12.5,12.5 L 3.5,12.5 Z", "최대화 / 복원", false);
-        MaximizeButton.Click += delegate { WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized; };
-        Button quitButton = ControlFactory.CreateChromeButton("M 3.5,3.5 L 12.5,12.5 M 12.5,3.5 L 3.5,12.5", "트레이로 닫기", true);
+        maximizeButton = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.SquareIcon, "최대화 / 복원", false);
+        maximizeButton.Click += delegate { WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized; };
+        Button quitButton = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.CloseIcon, "트레이로 닫기", true);
         quitButton.Click += delegate { Close(); };
         buttonPanel.Children.Add(button);
         buttonPanel.Children.Add(winButton);
-        buttonPanel.Children.Add(MaximizeButton);
+        buttonPanel.Children.Add(maximizeButton);
         buttonPanel.Children.Add(quitButton);
         Grid.SetColumn(buttonPanel, 1);
         child.Children.Add(barView);

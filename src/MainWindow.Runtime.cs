@@ -716,11 +716,11 @@ public partial class MainWindow : Window
 
     private void SelectRouteToggle(int modeCode)
     {
-        for (int i = 0; i < modeButtons.Length; i++)
+        for (int i = 0; i < routeToggles.Length; i++)
         {
-            if (modeButtons[i] != null)
+            if (routeToggles[i] != null)
             {
-                modeButtons[i].IsChecked = (i == modeCode);
+                routeToggles[i].IsChecked = (i == modeCode);
             }
         }
     }

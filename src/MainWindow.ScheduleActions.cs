@@ -219,7 +219,7 @@ public partial class MainWindow
         {
             if (views == null || views.Count == 0)
             {
-                panelItems.Clear();
+                scheduleRows.Clear();
                 listItemsPanel.Children.Clear();
                 emptyStateBox.Visibility = Visibility.Visible;
                 listScrollViewer.Visibility = Visibility.Collapsed;
@@ -227,29 +227,29 @@ public partial class MainWindow
             }
             emptyStateBox.Visibility = Visibility.Collapsed;
             listScrollViewer.Visibility = Visibility.Visible;
-            bool needRebuild = panelItems.Count != views.Count;
+            bool needRebuild = scheduleRows.Count != views.Count;
             if (!needRebuild)
             {
                 for (int realign = 0; realign < views.Count; realign++)
                 {
-                    if (panelItems[realign].TaskId != views[realign].Item.Id) { needRebuild = true; break; }
+                    if (scheduleRows[realign].TaskId != views[realign].Item.Id) { needRebuild = true; break; }
                 }
             }
             if (needRebuild)
             {
-                panelItems.Clear();
+                scheduleRows.Clear();
                 listItemsPanel.Children.Clear();
                 for (int build = 0; build < views.Count; build++)
                 {
                     ScheduleCandidate added = views[build];
                     PanelItem created = CreateScheduleRow(added);
-                    panelItems.Add(created);
+                    scheduleRows.Add(created);
                     listItemsPanel.Children.Add(created.nameText.Tag as UIElement);
                 }
             }
             for (int syncIndex = 0; syncIndex < views.Count; syncIndex++)
             {
-                ScheduleCandidate item = views[syncIndex]; PanelItem row = panelItems[syncIndex];
+                ScheduleCandidate item = views[syncIndex]; PanelItem row = scheduleRows[syncIndex];
                 bool enabled = item.Item.Enabled;
                 bool hasPendingReenable = !enabled && item.Item.AutoEnableAtUtcTicks > 0;
                 bool showReenableButton = !enabled && item.Item.Repeat != Phase.Initial;
@@ -287,7 +287,7 @@ public partial class MainWindow
             toggle.Margin = new Thickness(0, 0, 10, 0);
             toggle.Click += delegate { ToggleScheduleEnabled(taskId, toggle); };
             Grid.SetColumn(toggle, 4);
-            Button delete = ControlFactory.CreateChromeButton("M 3,4.2 L 13,4.2 M 6,4.2 L 6,2.6 L 10,2.6 L 10,4.2 M 4.4,4.2 L 5,13.4 L 11,13.4 L 11.6,4.2", "예약 삭제", true);
+            Button delete = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.TrashIcon, "예약 삭제", true);
             delete.Width = 32; delete.Height = 32; delete.Click += delegate { DeleteScheduleById(taskId); }; Grid.SetColumn(delete, 5);
             grid.Children.Add(accent); grid.Children.Add(namePanel); grid.Children.Add(freeText); grid.Children.Add(reenable); grid.Children.Add(toggle); grid.Children.Add(delete); row.Child = grid;
             return new PanelItem { TaskId = taskId, isSelected = view.Item.Enabled, statusDot = accent, nameText = name, timeText = meta, detailPanel = freeText, editButton = reenable, enabledCheck = toggle };

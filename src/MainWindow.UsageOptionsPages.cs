@@ -276,7 +276,7 @@ public partial class MainWindow : Window
             modeButton.Margin = new Thickness(0, 0, index < 2 ? 8 : 0, 0);
             modeButton.Click += applier.OnConfirmedClick;
 
-            modeButtons[index] = modeButton;
+            routeToggles[index] = modeButton;
             modePanel.Children.Add(modeButton);
         }
 

@@ -558,7 +558,7 @@ public class ReminderWindow : Window
         borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
 
         System.Windows.FrameworkElementFactory pathFactory = new System.Windows.FrameworkElementFactory(typeof(Path));
-        pathFactory.SetValue(Path.DataProperty, Geometry.Parse("M 3.5,3.5 L 12.5,12.5 M 12.5,3.5 L 3.5,12.5"));
+        pathFactory.SetValue(Path.DataProperty, Geometry.Parse(ControlFactory.IconPaths.CloseIcon));
         pathFactory.SetValue(Shape.StrokeProperty, ControlFactory.MutedTextBrush);
         pathFactory.SetValue(Shape.StrokeThicknessProperty, 1.5);
         pathFactory.SetValue(Shape.StrokeStartLineCapProperty, PenLineCap.Round);

@@ -97,7 +97,7 @@ public class ToastWindow : Window
         closeBdFactory.SetValue(Border.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
         closeBdFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
         var iconFactory = new FrameworkElementFactory(typeof(Path));
-        iconFactory.SetValue(Path.DataProperty, System.Windows.Media.Geometry.Parse("M 3.5,3.5 L 12.5,12.5 M 12.5,3.5 L 3.5,12.5"));
+        iconFactory.SetValue(Path.DataProperty, System.Windows.Media.Geometry.Parse(ControlFactory.IconPaths.CloseIcon));
         iconFactory.SetValue(Shape.StrokeProperty, ControlFactory.MutedTextBrush);
         iconFactory.SetValue(Shape.StrokeThicknessProperty, 1.4);
         iconFactory.SetValue(Shape.StrokeStartLineCapProperty, System.Windows.Media.PenLineCap.Round);
