@@ -351,7 +351,7 @@ public class AppSettings
             && top > MinPositionCoordinate && top < MaxPositionCoordinate;
     }
 
-    public static bool FitsToastInWorkArea(double left, double top, double width, double height,
+    public static bool FitsInWorkArea(double left, double top, double width, double height,
         double areaLeft, double areaTop, double areaRight, double areaBottom)
     {
         if (!IsValidPosition(left, top))
@@ -383,7 +383,7 @@ public class AppSettings
         return visibleRight - visibleLeft >= minVisibleWidth && visibleBottom - visibleTop >= 18d;
     }
 
-    public static bool HasToastPlacement(int left, int top, int width, int height, IList<LayoutInfo> areas)
+    public static bool IsOnAnyWorkArea(int left, int top, int width, int height, IList<LayoutInfo> areas)
     {
         if (!IsValidPosition(left, top))
         {
@@ -400,7 +400,7 @@ public class AppSettings
         for (int i = 0; i < areas.Count; i++)
         {
             LayoutInfo area = areas[i];
-            if (FitsToastInWorkArea(left, top, width, height, area.WorkLeft, area.WorkTop, area.WorkRight, area.WorkBottom))
+            if (FitsInWorkArea(left, top, width, height, area.WorkLeft, area.WorkTop, area.WorkRight, area.WorkBottom))
             {
                 return true;
             }
@@ -435,7 +435,7 @@ public class AppSettings
         return visibleWidthSum >= minVisibleWidth;
     }
 
-    public static bool TrySnapToastToEdges(int left, int top, int width, int height, LayoutInfo area,
+    public static bool TrySnapToEdges(int left, int top, int width, int height, LayoutInfo area,
         IList<LayoutInfo> areas, int threshold, out int snappedLeft, out int snappedTop)
     {
         snappedLeft = left;

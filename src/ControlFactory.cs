@@ -1428,7 +1428,7 @@ public static class ControlFactory
 
         Rect workArea = SystemParameters.WorkArea;
         if (workArea.Width > 0 && workArea.Height > 0 &&
-            AppSettings.FitsToastInWorkArea(window.Left, window.Top, width, height, workArea.Left, workArea.Top, workArea.Right, workArea.Bottom))
+            AppSettings.FitsInWorkArea(window.Left, window.Top, width, height, workArea.Left, workArea.Top, workArea.Right, workArea.Bottom))
         {
             return true;
         }
@@ -1439,7 +1439,7 @@ public static class ControlFactory
         double virtualBottom = virtualTop + SystemParameters.VirtualScreenHeight;
 
         if (virtualRight > virtualLeft && virtualBottom > virtualTop &&
-            !AppSettings.FitsToastInWorkArea(window.Left, window.Top, width, height, virtualLeft, virtualTop, virtualRight, virtualBottom))
+            !AppSettings.FitsInWorkArea(window.Left, window.Top, width, height, virtualLeft, virtualTop, virtualRight, virtualBottom))
         {
             return false;
         }
