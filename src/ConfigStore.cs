@@ -754,7 +754,7 @@ public static class ConfigStore
         if (Interlocked.CompareExchange(ref _defaultSoundStartupInProgress, 1, 0) != 0)
             return;
 
-        string hotkeyKey = string.IsNullOrWhiteSpace(preferences.DefaultSoundHotkeyKey) ? "1" : preferences.DefaultSoundHotkeyKey.Trim();
+        string hotkeyKey = string.IsNullOrWhiteSpace(preferences.DefaultSoundHotkeyKey) ? AppSettings.DefaultSoundHotkeyText : preferences.DefaultSoundHotkeyKey.Trim();
         ThreadPool.QueueUserWorkItem(delegate (object state)
         {
             try

@@ -638,7 +638,7 @@ public partial class MainWindow : Window
             return ((string)selected.Tag).Trim().ToUpperInvariant();
         }
 
-        return "1";
+        return AppSettings.DefaultSoundHotkeyText;
     }
 
     void SelectHotkey(string hotkey)
@@ -648,7 +648,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        string key = string.IsNullOrWhiteSpace(hotkey) ? "1" : hotkey.Trim().ToUpperInvariant();
+        string key = string.IsNullOrWhiteSpace(hotkey) ? AppSettings.DefaultSoundHotkeyText : hotkey.Trim().ToUpperInvariant();
         int index;
         for (index = 0; index < hotkeyCombo.Items.Count; index++)
         {
