@@ -40,70 +40,70 @@ public partial class MainWindow : Window {
 
     // 제목 표시줄
     private UIElement BuildTitleBar() {
-        Grid child = new Grid{Margin = new Thickness(28.0, 8.0, 12.0, 0.0)};
-        child.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1.0, GridUnitType.Star)});
-        child.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
-        StackPanel barView = new StackPanel {
+        Grid titleBar = new Grid{Margin = new Thickness(28.0, 8.0, 12.0, 0.0)};
+        titleBar.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1.0, GridUnitType.Star)});
+        titleBar.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
+        StackPanel statusPanel = new StackPanel {
             Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center
         };
-        StackPanel stackPanel = (lockStatusPanel = new StackPanel {
+        lockStatusPanel = new StackPanel {
             Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0.0, 0.0, 16.0, 0.0),
             Visibility = Visibility.Collapsed
-        });
-        Ellipse elem = ControlFactory.CreateDot(ControlFactory.DangerBrush, 6.0);
-        elem.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
-        TextBlock timelineEntry = new TextBlock {
+        };
+        Ellipse lockDot = ControlFactory.CreateDot(ControlFactory.DangerBrush, 6.0);
+        lockDot.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+        TextBlock lockText = new TextBlock {
             Text = "비밀번호 잠금 보호 중",
             FontSize = 12.0,
             FontWeight = FontWeights.SemiBold,
             Foreground = ControlFactory.DangerBrush
         };
-        stackPanel.Children.Add(elem);
-        stackPanel.Children.Add(timelineEntry);
+        lockStatusPanel.Children.Add(lockDot);
+        lockStatusPanel.Children.Add(lockText);
         dateText = new TextBlock {
             Text = string.Empty,
             FontSize = 12.0,
             Foreground = ControlFactory.HintTextBrush,
             VerticalAlignment = VerticalAlignment.Center
         };
-        barView.Children.Add(stackPanel);
-        barView.Children.Add(dateText);
-        Grid.SetColumn(barView, 0);
+        statusPanel.Children.Add(lockStatusPanel);
+        statusPanel.Children.Add(dateText);
+        Grid.SetColumn(statusPanel, 0);
         StackPanel buttonPanel = new StackPanel {
             Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center
         };
-        Button button = ControlFactory.CreateGhostButton("트레이 숨기기", 84.0, 28.0);
-        button.FontSize = 12.0;
-        button.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-        System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(button, true);
-        button.Click += delegate { Close(); };
-        Button winButton = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.MinusIcon, "최소화", false);
-        winButton.Click += delegate { WindowState = WindowState.Minimized; };
+        Button hideButton = ControlFactory.CreateGhostButton("트레이 숨기기", 84.0, 28.0);
+        hideButton.FontSize = 12.0;
+        hideButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+        System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(hideButton, true);
+        hideButton.Click += delegate { Close(); };
+        Button minimizeButton = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.MinusIcon, "최소화", false);
+        minimizeButton.Click += delegate { WindowState = WindowState.Minimized; };
         maximizeButton = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.SquareIcon, "최대화 / 복원", false);
         maximizeButton.Click += delegate { WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized; };
         Button quitButton = ControlFactory.CreateChromeButton(ControlFactory.IconPaths.CloseIcon, "트레이로 닫기", true);
         quitButton.Click += delegate { Close(); };
-        buttonPanel.Children.Add(button);
-        buttonPanel.Children.Add(winButton);
+        buttonPanel.Children.Add(hideButton);
+        buttonPanel.Children.Add(minimizeButton);
         buttonPanel.Children.Add(maximizeButton);
         buttonPanel.Children.Add(quitButton);
         Grid.SetColumn(buttonPanel, 1);
-        child.Children.Add(barView);
-        child.Children.Add(buttonPanel);
-        return child;
+        titleBar.Children.Add(statusPanel);
+        titleBar.Children.Add(buttonPanel);
+        return titleBar;
     }
 
     // 페이지 머리글
     private static StackPanel CreateHeader(string title, string summary, UIElement trailing = null) {
-        StackPanel view = new StackPanel{Margin = new Thickness(0, 0, 0, 16)};
-        Grid parent = new Grid();
-        parent.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1, GridUnitType.Star)});
-        parent.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
-        StackPanel barView = new StackPanel();
+        StackPanel header = new StackPanel{Margin = new Thickness(0, 0, 0, 16)};
+        Grid headerGrid = new Grid();
+        headerGrid.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1, GridUnitType.Star)});
+        headerGrid.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
+        StackPanel titlePanel = new StackPanel();
         var titleBlock = new TextBlock {
             Text = title,
             FontFamily = ControlFactory.NumericFontFamily,
@@ -121,17 +121,17 @@ public partial class MainWindow : Window {
             Margin = new Thickness(0, 4, 0, 0),
             TextWrapping = TextWrapping.Wrap
         };
-        barView.Children.Add(titleBlock);
-        barView.Children.Add(summaryBlock);
-        Grid.SetColumn(barView, 0);
-        parent.Children.Add(barView);
+        titlePanel.Children.Add(titleBlock);
+        titlePanel.Children.Add(summaryBlock);
+        Grid.SetColumn(titlePanel, 0);
+        headerGrid.Children.Add(titlePanel);
         if (trailing != null) {
             (trailing as FrameworkElement)?.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Bottom);
             (trailing as FrameworkElement)?.SetValue(FrameworkElement.MarginProperty, new Thickness(16, 0, 0, 0));
             Grid.SetColumn(trailing, 1);
-            parent.Children.Add(trailing);
+            headerGrid.Children.Add(trailing);
         }
-        view.Children.Add(parent);
-        return view;
+        header.Children.Add(headerGrid);
+        return header;
     }
 }
